@@ -1,0 +1,12 @@
+namespace Sentinel.Core.Alerts;
+
+public enum AlertSeverity
+{
+    /// <summary>
+    /// Ordered from least to most severe; reordering changes any numeric comparison of severities.
+    /// </summary>
+    Information,
+    Attention,
+    Important,
+    Critical
+}

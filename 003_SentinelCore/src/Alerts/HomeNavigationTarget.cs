@@ -1,0 +1,14 @@
+namespace Sentinel.Core.Alerts;
+
+public enum HomeNavigationTarget
+{
+    Monitoring,
+    MonitoringCpu,
+    MonitoringGpu,
+    MonitoringRam,
+    Storage,
+    Ventilateurs,
+    Processes,
+    GameMode,
+    CleaningHome
+}

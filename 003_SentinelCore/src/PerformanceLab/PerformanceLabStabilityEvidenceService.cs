@@ -1,0 +1,102 @@
+using System.Globalization;
+using System.Management;
+
+namespace Sentinel.Core.PerformanceLab
+{
+    public sealed record PerformanceLabStabilitySignal(
+        DateTime TimestampUtc,
+        PerformanceLabStabilitySignalKind Kind,
+        string LogName,
+        string SourceName,
+        uint EventCode,
+        string Description);
+
+    public sealed record PerformanceLabStabilityEvidenceSummary(
+        DateTime SinceUtc,
+        DateTime UntilUtc,
+        bool EvidenceAvailable,
+        bool FailureObserved,
+        IReadOnlyList<PerformanceLabStabilitySignal> Signals,
+        string Source,
+        string Reason,
+        string? Error = null);
+
+    public sealed record PerformanceLabWindowsEvent(
+        DateTime TimestampUtc,
+        string LogName,
+        string SourceName,
+        uint EventCode,
+        string EventType,
+        string Message);
+
+    internal sealed class WmiPerformanceLabWindowsEventReader : IPerformanceLabWindowsEventReader
+    {
+        public IReadOnlyList<PerformanceLabWindowsEvent> Read(DateTime sinceUtc, DateTime untilUtc)
+        {
+            var startUtc = NormalizeUtc(sinceUtc);
+            var endUtc = NormalizeUtc(untilUtc);
+            // Converted to local time before formatting, so the DMTF strings in the WQL filter
+            // carry the machine's local offset.
+            var startLocal = ManagementDateTimeConverter.ToDmtfDateTime(startUtc.ToLocalTime());
+            var endLocal = ManagementDateTimeConverter.ToDmtfDateTime(endUtc.ToLocalTime());
+            using var query = new ManagementObjectSearcher(
+                "SELECT Logfile, SourceName, EventCode, Type, TimeGenerated, Message FROM Win32_NTLogEvent WHERE (Logfile='System' OR Logfile='Application') AND TimeGenerated >= '" +
+                startLocal + "' AND TimeGenerated <= '" + endLocal + "'");
+
+            using var collection = query.Get();
+            var events = new List<PerformanceLabWindowsEvent>();
+
+            foreach (ManagementObject item in collection)
+            {
+                // Each result holds its own WMI object, so it is disposed as soon as its fields
+                // are copied.
+                using (item)
+                {
+                    var rawTimestamp = item["TimeGenerated"] as string;
+                    // Entries with no generation time cannot be placed in the window, so they are
+                    // dropped rather than failing the read.
+                    if (string.IsNullOrWhiteSpace(rawTimestamp))
+                    {
+                        continue;
+                    }
+
+                    // Converting back to UTC here keeps the output and the range check in the same
+                    // basis as the caller's bounds.
+                    var timestampUtc = ManagementDateTimeConverter.ToDateTime(rawTimestamp).ToUniversalTime();
+                    // The query bounds are re-checked in UTC, so only events inside the inclusive
+                    // window are kept even if the query returns more.
+                    if (timestampUtc < startUtc || timestampUtc > endUtc)
+                    {
+                        continue;
+                    }
+
+                    events.Add(new PerformanceLabWindowsEvent(
+                        timestampUtc,
+                        Convert.ToString(item["Logfile"], CultureInfo.InvariantCulture) ?? string.Empty,
+                        Convert.ToString(item["SourceName"], CultureInfo.InvariantCulture) ?? string.Empty,
+                        Convert.ToUInt32(item["EventCode"], CultureInfo.InvariantCulture),
+                        Convert.ToString(item["Type"], CultureInfo.InvariantCulture) ?? string.Empty,
+                        Convert.ToString(item["Message"], CultureInfo.InvariantCulture) ?? string.Empty));
+                }
+            }
+
+            // Results come back in no guaranteed order, so they are sorted oldest first; an empty
+            // window yields an empty array.
+            return events.OrderBy(value => value.TimestampUtc).ToArray();
+        }
+
+        /// <summary>
+        /// Unspecified kinds are taken as already UTC, not local; callers passing DateTime values
+        /// without a kind must mean UTC.
+        /// </summary>
+        private static DateTime NormalizeUtc(DateTime value)
+        {
+            return value.Kind switch
+            {
+                DateTimeKind.Utc => value,
+                DateTimeKind.Local => value.ToUniversalTime(),
+                _ => DateTime.SpecifyKind(value, DateTimeKind.Utc)
+            };
+        }
+    }
+}
