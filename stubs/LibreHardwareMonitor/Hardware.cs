@@ -47,6 +47,28 @@ public interface ISensor
     SensorType SensorType { get; }
     string Name { get; }
     float? Value { get; }
+    int Index { get; }
+    /// <summary>The fan control behind a Control sensor; null when the sensor controls nothing.</summary>
+    IControl? Control { get; }
+}
+
+public interface IControl { }
+
+public interface IParameter { }
+
+/// <summary>Walks the computer, its hardware, their sensors and parameters.</summary>
+public interface IVisitor
+{
+    void VisitComputer(IComputer computer);
+    void VisitHardware(IHardware hardware);
+    void VisitSensor(ISensor sensor);
+    void VisitParameter(IParameter parameter);
+}
+
+public interface IComputer
+{
+    void Accept(IVisitor visitor);
+    void Traverse(IVisitor visitor);
 }
 
 public interface IHardware
@@ -54,19 +76,34 @@ public interface IHardware
     HardwareType HardwareType { get; }
     string Name { get; }
     IEnumerable<ISensor> Sensors { get; }
+    IHardware[] SubHardware { get; }
     void Update();
+    void Accept(IVisitor visitor);
 }
 
 /// <summary>The machine seen by the library. Opened here, it finds no hardware.</summary>
-public class Computer
+public class Computer : IComputer
 {
     private readonly List<IHardware> _hardware = new();
 
     public bool IsCpuEnabled { get; set; }
+    public bool IsGpuEnabled { get; set; }
+    public bool IsMemoryEnabled { get; set; }
+    public bool IsMotherboardEnabled { get; set; }
+    public bool IsControllerEnabled { get; set; }
+    public bool IsNetworkEnabled { get; set; }
+    public bool IsStorageEnabled { get; set; }
 
     public IList<IHardware> Hardware => _hardware;
 
     public void Open() { }
 
     public void Close() => _hardware.Clear();
+
+    public void Accept(IVisitor visitor) => visitor.VisitComputer(this);
+
+    public void Traverse(IVisitor visitor)
+    {
+        foreach (IHardware hardware in _hardware) hardware.Accept(visitor);
+    }
 }

@@ -167,7 +167,7 @@ public sealed class AlertEngine
             // "PhysicalDrive0".
             var source = device.Model ?? $"PhysicalDrive{device.PhysicalDriveNumber}";
 
-            if (device.HealthStatus is Storage.StorageHealthStatus.Warning or Storage.StorageHealthStatus.Bad)
+            if (device.HealthStatus is Storage.StorageHealthStatus.Caution or Storage.StorageHealthStatus.Bad)
             {
                 var severity = device.HealthStatus == Storage.StorageHealthStatus.Bad
                     ? AlertSeverity.Critical

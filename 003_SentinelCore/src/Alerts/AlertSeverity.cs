@@ -8,5 +8,8 @@ public enum AlertSeverity
     Information,
     Attention,
     Important,
-    Critical
+    Critical,
+    /// <summary>Other names of Information and Important.</summary>
+    Info = Information,
+    Warning = Important
 }

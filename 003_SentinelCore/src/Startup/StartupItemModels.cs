@@ -1,34 +1,5 @@
 namespace Sentinel.Core.Startup;
 
-public enum StartupItemScope
-{
-    CurrentUser,
-    LocalMachine,
-    AllUsers,
-    ServiceRegistry,
-    UserStartupFolder,
-    CommonStartupFolder,
-    ScheduledTask,
-    WindowsService
-}
-
-public enum StartupItemSource
-{
-    Registry,
-    StartupFolder,
-    ScheduledTask,
-    WindowsService
-}
-
-public enum StartupImpactLevel
-{
-    Unknown,
-    Low,
-    Medium,
-    High,
-    Critical
-}
-
 /// <summary>
 /// CpuMilliseconds carries fractional milliseconds converted from logged microseconds. MeasuredAt
 /// is the source log's local write time, not UTC.

@@ -175,20 +175,20 @@ public sealed class StorageMonitor
 
             return new StorageSnapshot(
                 Timestamp: timestamp,
-                DriveNumber: driveNumber,
-                PhysicalPath: NullIfWhiteSpace(storage.PhysicalPath),
+                PhysicalDriveNumber: driveNumber,
+                DevicePath: NullIfWhiteSpace(storage.PhysicalPath),
                 Model: NullIfWhiteSpace(storage.Model),
                 Firmware: NullIfWhiteSpace(storage.FirmwareRev ?? storage.Firmware),
                 BusType: FormatBusType(storage.BusType),
                 DeviceKind: GetDeviceKind(storage),
                 TotalBytes: storage.TotalSize > 0 ? storage.TotalSize : null,
-                Temperature: temperature,
-                LifeRemaining: life,
+                TemperatureCelsius: temperature,
+                RemainingLifePercent: life,
                 HealthStatus: GetHealthStatus(smart?.DiskStatus),
                 PowerOnHours: ValidatePositive(smart?.MeasuredPowerOnHours),
-                PowerOnCount: ValidatePositive(smart?.PowerOnCount),
+                PowerCycleCount: ValidatePositive(smart?.PowerOnCount),
                 Volumes: ReadVolumes(storage),
-                Error: error);
+                ReadError: error);
         }
         catch (Exception exception)
         {
@@ -254,20 +254,20 @@ public sealed class StorageMonitor
 
                     snapshots.Add(new StorageSnapshot(
                         Timestamp: timestamp,
-                        DriveNumber: driveNumber.Value,
-                        PhysicalPath: $@"\\.\PHYSICALDRIVE{driveNumber.Value}",
+                        PhysicalDriveNumber: driveNumber.Value,
+                        DevicePath: $@"\\.\PHYSICALDRIVE{driveNumber.Value}",
                         Model: ReadString(physicalDisk, "FriendlyName"),
                         Firmware: ReadString(physicalDisk, "FirmwareVersion"),
                         BusType: FormatWindowsBusType(busType),
                         DeviceKind: GetWindowsDeviceKind(busType, mediaType),
                         TotalBytes: ReadUInt64(physicalDisk, "Size"),
-                        Temperature: temperature,
-                        LifeRemaining: life,
+                        TemperatureCelsius: temperature,
+                        RemainingLifePercent: life,
                         HealthStatus: GetWindowsHealthStatus(healthStatus),
                         PowerOnHours: powerOnHours,
-                        PowerOnCount: powerOnCount,
+                        PowerCycleCount: powerOnCount,
                         Volumes: volumes,
-                        Error: reliabilityError is null
+                        ReadError: reliabilityError is null
                             ? volumeError
                             : volumeError is null
                                 ? reliabilityError

@@ -49,9 +49,9 @@ internal static class MotherboardSensorAggregator
             .ToArray();
         // Only CPU fan, chassis and pump channels count toward fan control; other kinds are
         // ignored here.
-        var movementChannels = fanChannels.Any(channel => channel.Kind is FanChannelKind.CpuFan or FanChannelKind.Chassis or FanChannelKind.Pump);
+        var movementChannels = fanChannels.Any(channel => channel.Kind is FanChannelKind.Cpu or FanChannelKind.Case or FanChannelKind.Pump);
         var controllableMovementChannels = fanChannels.Any(channel =>
-            channel.IsControllable && channel.Kind is FanChannelKind.CpuFan or FanChannelKind.Chassis or FanChannelKind.Pump);
+            channel.IsControllable && channel.Kind is FanChannelKind.Cpu or FanChannelKind.Case or FanChannelKind.Pump);
         // Supported needs at least one controllable movement channel; movement channels that are
         // all uncontrollable give PartiallySupported.
         var fanControlCapability = controllableMovementChannels

@@ -81,7 +81,7 @@ internal sealed class MotherboardSensorInventoryReader : IDisposable
                 fanChannels.Add(new DiscoveredFanChannel(
                     hardware.Name,
                     ClassifyKind(hardware, rawLabel),
-                    HasControl: control?.Control is not null));
+                    IsControllable: control?.Control is not null));
             }
         }
 

@@ -149,8 +149,8 @@ internal sealed class WindowsHardwareInventorySource : IWindowsHardwareInventory
             // The total is read in its own block so its WMI objects are released before the module
             // query runs. If there is no row, the total stays null.
             using (var computer = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
-            using (var values = computer.Get())
-            using (var value = values.Cast<ManagementObject>().FirstOrDefault())
+            using (var computerValues = computer.Get())
+            using (var value = computerValues.Cast<ManagementObject>().FirstOrDefault())
             {
                 if (value is not null)
                     total = ReadUInt64(value, "TotalPhysicalMemory");

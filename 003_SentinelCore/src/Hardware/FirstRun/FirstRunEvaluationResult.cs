@@ -11,7 +11,7 @@ public sealed record FirstRunEvaluationResult(
     bool RequiresFullScan,
     HardwareCheckupState HardwareIdentityState,
     QuickHardwareIdentityStatus? QuickCheckStatus,
-    HardwareChangeResult HardwareChangeResult,
+    HardwareChangeResult? HardwareChangeResult,
     IReadOnlyList<string> Warnings,
     IReadOnlyList<string> Errors,
     DateTime EvaluatedAtUtc);

@@ -92,9 +92,9 @@ public sealed class SentinelFirstRunCoordinator : IDisposable
                 return new FirstRunEvaluationResult(
                     RequiresFirstRunUi: true,
                     RequiresFullScan: true,
-                    IdentityState: loaded.State.State,
-                    QuickStatus: null,
-                    Change: null,
+                    HardwareIdentityState: loaded.State.State,
+                    QuickCheckStatus: null,
+                    HardwareChangeResult: null,
                     Warnings: warnings,
                     Errors: errors,
                     EvaluatedAtUtc: _utcNow().ToUniversalTime());
@@ -114,9 +114,9 @@ public sealed class SentinelFirstRunCoordinator : IDisposable
             return new FirstRunEvaluationResult(
                 RequiresFirstRunUi: !identical || !profilesComplete,
                 RequiresFullScan: !identical,
-                IdentityState: quick.CheckupState,
-                QuickStatus: quick.Status,
-                Change: quick.Change,
+                HardwareIdentityState: quick.CheckupState,
+                QuickCheckStatus: quick.Status,
+                HardwareChangeResult: quick.Change,
                 Warnings: warnings,
                 Errors: errors,
                 EvaluatedAtUtc: _utcNow().ToUniversalTime());

@@ -40,4 +40,4 @@ public sealed record SentinelValidatedTuning(
 /// </summary>
 public sealed record SentinelProfileTuningDefinition(
     SentinelTuningStatus Status,
-    SentinelValidatedTuning ValidatedTuning);
+    SentinelValidatedTuning? ValidatedTuning = null);

@@ -35,7 +35,7 @@ public sealed record SentinelProfileLoadResult(
 
 public sealed record SentinelProfileSaveResult(
     bool Success,
-    string? Error);
+    string? Error = null);
 
 /// <summary>
 /// Bundles the resulting profiles with the save outcome, so callers check SaveResult.Success for

@@ -104,9 +104,9 @@ public sealed class SentinelProfileService
         bool ramChanged = change.ChangedComponents.Contains("Memory", StringComparer.Ordinal);
         SentinelPerformanceProfile[] validated = load.Profiles.Select(profile =>
         {
-            // Only Gaming and GameBoost profiles are invalidated or sent back to revalidation.
+            // Only GameBoost profiles are invalidated or sent back to revalidation.
             // Every profile type still receives the GPU-added and RAM notes below.
-            bool activeSystemManaged = profile.Type is SentinelProfileType.Gaming or SentinelProfileType.GameBoost;
+            bool activeSystemManaged = profile.Type is SentinelProfileType.GameBoost;
             if (activeSystemManaged && (cpuChanged || gpuRemovedOrReplaced || boardChanged))
             {
                 // When several components changed, one code is recorded, in the order CPU, then
@@ -332,10 +332,10 @@ public sealed class SentinelProfileService
                 ThermalTelemetry = CapabilitySupport.Supported
             },
             Requirements = new SentinelProfileRequirements(
+                RequiresThermalMonitoring: true,
+                RequiresPowerMonitoring: false,
                 RequiresStabilityValidation: true,
-                RequiresVendorTools: false,
-                RequiresAdministrator: true,
-                RequiresConsentForHardwareChanges: true),
+                RequiresHardwareValidation: true),
             Reasons = reasons,
             InvalidationReason = null,
             TuningDefinition = new SentinelProfileTuningDefinition(SentinelTuningStatus.NotCalibrated)
@@ -395,10 +395,10 @@ public sealed class SentinelProfileService
             Status = SentinelProfileStatus.RequiresValidation,
             UpdatedAtUtc = now,
             Requirements = new SentinelProfileRequirements(
+                RequiresThermalMonitoring: true,
+                RequiresPowerMonitoring: false,
                 RequiresStabilityValidation: true,
-                RequiresVendorTools: false,
-                RequiresAdministrator: true,
-                RequiresConsentForHardwareChanges: true),
+                RequiresHardwareValidation: true),
             Reasons = reasons,
             InvalidationReason = null,
             TuningDefinition = new SentinelProfileTuningDefinition(SentinelTuningStatus.NotCalibrated)

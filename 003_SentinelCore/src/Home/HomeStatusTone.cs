@@ -1,0 +1,9 @@
+namespace Sentinel.Core.Home;
+
+public enum HomeStatusTone
+{
+    Excellent,
+    Watch,
+    Attention,
+    Problem
+}
