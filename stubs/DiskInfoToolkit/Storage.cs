@@ -3,7 +3,7 @@
 // so StorageMonitor takes its own Windows (WMI) path.
 namespace DiskInfoToolkit
 {
-    public enum DiskStatus { Unknown, Good, Caution, Bad }
+    public enum DiskStatus { Good, Caution, Bad }
 
     public sealed class SmartInfo
     {
@@ -48,10 +48,5 @@ namespace DiskInfoToolkit
 namespace DiskInfoToolkit.Enums.Interop
 {
     /// <summary>Windows STORAGE_BUS_TYPE numbering.</summary>
-    public enum StorageBusType
-    {
-        BusTypeUnknown, BusTypeScsi, BusTypeAtapi, BusTypeAta, BusType1394, BusTypeSsa, BusTypeFibre,
-        BusTypeUsb, BusTypeRAID, BusTypeiScsi, BusTypeSas, BusTypeSata, BusTypeSd, BusTypeMmc,
-        BusTypeVirtual, BusTypeFileBackedVirtual, BusTypeSpaces, BusTypeNvme,
-    }
+    public enum StorageBusType { BusTypeUnknown = 0, BusTypeNvme = 17 }
 }

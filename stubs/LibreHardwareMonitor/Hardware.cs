@@ -67,7 +67,6 @@ public interface IVisitor
 
 public interface IComputer
 {
-    void Accept(IVisitor visitor);
     void Traverse(IVisitor visitor);
 }
 

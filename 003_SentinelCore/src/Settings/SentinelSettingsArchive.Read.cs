@@ -21,7 +21,7 @@ public static partial class SentinelSettingsArchive
             var manifest = manifestBytes is null ? null : JsonSerializer.Deserialize<Manifest>(manifestBytes, JsonOptions);
             if (manifest?.Files is not { Count: > 0 } listed || manifest.Format != FormatVersion
                 || !string.Equals(manifest.Product, ProductId, StringComparison.Ordinal)
-                || listed.Select(static file => file.Name).Distinct(StringComparer.Ordinal).Count() != listed.Count)
+                || listed.Select(static file => file?.Name).Distinct(StringComparer.Ordinal).Count() != listed.Count)
             {
                 return invalid;
             }
