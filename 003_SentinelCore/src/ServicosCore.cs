@@ -44,7 +44,9 @@ public static class ServicosCore
             sp.GetRequiredService<IHttpClientFactory>(),
             sp.GetRequiredService<IOptionsMonitor<SentinelOptions>>(),
             sp.GetRequiredService<IIdentidadeMaquina>(),
-            sp.GetRequiredService<TransporteUnificado>()));
+            sp.GetRequiredService<TransporteUnificado>(),
+            sp.GetRequiredService<SessaoAdmin>(),
+            sp.GetRequiredService<ILogger<SentinelApiClient>>()));
 
         // Transportes de telemetria. O ITelemetriaTransporte aponta para o escolhido pela opção
         // UsarTransporteLegado.

@@ -23,7 +23,7 @@ public interface ISentinelApiClient
     /// <summary>
     /// Auto-cadastro de patrimônio desta máquina. Legado, fora do envelope unificado.
     /// </summary>
-    Task<(bool Sucesso, string Mensagem, string TipoMaquina)> AutoRegistrarPatrimonioAsync(
+    Task<(bool Sucesso, string? Patrimonio, string? Mensagem)> AutoRegistrarPatrimonioAsync(
         MaquinaInfo maquina,
         InventarioInfo? inventario,
         bool? temBateria,
@@ -33,7 +33,7 @@ public interface ISentinelApiClient
     /// Consulta a versão mais nova do agente publicada pelo servidor (<c>GET /api/machines/version</c>).
     /// Retorna <c>Sucesso=false</c> por qualquer falha de rede/HTTP.
     /// </summary>
-    Task<(bool Sucesso, string Versao, string SizeLabel, string Sha256, string DownloadUrl)> BuscarVersaoDisponivelAsync(CancellationToken ct = default);
+    Task<(bool Sucesso, string? Versao, string? Sha256, string? Notas, string? Assinatura)> BuscarVersaoDisponivelAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Baixa o pacote do agente de <c>GET /api/machines/version/download</c> (ou da URL absoluta
@@ -79,19 +79,19 @@ public interface ISentinelApiClient
     // -------- Módulo de termos (v2.0.7) --------
 
     /// <summary>Consulta como o servidor reconhece a máquina atual (patrimônio detectado, QR).</summary>
-    Task<QrMaquina> BuscarQrMaquinaAsync(string mac, CancellationToken ct = default);
+    Task<QrMaquina?> BuscarQrMaquinaAsync(string mac = "", CancellationToken ct = default);
 
     /// <summary>Como <see cref="EnviarAsync"/>, mas assina a requisição HMAC com o segredo do <c>AuthBaseUrl</c> configurado (v2.0.37).</summary>
     Task<ResultadoApi> EnviarAoSiteAssinadoAsync(HttpMethod metodo, string caminho, object? corpo = null, string? mensagemSucesso = null, CancellationToken ct = default);
 
     /// <summary>Lista equipamentos (ativos de patrimônio) para os autocompletes.</summary>
-    Task<(bool Sucesso, string Origem, IReadOnlyList<ItemEquipamento> Itens)> BuscarEquipamentosAsync(string? termo, CancellationToken ct = default);
+    Task<(bool Sucesso, string? Mensagem, IReadOnlyList<ItemEquipamento> Itens)> BuscarEquipamentosAsync(string termo, CancellationToken ct = default);
 
     /// <summary>Lista periféricos disponíveis (<c>GET /api/patrimony/peripherals/available</c>).</summary>
-    Task<(bool Sucesso, string Origem, IReadOnlyList<ItemPeriferico> Itens)> BuscarPerifericosDisponiveisAsync(string? termo = null, CancellationToken ct = default);
+    Task<(bool Sucesso, string? Mensagem, IReadOnlyList<ItemPeriferico> Itens)> BuscarPerifericosDisponiveisAsync(string? termo = null, CancellationToken ct = default);
 
     /// <summary>Lista locais de alocação (<c>GET /api/locations/allocation</c>).</summary>
-    Task<(bool Sucesso, string Origem, IReadOnlyList<LocalAlocacao> Itens)> ListarLocaisAlocacaoAsync(CancellationToken ct = default);
+    Task<(bool Sucesso, string? Mensagem, IReadOnlyList<LocalAlocacao> Locais)> ListarLocaisAlocacaoAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Registra um termo de responsabilidade de uma só vez (<c>POST /api/patrimony/term</c>,

@@ -385,7 +385,7 @@ public sealed partial class SentinelApiClient : ISentinelApiClient
     /// com a requisição assinada pela chave da máquina e filtrada pelo MAC quando
     /// informado. Devolve null se o servidor recusa ou a resposta vem incompleta.
     /// </summary>
-    public async Task<QrMaquina?> BuscarQrMaquinaAsync(string mac, CancellationToken ct = default)
+    public async Task<QrMaquina?> BuscarQrMaquinaAsync(string mac = "", CancellationToken ct = default)
     {
         // A blank MAC sends no filter. Otherwise the MAC is escaped so characters such as ':' are
         // carried safely in the query string.
@@ -460,7 +460,7 @@ public sealed partial class SentinelApiClient : ISentinelApiClient
         string termo, CancellationToken ct = default)
     {
         var caminho = $"/api/equipment/search-devolucao?q={Uri.EscapeDataString(termo)}";
-        var resp = await EnviarSiteAsync(HttpMethod.Get, caminho, null, ct: ct);
+        var resp = await EnviarAoSiteAssinadoAsync(HttpMethod.Get, caminho, null, ct: ct);
         if (!resp.Sucesso)
         {
             return (false, resp.Mensagem, Array.Empty<ItemEquipamento>());
@@ -496,7 +496,7 @@ public sealed partial class SentinelApiClient : ISentinelApiClient
 
         // status=disponivel restringe a lista aos equipamentos disponíveis;
         // limit=500 evita que a listagem venha truncada no tamanho padrão.
-        var resp = await EnviarSiteAsync(HttpMethod.Get,
+        var resp = await EnviarAoSiteAssinadoAsync(HttpMethod.Get,
             "/api/equipment?status=disponivel&limit=500", null, ct: ct);
         if (!resp.Sucesso)
         {
@@ -543,7 +543,7 @@ public sealed partial class SentinelApiClient : ISentinelApiClient
         CancellationToken ct = default)
     {
         // Catálogo dos locais de alocação válidos, lido do site.
-        var resp = await EnviarSiteAsync(HttpMethod.Get, "/api/locais-alocacao", null, ct: ct);
+        var resp = await EnviarAoSiteAssinadoAsync(HttpMethod.Get, "/api/locais-alocacao", null, ct: ct);
         if (!resp.Sucesso)
         {
             return (false, resp.Mensagem, Array.Empty<LocalAlocacao>());
@@ -580,18 +580,18 @@ public sealed partial class SentinelApiClient : ISentinelApiClient
     /// <inheritdoc />
     public Task<ResultadoApi> RegistrarTermoAsync(
         Dictionary<string, object?> payload, CancellationToken ct = default) =>
-        EnviarSiteAsync(HttpMethod.Post, "/api/termos", payload,
+        EnviarAoSiteAssinadoAsync(HttpMethod.Post, "/api/termos", payload,
             mensagemSucesso: "Termo registrado com sucesso.", ct: ct);
 
     /// <inheritdoc />
     public Task<ResultadoApi> RegistrarDevolucaoAsync(
         Dictionary<string, object?> payload, CancellationToken ct = default) =>
-        EnviarSiteAsync(HttpMethod.Post, "/api/devolucoes", payload,
+        EnviarAoSiteAssinadoAsync(HttpMethod.Post, "/api/devolucoes", payload,
             mensagemSucesso: "Devolução registrada com sucesso.", ct: ct);
 
     /// <inheritdoc />
     public Task<ResultadoApi> IncluirUsuarioAsync(
         int equipamentoId, Dictionary<string, object?> payload, CancellationToken ct = default) =>
-        EnviarSiteAsync(HttpMethod.Post, $"/api/equipment/{equipamentoId}/checkout", payload,
+        EnviarAoSiteAssinadoAsync(HttpMethod.Post, $"/api/equipment/{equipamentoId}/checkout", payload,
             mensagemSucesso: "Usuário vinculado e termo gerado.", ct: ct);
 }

@@ -75,7 +75,7 @@ public sealed class ServicoAtivacao : IServicoAtivacao
             ativacao.Tentativas++;
 
             // não promove a "Pendente" quem já está Ativado (re-ativação manual idempotente).
-            if (ativacao.Estado is EstadoAtivacao.NaoIniciado or EstadoAtivacao.Recusado)
+            if (ativacao.Estado is EstadoAtivacao.NaoAtivado or EstadoAtivacao.Recusado)
             {
                 ativacao.Estado = EstadoAtivacao.Pendente;
             }

@@ -1,27 +1,6 @@
 namespace Sentinel.Core.Autenticacao;
 
 /// <summary>
-/// Fase do login unificado contra o servidor central.
-/// </summary>
-public enum FaseLogin
-{
-    /// <summary>Acesso concedido.</summary>
-    Sucesso,
-
-    /// <summary>Credenciais aceitas, mas a conta exige o segundo fator.</summary>
-    PrecisaSegundoFator,
-
-    /// <summary>Credencial recusada pelo servidor.</summary>
-    CredencialInvalida,
-
-    /// <summary>Servidor inacessível pela rede.</summary>
-    ServidorInacessivel,
-
-    /// <summary>Servidor alcançado, mas houve erro operacional no login.</summary>
-    Erro
-}
-
-/// <summary>
 /// Resultado intermediário do login unificado: distingue "credencial
 /// aceita, pede código" de "acesso concedido".
 /// </summary>

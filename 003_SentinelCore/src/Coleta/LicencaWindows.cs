@@ -1,7 +1,6 @@
 using System.Management;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using Sentinel.Core.Execucao;
 
 namespace Sentinel.Core.Coleta;
 

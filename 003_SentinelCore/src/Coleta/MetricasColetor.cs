@@ -4,7 +4,6 @@ using LibreHardwareMonitor.Hardware;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Sentinel.Core.Configuracao;
-using Sentinel.Core.Diagnostico;
 using Sentinel.Core.Modelos;
 
 namespace Sentinel.Core.Coleta;

@@ -85,7 +85,7 @@ public sealed class LocalizacaoColetor : ILocalizacaoColetor
             var informado = info with { ConsentimentoEmUtc = consentimento.AceitoEmUtc };
             // The network fingerprint is collected only after a provider has returned a position,
             // so a cycle with no position gathers no fingerprint.
-            informado.Rede = await _rede.ColetarAsync(ct);
+            informado = informado with { Rede = await _rede.ColetarAsync(ct) };
 
             // Cacheia só posições do Windows que não vieram de IP e têm boa precisão;
             // a posição vai ao cache sem a impressão de rede.
