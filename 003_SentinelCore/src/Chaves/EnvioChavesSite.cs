@@ -2,8 +2,10 @@ using System.Net.Http.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Sentinel.Core.Api;
+using Sentinel.Core.Armazenamento;
 using Sentinel.Core.Autenticacao;
 using Sentinel.Core.Configuracao;
+using Sentinel.Core.Seguranca;
 
 namespace Sentinel.Core.Chaves;
 
@@ -43,6 +45,55 @@ public sealed class EnvioChavesSite
         _identidade = identidade;
         _sessao = sessao;
         _log = log;
+    }
+
+    /// <summary>
+    /// Envia o snapshot (<c>POST {site}/api/agent/keys</c>, com o token do login pelo site como
+    /// Bearer): hostname, serial, chave de recuperação do BitLocker e chave backup do painel.
+    /// Nunca lança, salvo cancelamento.
+    /// </summary>
+    public async Task<ResultadoEnvioChaves> EnviarAsync(CancellationToken ct = default)
+    {
+        var token = _sessao.TokenSite;
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            return new ResultadoEnvioChaves(false, "Entre pelo site para enviar as chaves.");
+        }
+
+        var corpo = new Dictionary<string, object?>
+        {
+            ["hostname"] = _identidade.Hostname,
+            ["serial"] = _identidade.Serial,
+            ["bitlocker_recovery_key"] = ChavesBackupStore.LerBitLocker(),
+            ["panel_backup_key"] = ChaveBackupPainel.Ler(),
+            ["collected_at"] = DateTime.UtcNow,
+        };
+
+        try
+        {
+            var http = _fabrica.CreateClient(AutenticadorAdminApi.NomeHttpClient);
+            using var requisicao = new HttpRequestMessage(HttpMethod.Post, BaseAutenticacao() + "/api/agent/keys")
+            {
+                Content = JsonContent.Create(corpo),
+            };
+            requisicao.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            using var resposta = await http.SendAsync(requisicao, ct);
+            if (resposta.IsSuccessStatusCode)
+            {
+                _log.LogInformation("Chaves enviadas ao site.");
+                return new ResultadoEnvioChaves(true, null);
+            }
+
+            var mensagem = LerMensagem(await resposta.Content.ReadAsStringAsync(ct))
+                ?? $"O site recusou o envio das chaves (HTTP {(int)resposta.StatusCode}).";
+            _log.LogWarning("Envio de chaves recusado: {Mensagem}", mensagem);
+            return new ResultadoEnvioChaves(false, mensagem);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        {
+            _log.LogWarning(ex, "Envio de chaves ao site falhou.");
+            return new ResultadoEnvioChaves(false, "Site inacessível - as chaves não foram enviadas.");
+        }
     }
 
     private string BaseAutenticacao()
