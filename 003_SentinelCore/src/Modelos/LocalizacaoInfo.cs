@@ -23,6 +23,11 @@ public sealed record LocalizacaoInfo
     [JsonPropertyName("consent_at")] public DateTime? ConsentimentoEmUtc { get; init; }
     [JsonPropertyName("windows_source")] public string? OrigemWindows { get; init; }
     [JsonPropertyName("network")] public ImpressaoRedeInfo? Rede { get; init; }
+    [JsonPropertyName("user_context")] public bool ContextoCapturaUsuario { get; init; }
+    [JsonPropertyName("confidence"), JsonConverter(typeof(JsonStringEnumConverter))]
+    public ConfiancaLocalizacao Confianca { get; init; }
+    [JsonPropertyName("origin"), JsonConverter(typeof(JsonStringEnumConverter))]
+    public OrigemPosicao Origem { get; init; }
 }
 
 /// <summary>
