@@ -33,7 +33,7 @@ namespace Belnevex.MiriZo.Sentinel.ServiceSettings
             // Blank or whitespace stored text reads as null rather than being passed to Unprotect.
             return string.IsNullOrWhiteSpace(_settings.RawPortalUsername)
                ? null
-               : DataProtector.Unprotect(_settings.RawPortalUsername, null, DataProtectionScope.CurrentUser);
+               : DataProtector.Unprotect(_settings.RawPortalUsername, null, DataProtectionScope.LocalMachine);
          }
          set
          {
@@ -51,7 +51,7 @@ namespace Belnevex.MiriZo.Sentinel.ServiceSettings
             // so callers can read Length without a null check.
             return string.IsNullOrWhiteSpace(_settings.RawPortalPassword)
                ? new SecureString()
-               : DataProtector.ToSecureString(DataProtector.Unprotect(_settings.RawPortalPassword, null, DataProtectionScope.CurrentUser));
+               : DataProtector.ToSecureString(DataProtector.Unprotect(_settings.RawPortalPassword, null, DataProtectionScope.LocalMachine));
          }
          set
          {
@@ -73,7 +73,7 @@ namespace Belnevex.MiriZo.Sentinel.ServiceSettings
          {
             return string.IsNullOrWhiteSpace(_settings.RawProxyUsername)
                ? null
-               : DataProtector.Unprotect(_settings.RawProxyUsername, null, DataProtectionScope.CurrentUser);
+               : DataProtector.Unprotect(_settings.RawProxyUsername, null, DataProtectionScope.LocalMachine);
          }
          set
          {
@@ -88,7 +88,7 @@ namespace Belnevex.MiriZo.Sentinel.ServiceSettings
          {
             return string.IsNullOrWhiteSpace(_settings.RawProxyPassword)
                ? new SecureString()
-               : DataProtector.ToSecureString(DataProtector.Unprotect(_settings.RawProxyPassword, null, DataProtectionScope.CurrentUser));
+               : DataProtector.ToSecureString(DataProtector.Unprotect(_settings.RawProxyPassword, null, DataProtectionScope.LocalMachine));
          }
          set
          {
