@@ -66,7 +66,7 @@ namespace App.Logging
                 {
                     // The network given here is only a carrier for MaskToPrefixLength; its own
                     // address and length are not read back.
-                    CidrNetwork cidrParser = new CidrNetwork("127.0.0.1/128", (byte)128);
+                    CidrNetwork cidrParser = new CidrNetwork("127.0.0.1", (byte)128);
                     int ipMask = cidrParser.MaskToPrefixLength(input);
 
                     // A negative result leaves both properties at their defaults of 0 and false,

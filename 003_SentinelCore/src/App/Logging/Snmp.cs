@@ -23,7 +23,7 @@ namespace App.Logging
         /// request is made after discovery against the same address.
         /// </summary>
         ISnmpMessage SendV3Request(IPAddress ipAddress, List<Variable> snmpVariableValues, ReportMessage reportMessage, string v3Username, Levels
-            v3SecurityLevel, string v3AuthPassword, string v3PrivPassword, string v3AuthProtoc, string v3PrivProtoc);
+            v3SecurityLevel, string v3AuthProtoc, string v3AuthPassword, string v3PrivProtoc, string v3PrivPassword);
         ReportMessage SendDiscovery(IPAddress ipAddress);
     }
 
