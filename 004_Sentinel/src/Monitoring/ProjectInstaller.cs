@@ -1,6 +1,4 @@
 using System.ServiceProcess;
-using Sentinel.Core;
-using Sentinel.ServiceSettings;
 using System.Configuration.Install;
 
 namespace Monitoring

@@ -1,10 +1,12 @@
+using App.Logging;
+
 namespace Belnevex.MiriZo.Sentinel.ServiceSettings
 {
    /// <summary>
-   /// Common base of the settings providers. It declares nothing: each provider keeps its own
-   /// storage and its own Reload, Reset, Save and Upgrade.
+   /// The settings' name for the engine's connection settings: a provider holds the portal login
+   /// and the proxy the engine's requests go out with.
    /// </summary>
-   public abstract class SettingsProviderBase
+   public interface SettingsProviderBase : IConnectionSettings
    {
    }
 }
