@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using App.Logging;
 using Belnevex.MiriZo.Sentinel;
 using Belnevex.MiriZo.Sentinel.ServiceSettings;
@@ -21,7 +22,7 @@ namespace Belnevex.Tests
         }
 
         [Fact]
-        public void RetryUploaderPostsTheResultAndRetriesOnlyFailedAttempts()
+        public async Task RetryUploaderPostsTheResultAndRetriesOnlyFailedAttempts()
         {
             using (var portal = new LocalPortal())
             {
@@ -29,36 +30,36 @@ namespace Belnevex.Tests
                 var uploader = new RetryUploader(portal.Url + "api/sentinel/routing", new WebWrapper(Login("sentinel"), 5000), 3, 10);
                 uploader.ResultReceived += results.Add;
 
-                Assert.True(uploader.UploadAsync("\"{}\"").Result);
+                Assert.True(await uploader.UploadAsync("\"{}\""));
                 var basic = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("sentinel:pw"));
                 Assert.Equal(new[] { "POST", "/api/sentinel/routing", basic, "\"{}\"" }, portal.Requests[0]);
 
                 portal.Status = HttpStatusCode.InternalServerError;
-                Assert.False(uploader.UploadAsync("\"{}\"").Result);
+                Assert.False(await uploader.UploadAsync("\"{}\""));
                 Assert.Equal(4, portal.Requests.Count);
 
                 portal.Status = HttpStatusCode.OK;
                 portal.Reply = "false";
-                Assert.False(uploader.UploadAsync("\"{}\"").Result);
+                Assert.False(await uploader.UploadAsync("\"{}\""));
                 Assert.Equal(5, portal.Requests.Count);
                 Assert.Equal(new[] { true, false, false }, results);
             }
         }
 
         [Fact]
-        public void RemoteLogSenderPostsTheMessageWithLongDetailsClipped()
+        public async Task RemoteLogSenderPostsTheMessageWithLongDetailsClipped()
         {
             using (var portal = new LocalPortal())
             {
                 var sender = new RemoteLogSender(portal.Url + "api/sentinel/log", new WebWrapper(Login("sentinel"), 5000));
 
-                Assert.True(sender.SendMessageAsync("Title", new string('x', 5000), "Warning").Result);
+                Assert.True(await sender.SendMessageAsync("Title", new string('x', 5000), "Warning"));
                 var sent = JsonConvert.DeserializeObject<DiagnosticMessage>(portal.Requests[0][3]);
                 Assert.Equal(3990, sent.Details.Length);
                 Assert.Equal("Warning", sent.Level);
 
                 portal.Reply = "not a boolean";
-                Assert.False(sender.SendMessageAsync("Title").Result);
+                Assert.False(await sender.SendMessageAsync("Title"));
             }
         }
 

@@ -21,6 +21,10 @@ namespace Belnevex.MiriZo.Sentinel.App.Helpers
             _childPrefix = childPrefix;
         }
 
+        public CustomLog4NetLogger(string prefix) : this(prefix, prefix)
+        {
+        }
+
         public void Debug(string message, bool showTime = false, bool showThreadId = true)
         {
             // Prefix "[A]" and message "up" log as "[A] up".

@@ -17,7 +17,6 @@ using Belnevex.MiriZo.Sentinel.App.Models.Core_Engines.Networking.SNMP_Universal
 using Belnevex.MiriZo.Sentinel.App.Models.Core_Engines.Networking.TCPIP_Scan_Manager.TCPIP;
 using Belnevex.MiriZo.Sentinel.App.Models.Interfaces;
 using Belnevex.MiriZo.Sentinel.App.ViewModels.Commands;
-using Belnevex.MiriZo.Sentinel.App.ViewModels.Interfaces;
 using log4net;
 using log4net.Config;
 
@@ -264,7 +263,7 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
             core.OnRejected += OnSentinelRejected;
             core.OnMissingCredentials += OnSentinelMissingCredentials;
             core.OnWarning += OnSentinelWarning;
-            _context = new AppContext { SentinelCoreEngine = core };
+            _context = new Models.AppContext { SentinelCoreEngine = core };
             core.StartEngine();
         }
     }

@@ -1,7 +1,6 @@
 using System;
-using App.Logging;
 
-namespace Monitoring
+namespace App.Logging
 {
     /// <summary>
     /// Stands for the ping, TCP-scan and SNMP-scan jobs, which the source does not hold: it stays
@@ -27,7 +26,7 @@ namespace Monitoring
 
         public void Update(JobCommand command)
         {
-            _logWriter.LogWarning("No job of type " + command.Type + " in this service: job " + command.JobId + " is not run.");
+            _logWriter.LogWarning("No job of type " + command.Type + " in this sentinel: job " + command.JobId + " is not run.");
         }
     }
 }
