@@ -50,9 +50,32 @@ public interface ISensor
     int Index { get; }
     /// <summary>The fan control behind a Control sensor; null when the sensor controls nothing.</summary>
     IControl? Control { get; }
+    Identifier Identifier { get; }
 }
 
-public interface IControl { }
+public enum ControlMode
+{
+    Undefined,
+    Software,
+    Default,
+}
+
+/// <summary>A software-driven control: SetSoftware enters Software mode, SetDefault leaves it.</summary>
+public interface IControl
+{
+    ControlMode ControlMode { get; }
+    float SoftwareValue { get; }
+    float MinSoftwareValue { get; }
+    float MaxSoftwareValue { get; }
+    void SetSoftware(float value);
+    void SetDefault();
+}
+
+/// <summary>A path-like id such as "/gpu-nvidia/0"; its text is the path.</summary>
+public class Identifier(params string[] parts)
+{
+    public override string ToString() => "/" + string.Join("/", parts);
+}
 
 public interface IParameter { }
 
@@ -73,6 +96,7 @@ public interface IComputer
 public interface IHardware
 {
     HardwareType HardwareType { get; }
+    Identifier Identifier { get; }
     string Name { get; }
     IEnumerable<ISensor> Sensors { get; }
     IHardware[] SubHardware { get; }

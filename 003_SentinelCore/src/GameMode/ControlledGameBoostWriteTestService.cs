@@ -142,9 +142,9 @@ namespace Sentinel.Core.GameMode
                 if (!support.IsSupported)
                     return ExecuteFailure(pending, "Le provider refuse maintenant le candidat.", support.Error ?? support.Reason);
                 GameBoostTuningSessionState state;
-                // mayCloseConflict is false, so an existing session is not closed to make room for
-                // this one.
-                try { state = _transactions.BeginValidationSession(profile, pending.Tuning, mayCloseConflict: false); }
+                // allowRecalibration is false: only a profile awaiting its first validation is
+                // accepted.
+                try { state = _transactions.BeginValidationSession(profile, pending.Tuning, allowRecalibration: false); }
                 catch (Exception exception)
                 { return ExecuteFailure(pending, "Demarrage transactionnel V1H impossible.", Describe(exception)); }
                 // Not applied, but the result still reports whether a restore was tried and
@@ -195,7 +195,7 @@ namespace Sentinel.Core.GameMode
         {
             return profile.Type == SentinelProfileType.GameBoost
                 && profile.Status == SentinelProfileStatus.RequiresValidation
-                && profile.TuningDefinition.Status == SentinelProfileTuningDefinitionStatus.NotConfigured
+                && profile.TuningDefinition.Status == SentinelTuningStatus.NotValidated
                 && profile.TuningDefinition.ValidatedTuning == null
                 && profile.Requirements.RequiresThermalMonitoring
                 && profile.Requirements.RequiresStabilityValidation

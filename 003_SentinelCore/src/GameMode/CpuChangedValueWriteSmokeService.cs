@@ -401,7 +401,7 @@ public sealed class CpuChangedValueWriteSmokeService
     private static bool IsEligibleGameBoost(SentinelPerformanceProfile profile) =>
         profile.Type == SentinelProfileType.GameBoost &&
         profile.Status == SentinelProfileStatus.RequiresValidation &&
-        profile.TuningDefinition.Status == SentinelTuningAvailabilityStatus.NotTuned &&
+        profile.TuningDefinition.Status == SentinelTuningStatus.NotValidated &&
         profile.TuningDefinition.ValidatedTuning is null &&
         !string.IsNullOrWhiteSpace(profile.CreatedForHardwareFingerprint) &&
         !string.IsNullOrWhiteSpace(profile.CreatedForCapabilityFingerprint);

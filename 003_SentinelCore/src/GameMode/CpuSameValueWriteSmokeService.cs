@@ -160,7 +160,7 @@ public sealed class CpuSameValueWriteSmokeService
                 return ExecuteFailure(pending, "Le provider refuse maintenant le candidat.", support.Error ?? support.Reason);
 
             GameBoostTuningSessionState state;
-            try { state = _transactions.BeginValidationSession(profile, pending.Tuning, restoreOnly: false); }
+            try { state = _transactions.BeginValidationSession(profile, pending.Tuning, allowRecalibration: false); }
             catch (Exception exception) { return ExecuteFailure(pending, "Demarrage transactionnel same-value impossible.", Describe(exception)); }
 
             // Whether the write happened is reported as false, but the restore fields are passed
@@ -275,7 +275,7 @@ public sealed class CpuSameValueWriteSmokeService
     private static bool IsEligibleGameBoost(SentinelPerformanceProfile profile) =>
         profile.Type == SentinelProfileType.GameBoost &&
         profile.Status == SentinelProfileStatus.RequiresValidation &&
-        profile.TuningDefinition.Status == SentinelTuningDefinitionStatus.Acquired &&
+        profile.TuningDefinition.Status == SentinelTuningStatus.NotValidated &&
         profile.TuningDefinition.ValidatedTuning is null &&
         !string.IsNullOrWhiteSpace(profile.CreatedForHardwareFingerprint) &&
         !string.IsNullOrWhiteSpace(profile.CreatedForCapabilityFingerprint);

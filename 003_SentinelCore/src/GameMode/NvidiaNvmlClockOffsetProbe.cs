@@ -74,7 +74,7 @@ public sealed class NvidiaNvmlClockOffsetProbe
             if (!_api.IsClockOffsetExportAvailable)
             {
                 return new NvidiaNvmlClockOffsetReport(
-                    Available: false,
+                    ExportAvailable: false,
                     NvmlVersion: identity.NvmlVersion,
                     DriverVersion: identity.DriverVersion,
                     DeviceUuid: identity.Uuid,
@@ -89,7 +89,7 @@ public sealed class NvidiaNvmlClockOffsetProbe
             }
 
             return new NvidiaNvmlClockOffsetReport(
-                Available: true,
+                ExportAvailable: true,
                 NvmlVersion: identity.NvmlVersion,
                 DriverVersion: identity.DriverVersion,
                 DeviceUuid: identity.Uuid,
@@ -170,7 +170,7 @@ public sealed class NvidiaNvmlClockOffsetProbe
         string error,
         NvidiaNvmlClockProbeIdentity? identity = null) =>
         new(
-            Available: false,
+            ExportAvailable: false,
             NvmlVersion: identity?.NvmlVersion,
             DriverVersion: identity?.DriverVersion,
             DeviceUuid: identity?.Uuid,

@@ -146,7 +146,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             if (!getterAvailable)
             {
                 return new NvidiaNvmlClockOffsetWritePreflight(
-                    Available: false,
+                    GetterAvailable: false,
                     setterAvailable,
                     permission,
                     identity.Uuid,
@@ -282,7 +282,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
                 // the failure.
                 var restore = TryRestore(domain, pState, capturedOffset.Value);
                 return new NvidiaNvmlClockOffsetWriteTestResult(
-                    SetterAttempted: true,
+                    Attempted: true,
                     ApplyConfirmed: false,
                     restore.Attempted,
                     restore.Confirmed,
@@ -306,7 +306,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             {
                 var restore = TryRestore(domain, pState, capturedOffset.Value);
                 return new NvidiaNvmlClockOffsetWriteTestResult(
-                    SetterAttempted: true,
+                    Attempted: true,
                     ApplyConfirmed: false,
                     restore.Attempted,
                     restore.Confirmed,
@@ -321,7 +321,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             // captured value back, not by leaving the target in place.
             var restoreOutcome = TryRestore(domain, pState, capturedOffset.Value);
             return new NvidiaNvmlClockOffsetWriteTestResult(
-                SetterAttempted: true,
+                Attempted: true,
                 ApplyConfirmed: true,
                 restoreOutcome.Attempted,
                 restoreOutcome.Confirmed,
@@ -429,7 +429,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
         NvidiaNvmlClockProbeIdentity? identity = null,
         string? error = null)
         => new(
-            Available: false,
+            GetterAvailable: false,
             SetterAvailable: false,
             HasWritePermission: false,
             identity?.Uuid,
@@ -440,7 +440,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             CurrentOffsetMhz: null,
             MinimumOffsetMhz: null,
             MaximumOffsetMhz: null,
-            ReturnCode: 3,
+            NvmlReturnCode: 3,
             reason,
             error);
 
@@ -452,11 +452,11 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
         string reason,
         string? error = null)
         => new(
-            SetterAttempted: false,
+            Attempted: false,
             ApplyConfirmed: false,
             RestoreAttempted: false,
             RestoreConfirmed: false,
-            CapturedOffsetMhz: null,
+            InitialOffsetMhz: null,
             TargetOffsetMhz: null,
             ApplyReturnCode: null,
             RestoreReturnCode: null,

@@ -17,7 +17,7 @@ public sealed record NvidiaNvmlClockOffsetWritePreflight(
     int? MaximumOffsetMhz,
     int NvmlReturnCode,
     string Reason,
-    string? Error)
+    string? Error = null)
 {
     /// <summary>
     /// True only when both NVML entry points exist, write permission is held, the read succeeded,
@@ -46,7 +46,7 @@ public sealed record NvidiaNvmlClockOffsetWriteTestResult(
     int? ApplyReturnCode,
     int? RestoreReturnCode,
     string Reason,
-    string? Error)
+    string? Error = null)
 {
     /// <summary>
     /// Success needs the restore confirmed as well as the apply, so a test that changed the offset

@@ -9,7 +9,7 @@ namespace Sentinel.Core.GameMode;
 /// Reads, applies and restores PPT/TDC/EDC limits through the SMU; every public member runs under
 /// _sync and throws once disposed.
 /// </summary>
-public sealed class PawnIoAmdCpuTuningProvider : IGameBoostTuningProvider, IGameBoostTuningDiscoveryProvider
+public sealed class PawnIoAmdCpuTuningProvider : IGameBoostTuningProvider, IGameBoostTuningDiscoveryProvider, IDisposable
 {
     /// <summary>
     /// Only this code name passes CheckSupport, Apply and TryReadLiveLimits; other identified CPUs
@@ -408,13 +408,13 @@ public sealed class PawnIoAmdCpuTuningProvider : IGameBoostTuningProvider, IGame
             GameBoostReadCapability.Unknown("%"))
         {
             CpuPackagePowerTracking = verifiedLimits?.PackagePowerTrackingWatts is { } ppt
-                ? new GameBoostReadCapability(GameBoostReadCapabilityStatus.Readable, ppt, "W", SourceId: "pawnio:rsmu:pm-table:0x00240903")
+                ? new GameBoostReadCapability(GameBoostReadCapabilityStatus.Readable, ppt, "W", SourceSensorId: "pawnio:rsmu:pm-table:0x00240903")
                 : GameBoostReadCapability.Unknown("W"),
             CpuThermalDesignCurrent = verifiedLimits?.ThermalDesignCurrentAmps is { } tdc
-                ? new GameBoostReadCapability(GameBoostReadCapabilityStatus.Readable, tdc, "A", SourceId: "pawnio:rsmu:pm-table:0x00240903")
+                ? new GameBoostReadCapability(GameBoostReadCapabilityStatus.Readable, tdc, "A", SourceSensorId: "pawnio:rsmu:pm-table:0x00240903")
                 : GameBoostReadCapability.Unknown("A"),
             CpuElectricalDesignCurrent = verifiedLimits?.ElectricalDesignCurrentAmps is { } edc
-                ? new GameBoostReadCapability(GameBoostReadCapabilityStatus.Readable, edc, "A", SourceId: "pawnio:rsmu:pm-table:0x00240903")
+                ? new GameBoostReadCapability(GameBoostReadCapabilityStatus.Readable, edc, "A", SourceSensorId: "pawnio:rsmu:pm-table:0x00240903")
                 : GameBoostReadCapability.Unknown("A")
         };
 

@@ -71,7 +71,7 @@ public static class PerformanceLabCandidateBuilder
                 descriptor.Vendor,
                 descriptor.DeviceId,
                 tuning,
-                IsBaseline: true),
+                IsNoOpBaseline: true),
             "Candidat baseline construit uniquement depuis les valeurs exactes courantes.");
     }
 

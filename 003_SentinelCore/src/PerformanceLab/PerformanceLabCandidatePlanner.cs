@@ -204,26 +204,26 @@ public static class PerformanceLabCandidatePlanner
         return control switch
         {
             PerformanceLabCandidateControl.GpuCoreClockOffset =>
-                new SentinelValidatedTuning(gpu: new GpuTuningDefinition(
-                    coreClockOffsetMHz: target)),
+                new SentinelValidatedTuning(Gpu: new GpuTuningDefinition(
+                    CoreClockOffsetMhz: target)),
             PerformanceLabCandidateControl.GpuMemoryClockOffset =>
-                new SentinelValidatedTuning(gpu: new GpuTuningDefinition(
-                    memoryClockOffsetMHz: target)),
+                new SentinelValidatedTuning(Gpu: new GpuTuningDefinition(
+                    MemoryClockOffsetMhz: target)),
             PerformanceLabCandidateControl.PowerLimit =>
-                new SentinelValidatedTuning(power: new PowerTuningDefinition(
-                    powerLimitWatts: target)),
+                new SentinelValidatedTuning(Power: new PowerTuningDefinition(
+                    PowerLimitPercent: target)),
             PerformanceLabCandidateControl.CpuPackagePowerTracking =>
-                new SentinelValidatedTuning(cpu: new CpuTuningDefinition
+                new SentinelValidatedTuning(Cpu: new CpuTuningDefinition
                 {
                     PackagePowerTrackingWatts = target
                 }),
             PerformanceLabCandidateControl.CpuThermalDesignCurrent =>
-                new SentinelValidatedTuning(cpu: new CpuTuningDefinition
+                new SentinelValidatedTuning(Cpu: new CpuTuningDefinition
                 {
                     ThermalDesignCurrentAmps = target
                 }),
             PerformanceLabCandidateControl.CpuElectricalDesignCurrent =>
-                new SentinelValidatedTuning(cpu: new CpuTuningDefinition
+                new SentinelValidatedTuning(Cpu: new CpuTuningDefinition
                 {
                     ElectricalDesignCurrentAmps = target
                 }),

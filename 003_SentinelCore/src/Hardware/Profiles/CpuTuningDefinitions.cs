@@ -1,12 +1,12 @@
 namespace Sentinel.Core.Hardware.Profiles;
 
 /// <summary>
-/// Null on any CPU setting reads as "not specified"; the record gives no default, so consumers must
-/// decide whether null means leave unchanged.
+/// Null on any CPU setting reads as "not specified", the default; consumers must decide whether null
+/// means leave unchanged.
 /// </summary>
 public sealed record CpuTuningDefinition(
-    double? FrequencyOffsetMhz,
-    double? VoltageOffsetMillivolts)
+    double? FrequencyOffsetMhz = null,
+    double? VoltageOffsetMillivolts = null)
 {
     public double? PackagePowerTrackingWatts { get; init; }
 
@@ -16,24 +16,24 @@ public sealed record CpuTuningDefinition(
 }
 
 public sealed record GpuTuningDefinition(
-    double? CoreClockOffsetMhz,
-    double? MemoryClockOffsetMhz,
-    double? VoltageOffsetMillivolts);
+    double? CoreClockOffsetMhz = null,
+    double? MemoryClockOffsetMhz = null,
+    double? VoltageOffsetMillivolts = null);
 
 public sealed record PowerTuningDefinition(
-    double? PowerLimitPercent);
+    double? PowerLimitPercent = null);
 
 public sealed record FanTuningDefinition(
     string ValidatedStrategyId);
 
 /// <summary>
-/// Groups all four tuning areas; every section is a required constructor argument.
+/// Groups all four tuning areas; a section left out is null.
 /// </summary>
 public sealed record SentinelValidatedTuning(
-    CpuTuningDefinition Cpu,
-    GpuTuningDefinition Gpu,
-    PowerTuningDefinition Power,
-    FanTuningDefinition Fans);
+    CpuTuningDefinition? Cpu = null,
+    GpuTuningDefinition? Gpu = null,
+    PowerTuningDefinition? Power = null,
+    FanTuningDefinition? Fans = null);
 
 /// <summary>
 /// Pairs the validated settings with their status.
