@@ -16,6 +16,5 @@ public sealed class GameModePolicyChangedEventArgs(GameModePolicy policy) : Even
 /// What a game's session may use: fan boost and hardware tuning.
 /// </summary>
 public sealed record GameModeGameProfile(
-    string ExecutableName,
     bool FanBoostAllowed = true,
     bool HardwareTuningAllowed = true);

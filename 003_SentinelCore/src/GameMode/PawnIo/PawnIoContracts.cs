@@ -10,7 +10,7 @@ public enum PawnIoAvailabilityStatus
     NotInstalled
 }
 
-public sealed record PawnIoAvailabilityInfo(PawnIoAvailabilityStatus Status, string? Detail = null);
+public sealed record PawnIoAvailabilityInfo(PawnIoAvailabilityStatus Status);
 
 public sealed record PawnIoInstallResult(bool Success, string? Reason);
 
