@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using Sentinel.Core.Armazenamento;
 using Sentinel.Core.Modelos;
 
 namespace Sentinel.Service.Modulos;

@@ -42,7 +42,7 @@ public sealed class ModuloBateria : ModuloBase
         // Stored even when SaudePercent is null; only the log line depends on it.
         _montador.DefinirBateria(bateria);
         EstadoAgenteStore.Atualizar(e => e.UltimaBateria = bateria);
-        if (bateria.SaudePercent is { } saude)
+        if (bateria?.SaudePercent is { } saude)
         {
             // The threshold is strict: 69.9 logs a Warning and 70.0 logs at Debug.
             var nivel = saude < 70 ? LogLevel.Warning : LogLevel.Debug;

@@ -78,7 +78,7 @@ public sealed class ModuloStatus : ModuloBase
         var inventario = await _inventario.ColetarAsync(ct);
         var bateria = await _bateria.ColetarAsync(ct);
         var (ok, patrimonio, msg) = await _api.AutoRegistrarPatrimonioAsync(
-            maquina, inventario, bateria.Presente, ct);
+            maquina, inventario, bateria?.Presente, ct);
 
         // Success with an empty ID saves nothing and logs nothing, so the next cycle tries again.
         if (ok && !string.IsNullOrWhiteSpace(patrimonio))
