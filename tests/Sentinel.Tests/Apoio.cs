@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Sentinel.Core;
 using Sentinel.Core.Api;
 using Sentinel.Core.Armazenamento;
+using Sentinel.Service;
 
 // Os stores gravam num diretório compartilhado apontado por variável de ambiente: um teste por vez.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,7 +39,7 @@ public abstract class TesteComDiretorio : IDisposable
             .AddInMemoryCollection(configuracao ?? new() { ["Sentinel:BaseUrl"] = "http://127.0.0.1:5999" })
             .Build();
         var servicos = new ServiceCollection().AddLogging();
-        servicos.AdicionarSentinelCore(config, sessaoInterativa: false);
+        servicos.AdicionarSentinelCore(config, sessaoInterativa: false).AdicionarModulos();
         servicos.AddSingleton<IIdentidadeMaquina>(new IdentidadeMaquina("PC-01", "SER123"));
         foreach (var nome in new[] { "sentinel", "sentinel-auth" })
         {
