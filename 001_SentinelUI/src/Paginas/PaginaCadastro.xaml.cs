@@ -261,6 +261,47 @@ public partial class PaginaCadastro : UserControl
         }
     }
 
+    /// <summary>
+    /// Corpo do POST /api/termos: a máquina (patrimônio, identidade e inventário), o colaborador, o
+    /// local e, quando há termo, os periféricos selecionados e os itens em texto livre.
+    /// </summary>
+    private Dictionary<string, object?> MontarPayload(string patrimonio, string nome, string email, bool semTermo,
+        Dictionary<string, object?> local) => new()
+    {
+        ["patrimony"] = patrimonio,
+        ["term_type"] = CmbTipo.SelectedIndex == 1 ? "devolucao" : "entrega",
+        ["technician"] = TxtTecnico.Text.Trim(),
+        ["without_term"] = semTermo,
+        ["employee"] = new Dictionary<string, object?>
+        {
+            ["name"] = nome,
+            ["email"] = email,
+            ["cpf"] = TxtCpf.Text.Trim(),
+            ["department"] = TxtDepartamento.Text.Trim(),
+        },
+        ["location"] = local,
+        ["machine"] = new Dictionary<string, object?>
+        {
+            ["hostname"] = _maquina?.Hostname,
+            ["serial"] = _maquina?.Serial,
+            ["os"] = _maquina?.SistemaOperacional,
+            ["manufacturer"] = _inventario?.Fabricante,
+            ["model"] = _inventario?.Modelo,
+            ["cpu"] = _inventario?.Cpu,
+            ["ram_gb"] = _inventario?.RamGb,
+        },
+        ["peripherals"] = semTermo
+            ? new List<Dictionary<string, object?>>()
+            : ListaPerifericos.SelectedItems.OfType<ItemPerifericoView>().Select(p => new Dictionary<string, object?>
+            {
+                ["id"] = p.Item.Id,
+                ["patrimony"] = p.Item.Patrimonio,
+                ["name"] = p.Item.Nome,
+                ["type"] = p.Item.Tipo,
+            }).ToList(),
+        ["free_items"] = semTermo ? null : TxtItensLivres.Text.Trim(),
+    };
+
     private void PerguntarRenomear(string patrimonio)
     {
         var nome = RenomeadorComputador.Sanitizar(patrimonio);

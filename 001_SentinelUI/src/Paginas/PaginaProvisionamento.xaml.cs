@@ -113,6 +113,16 @@ public partial class PaginaProvisionamento : UserControl, IPaginaAtualizavel
         }
     }
 
+    /// <summary>Estilo na ordem dos itens da caixa (Preencher, Ajustar, Estender, Lado a lado, Centralizar).</summary>
+    private string EstiloSelecionado() => CmbEstilo.SelectedIndex switch
+    {
+        1 => "fit",
+        2 => "stretch",
+        3 => "tile",
+        4 => "center",
+        _ => "fill",
+    };
+
     private void MostrarPrevia()
     {
         var imagem = TxtCaminhoImagem.Text;

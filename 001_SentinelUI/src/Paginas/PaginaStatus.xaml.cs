@@ -218,9 +218,9 @@ public partial class PaginaStatus : UserControl, IPaginaAtualizavel
         TxtCoordenadas.Text = $"{localizacao.Latitude:F5}, {localizacao.Longitude:F5}";
         string fonte = localizacao.Fonte switch
         {
-            FonteLocalizacao.Gps => "GPS/Wi-Fi do Windows",
+            FonteLocalizacao.Windows => "GPS/Wi-Fi do Windows",
             FonteLocalizacao.Ip => "aproximada por IP",
-            FonteLocalizacao.UltimaConhecida => "última posição precisa conhecida",
+            FonteLocalizacao.Cache => "última posição precisa conhecida",
             _ => localizacao.Fonte.ToString()
         };
         string precisao = localizacao.PrecisaoMetros is { } m
