@@ -19,7 +19,7 @@
 //   update       {version, package_base64, sha256?, notes?, signature?}  (sha256 of the package computed here unless given)
 // Lists it fills (each entry {received_at, hostname, id?, body}):
 //   activations, telemetry, machines, metrics, events, acks, update-progress, auto-register,
-//   admin-logins, terms, returns, checkouts, keys.
+//   admin-logins, terms (refused with 422 without patrimony, employee.name or employee.email), returns, checkouts, keys.
 //
 // Start: dotnet run --project stubs/PortalStandIn -- --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
@@ -138,11 +138,16 @@ var assinado = app.MapGroup("").AddEndpointFilter(async (contexto, proximo) =>
 foreach (var (rota, lista) in new[]
 {
     ("/api/telemetry", "telemetry"), ("/api/machines", "machines"), ("/api/metrics", "metrics"), ("/api/events/batch", "events"),
-    ("/api/agent/update-progress", "update-progress"), ("/api/termos", "terms"), ("/api/devolucoes", "returns"),
+    ("/api/agent/update-progress", "update-progress"), ("/api/devolucoes", "returns"),
 })
 {
     assinado.MapPost(rota, (HttpRequest r, JsonNode corpo) => Recebido(lista, r, corpo));
 }
+// The term the panel builds names the machine's patrimony and the employee who receives it.
+assinado.MapPost("/api/termos", (HttpRequest r, JsonObject corpo) =>
+    new[] { Texto(corpo, "patrimony"), Texto(corpo["employee"], "name"), Texto(corpo["employee"], "email") }.Any(string.IsNullOrWhiteSpace)
+        ? Erro(422, "Termo sem patrimônio, nome ou e-mail do colaborador.")
+        : Recebido("terms", r, corpo));
 assinado.MapPost("/api/equipment/{id:long}/checkout", (long id, HttpRequest r, JsonNode corpo) => Recebido("checkouts", r, corpo, id));
 assinado.MapPost("/api/machines/pending-actions/{id:long}/ack", (long id, HttpRequest r, JsonNode corpo) => Recebido("acks", r, corpo, id));
 assinado.MapGet("/api/machines/pending-actions", () =>
