@@ -81,7 +81,7 @@ public sealed class CatalogInstallApi : ICatalogInstallApi
         try
         {
             progress("Searching", 5);
-            DriverInventory inventory = DriverInventory.Build(_drivers.Read(), _utcNow());
+            DriverInventorySnapshot inventory = DriverInventory.Build(_drivers.Read(), _utcNow());
             // Aucune installation sans ligne locale propre à Windows Update.
             DriverEntry[] locals = inventory.Entries.Where(entry => CatalogSelector.IsSearchable(entry) &&
                 string.Equals(CatalogSelector.SearchHardwareId(entry), hardwareId, StringComparison.OrdinalIgnoreCase)).ToArray();

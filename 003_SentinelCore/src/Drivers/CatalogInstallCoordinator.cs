@@ -1,5 +1,3 @@
-using Sentinel.Core.Optimization;
-
 namespace Sentinel.Core.Drivers;
 
 /// <summary>

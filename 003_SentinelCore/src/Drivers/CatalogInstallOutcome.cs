@@ -6,5 +6,5 @@ namespace Sentinel.Core.Drivers;
 public sealed record CatalogInstallOutcome(
     bool Succeeded,
     bool RebootRequired,
-    string? ErrorCode,
-    string? Error);
+    string? ErrorCode = null,
+    string? Error = null);

@@ -8,6 +8,7 @@ public enum CatalogApplicability
   /// same names.
   /// </summary>
   Applies,
+  Applicable = Applies,
   NotApplicable,
   NotBetterMatch,
 }

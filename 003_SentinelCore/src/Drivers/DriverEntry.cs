@@ -23,29 +23,3 @@ public sealed record DriverEntry(
     string? InfName,
     bool? IsSigned,
     IReadOnlyList<string> HardwareIds);
-
-/// <summary>
-/// Whether a driver belongs to a device class or is a service.
-/// </summary>
-public enum DriverCategory
-{
-    Class,
-    /// <summary>
-    /// Service-based drivers, as opposed to the device-class drivers above.
-    /// </summary>
-    Svce,
-}
-
-/// <summary>
-/// Age of <see cref="DriverEntry.Date"/> relative to the snapshot.
-/// </summary>
-public enum DriverAgeBand
-{
-    /// <summary>
-    /// Bands are ordered from newest to oldest. The thresholds that place a date in a band are
-    /// applied outside this enum.
-    /// </summary>
-    Recent,
-    OlderThanSixMonths,
-    Stale,
-}

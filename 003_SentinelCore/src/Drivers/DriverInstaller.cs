@@ -1,20 +1,20 @@
 namespace Sentinel.Core.Drivers;
 
 /// <summary>Coarse stage of an install, for a progress indicator.</summary>
-public sealed record DriverInstallProgress(DriverInstallPhase Phase, int Percent);
+public sealed record DriverInstallProgress(DriverInstallPhase Phase, int Percent = 0);
 
 /// <summary>Outcome of one driver operation, returned to the caller together with its <see cref="DriverHistoryEntry"/>.</summary>
 public sealed record DriverInstallResult(
     DriverInstallStatus Status,
-    string ReasonCode,
-    string Detail,
+    string? ReasonCode,
+    string? Detail,
     RestorePointOutcome RestorePoint,
     string? FromVersion,
-    string ToVersion,
-    DriverHistoryEntry History)
+    string? ToVersion = null,
+    DriverHistoryEntry? History = null)
 {
-    /// <summary><c>true</c> for <see cref="DriverInstallStatus.Completed"/> and <see cref="DriverInstallStatus.RebootRequired"/>.</summary>
-    public bool Success => Status is DriverInstallStatus.Completed or DriverInstallStatus.RebootRequired;
+    /// <summary><c>true</c> for <see cref="DriverInstallStatus.Succeeded"/> and <see cref="DriverInstallStatus.SucceededRebootRequired"/>.</summary>
+    public bool Success => Status is DriverInstallStatus.Succeeded or DriverInstallStatus.SucceededRebootRequired;
 }
 
 /// <summary>Result of a single download attempt.</summary>

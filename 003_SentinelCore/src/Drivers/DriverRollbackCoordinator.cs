@@ -77,11 +77,11 @@ public sealed class DriverRollbackCoordinator
             Id: Guid.NewGuid().ToString("N"), StartedUtc: started, EndedUtc: _utcNow(),
             Kind: DriverOperationKind.Rollback,
             DeviceName: entry.DeviceName, Vendor: entry.Vendor,
-            FromVersion: entry.ToVersion, ToVersion: currentVersion, PublishedName: installed.PublishedName,
-            BackupId: null,
+            FromVersion: entry.ToVersion, ToVersion: currentVersion, installed.PublishedName,
+            null,
             Outcome: completed ? DriverOperationOutcome.Succeeded
                 : removed ? DriverOperationOutcome.Incomplete : DriverOperationOutcome.Failed,
-            Reason: detail, RestorePointStatus: RestorePointStatus.NotRequested,
+            detail, RestorePointStatus.NotRequested,
             RestorePointName: null, RebootRequired: false, null, null);
         _history.Add(restoreHistory);
         // Only a confirmed rollback marks the original entry, linking it to the new one.

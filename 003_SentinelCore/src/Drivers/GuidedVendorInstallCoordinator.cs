@@ -129,23 +129,23 @@ public sealed class GuidedVendorInstallCoordinator
             {
             var entry = record
                 ? new DriverHistoryEntry(
-                    EntryId: Guid.NewGuid().ToString("N"),
+                    Guid.NewGuid().ToString("N"),
                     StartedUtc: started,
-                    FinishedUtc: _utcNow(),
+                    _utcNow(),
                     Kind: InstallResults.KindOf(candidate.Source),
-                    Title: candidate.Title,
+                    candidate.Title,
                     Vendor: candidate.Vendor,
                     FromVersion: candidate.InstalledVersion,
                     ToVersion: toVersion,
-                    Source: null,
-                    SourceDigest: null,
+                    null,
+                    null,
                     Outcome: InstallResults.OutcomeOf(status),
                     Detail: code ?? detail ?? RestorePointStep.ReasonDetail(restore),
-                    RestorePointStatus: restore.Status,
+                    restore.Status,
                     RestorePointName: restore.Name,
                     RebootRequired: status == DriverInstallStatus.SucceededRebootRequired,
-                    PreviousBcdBootStatus: null,
-                    PreviousBcdTestSigningState: null)
+                    null,
+                    null)
                 : null;
             if (entry is not null)
                 _history.Add(entry);

@@ -121,19 +121,19 @@ public sealed class NvidiaInstallCoordinator
                 historyEntry = new DriverHistoryEntry(
                     Id: Guid.NewGuid().ToString("N"),
                     StartedUtc: started,
-                    CompletedUtc: _utcNow(),
+                    _utcNow(),
                     Kind: kind,
-                    Name: entry.Name,
+                    entry.Name,
                     Vendor: entry.Vendor,
                     FromVersion: entry.Version,
                     ToVersion: toVersion,
-                    InfName: entry.InfName,
-                    Source: null,
+                    entry.InfName,
+                    null,
                     Outcome: outcome,
-                    Message: code ?? detail ?? RestorePointStep.ReasonDetail(restore),
-                    RestorePointStatus: restore.Status,
+                    code ?? detail ?? RestorePointStep.ReasonDetail(restore),
+                    restore.Status,
                     RestorePointName: restore.Name,
-                    RebootPending: status == DriverInstallStatus.SucceededRebootRequired);
+                    status == DriverInstallStatus.SucceededRebootRequired);
                 _history.Add(historyEntry);
             }
 
@@ -177,7 +177,7 @@ public sealed class NvidiaInstallCoordinator
                 return Record(
                     lookup.Status == VendorLookupStatus.NotFound
                         ? DriverInstallStatus.Incomplete
-                        : DriverInstallStatus.Failed,
+                        : DriverInstallStatus.SourceFailed,
                     lookup.Status == VendorLookupStatus.NotFound ? "version-changed" : null,
                     lookup.Error,
                     record: false);

@@ -6,4 +6,4 @@ namespace Sentinel.Core.Drivers;
 public sealed record PackageRemovalOutcome(
     bool Succeeded,
     string? ErrorCode,
-    string? Detail);
+    string? Detail = null);

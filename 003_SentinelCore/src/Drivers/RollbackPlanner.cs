@@ -57,7 +57,7 @@ public static class DriverRollbackPlanner
         // A rollback entry is the rollback's own receipt — the operator rolls back the original
         // row, never the receipt.
         if (entry.Kind == DriverOperationKind.Rollback
-            || entry.Outcome is not (DriverOperationOutcome.Success or DriverOperationOutcome.RebootRequired)
+            || entry.Outcome is not (DriverOperationOutcome.Succeeded or DriverOperationOutcome.SucceededRebootRequired)
             || string.IsNullOrWhiteSpace(entry.FromVersion))
         {
             return new RollbackPlan(Array.Empty<RollbackOption>(), NotRollbackable);

@@ -183,16 +183,16 @@ public sealed class UpdateScanner
             candidates.Add(new UpdateCandidate(
                 Id: "wu:" + offer.UpdateId,
                 Source: CandidateSource.WindowsUpdate,
-                Name: offer.Title,
+                Title: offer.Title,
                 Vendor: offer.Manufacturer ?? offer.Provider ?? string.Empty,
                 InstalledVersion: matched.FirstOrDefault()?.Version,
-                OfferVersion: versionMatch.Success ? versionMatch.Groups["v"].Value : offer.VersionDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "?",
+                AvailableVersion: versionMatch.Success ? versionMatch.Groups["v"].Value : offer.VersionDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) ?? "?",
                 ReleaseDate: offer.VersionDate,
                 SizeBytes: offer.SizeBytes,
                 DownloadUrl: null,
-                ProductUrl: null,
+                DetailsUrl: null,
                 PackageId: offer.UpdateId,
-                RebootRequired: offer.RebootRequired,
+                RebootLikely: offer.RebootRequired,
                 CoveredEntryKeys: KeysOf(matched))
             { WindowsUpdateOffer = offer });
         }
@@ -235,16 +235,16 @@ public sealed class UpdateScanner
             candidates.Add(new UpdateCandidate(
                 Id: $"nvidia:{offer.Version}",
                 Source: CandidateSource.Nvidia,
-                Name: $"{offer.Title} {offer.Version}",
+                Title: $"{offer.Title} {offer.Version}",
                 Vendor: "NVIDIA",
                 InstalledVersion: result.InstalledOfficialVersion,
-                OfferVersion: offer.Version,
+                AvailableVersion: offer.Version,
                 ReleaseDate: offer.ReleaseDate,
                 SizeBytes: offer.SizeBytes,
                 DownloadUrl: offer.DownloadUrl,
-                ProductUrl: offer.DetailsUrl,
+                DetailsUrl: offer.DetailsUrl,
                 PackageId: offer.Version,
-                RebootRequired: false,
+                RebootLikely: false,
                 CoveredEntryKeys: nvidiaKeys)
             { VendorOffer = offer });
         }
@@ -289,16 +289,16 @@ public sealed class UpdateScanner
             candidates.Add(new UpdateCandidate(
                 Id: $"amd:chipset:{offer.Version}",
                 Source: CandidateSource.Amd,
-                Name: "AMD Chipset Software",
+                Title: "AMD Chipset Software",
                 Vendor: "AMD",
                 InstalledVersion: lookup.InstalledVersion,
-                OfferVersion: offer.Version,
+                AvailableVersion: offer.Version,
                 ReleaseDate: offer.ReleaseDate,
                 SizeBytes: offer.SizeBytes,
                 DownloadUrl: offer.DownloadUrl,
-                ProductUrl: offer.PageUrl,
+                DetailsUrl: offer.PageUrl,
                 PackageId: offer.Version,
-                RebootRequired: true,
+                RebootLikely: true,
                 CoveredEntryKeys: amdKeys));
         }
         else if (DottedVersion.IsCurrent(lookup.InstalledVersion, offer.Version))
@@ -420,7 +420,7 @@ public sealed class UpdateScanner
                         updateId => _catalog.GetHardwareIdsAsync(updateId, cancellationToken)).ConfigureAwait(false);
 
                     var state = HardwareIdMatch.Assess(entry, hardwareIds, installedInf);
-                    if (state != HardwareIdState.Matching)
+                    if (state != CatalogApplicability.Applies)
                     {
                         continue;
                     }
@@ -474,16 +474,16 @@ public sealed class UpdateScanner
             candidates.Add(new UpdateCandidate(
                 Id: $"catalog:{driver.UpdateId}",
                 Source: CandidateSource.MicrosoftCatalog,
-                Name: driver.Title,
+                Title: driver.Title,
                 Vendor: match.Entry.Vendor,
                 InstalledVersion: match.Entry.Version,
-                OfferVersion: driver.Version,
+                AvailableVersion: driver.Version,
                 ReleaseDate: driver.Date,
                 SizeBytes: driver.SizeBytes,
                 DownloadUrl: null,
-                ProductUrl: null,
+                DetailsUrl: null,
                 PackageId: driver.UpdateId,
-                RebootRequired: false,
+                RebootLikely: false,
                 CoveredEntryKeys: KeysOf(matches.Where(item => item.Driver?.UpdateId == driver.UpdateId).Select(item => item.Entry)))
             {
                 CatalogDriver = driver,
@@ -515,16 +515,16 @@ public sealed class UpdateScanner
         var candidates = upgrades.Select(upgrade => new UpdateCandidate(
             Id: $"winget:{upgrade.Id}",
             Source: CandidateSource.Winget,
-            Name: upgrade.Name,
+            Title: upgrade.Name,
             Vendor: WingetDriverPackages.VendorOf(upgrade.Id),
             InstalledVersion: upgrade.InstalledVersion,
-            OfferVersion: upgrade.AvailableVersion,
+            AvailableVersion: upgrade.AvailableVersion,
             ReleaseDate: null,
             SizeBytes: 0,
             DownloadUrl: null,
-            ProductUrl: null,
+            DetailsUrl: null,
             PackageId: upgrade.Id,
-            RebootRequired: false,
+            RebootLikely: false,
             CoveredEntryKeys: KeysOf(entries.Where(entry =>
                 WingetDriverPackages.DriverVendors(upgrade.Id).Contains(entry.Vendor, StringComparer.OrdinalIgnoreCase))))).ToList();
 

@@ -141,7 +141,7 @@ public sealed class NvidiaDriverSource(
     public bool Handles(DriverEntry entry)
     {
         ArgumentNullException.ThrowIfNull(entry);
-        return entry.Category == AppUpdateCategory.Driver
+        return entry.Category == DriverCategory.Graphics
             && string.Equals(entry.Vendor, Vendor, StringComparison.Ordinal)
             && ProductNameOf(entry).StartsWith("GeForce ", StringComparison.OrdinalIgnoreCase);
     }

@@ -88,10 +88,10 @@ public sealed class WindowsUpdateInstallCoordinator
                 history = new DriverHistoryEntry(
                     Id: Guid.NewGuid().ToString("N"), StartedUtc: started, EndedUtc: _utcNow(),
                     Kind: DriverOperationKind.WindowsUpdate, DeviceName: deviceName, Vendor: vendor,
-                    FromVersion: entry?.Version, ToVersion: toVersion, PublishedName: entry?.InfName,
-                    BackupId: null, Outcome: outcome,
-                    Reason: code ?? detail ?? RestorePointStep.ReasonDetail(restore),
-                    RestorePointStatus: restore.Status, RestorePointName: restore.Name,
+                    FromVersion: entry?.Version, ToVersion: toVersion, entry?.InfName,
+                    null, Outcome: outcome,
+                    code ?? detail ?? RestorePointStep.ReasonDetail(restore),
+                    restore.Status, RestorePointName: restore.Name,
                     RebootRequired: status == DriverInstallStatus.SucceededRebootRequired,
                     null, jobId);
                 _history.Add(history);

@@ -7,4 +7,4 @@ public sealed record WindowsUpdateInstallOutcome(
     bool Succeeded,
     bool RebootRequired,
     string? ErrorCode,
-    string? Error);
+    string? Error = null);

@@ -116,8 +116,8 @@ public sealed partial class StartupOptimizationService
         // only.
         if (item.Source == StartupItemSource.Service)
         {
-            (string reason, string key)? protection = GetProtectionReason(item);
-            return protection is { } serviceProtection
+            (string reason, string key)? serviceRule = GetProtectionReason(item);
+            return serviceRule is { } serviceProtection
                 ? Protected(item, serviceProtection.reason, serviceProtection.key)
                 : Review(item, "Service Windows : affiché pour information, Sentinel n’en modifie aucun.",
                     StartupOptimizationReasons.Service);
@@ -129,7 +129,7 @@ public sealed partial class StartupOptimizationService
         {
             // A missing executable on a user entry other than a scheduled task becomes Protected
             // so the entry is repaired, not disabled.
-            if (item.Source != StartupItemSource.ScheduledTask && item.Scope == StartupItemScope.User)
+            if (item.Source != StartupItemSource.ScheduledTask && item.Scope == StartupItemScope.CurrentUser)
             {
                 return Protected(item, "Chemin exécutable manquant : utilise d’abord RÉPARER.",
                     StartupOptimizationReasons.MissingPath);
@@ -151,7 +151,7 @@ public sealed partial class StartupOptimizationService
 
         // All-users entries stop at Review here, before the optional-marker rules, so they are
         // never pre-selected.
-        if (item.Scope != StartupItemScope.User)
+        if (item.Scope != StartupItemScope.CurrentUser)
         {
             return Review(item, "Entrée de tous les utilisateurs : le Service Sentinel peut la désactiver après ta confirmation.",
                 StartupOptimizationReasons.AllUsers);
@@ -203,6 +203,9 @@ public sealed partial class StartupOptimizationService
         return Review(item, "Impact FAIBLE : le gain attendu est limité, aucune désactivation automatique.",
             StartupOptimizationReasons.ImpactLow);
     }
+
+    /// <summary>True when a protection rule (marker or Windows folder) covers the item.</summary>
+    public static bool IsProtected(StartupItem item) => GetProtectionReason(item) is not null;
 
     private static (string reason, string key)? GetProtectionReason(StartupItem item)
     {

@@ -153,7 +153,7 @@ public sealed class SentinelUpdateTransport
                     finalPath,
                     existing.Length,
                     manifest.InstallerSha256.ToUpperInvariant(),
-                    AlreadyVerified: true);
+                    ReusedExistingFile: true);
             }
 
             // Remove stale or tampered cache entries. The signed manifest, not
