@@ -52,7 +52,7 @@ public sealed class IpcPipeTests
     /// Accepts one connection, reads one request and writes the answer; a null answer closes the
     /// pipe instead. Returns the command received.
     /// </summary>
-    private static async Task<string> Serve(string pipe, Func<IpcRequest, IpcResponse?> answer)
+    internal static async Task<string> Serve(string pipe, Func<IpcRequest, IpcResponse?> answer)
     {
         await using var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         await server.WaitForConnectionAsync();
