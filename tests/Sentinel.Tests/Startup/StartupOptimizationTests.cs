@@ -26,7 +26,7 @@ public sealed class StartupOptimizationTests : IDisposable
         var scan = new StartupMonitor(includeTasksAndServices: true, sources, sources).ReadSnapshot();
 
         Assert.Equal(
-            [("Contoso VPN", AllUsers, Service, true, (bool?)null, "Service: ContosoVpn (delayed)"),
+            [("Contoso VPN", AllUsers, StartupItemSource.Service, true, (bool?)null, "Service: ContosoVpn (delayed)"),
              ("Discord Update", CurrentUser, ScheduledTask, false, true, @"Task Scheduler: \Discord Update"),
              ("Nightly Backup", AllUsers, ScheduledTask, true, null, @"Task Scheduler: \Nightly Backup")],
             scan.Items.Select(item => (item.Name, item.Scope, item.Source, item.RequiresAdministrator, item.ExecutableExists, item.Location)));
@@ -42,7 +42,7 @@ public sealed class StartupOptimizationTests : IDisposable
         [
             Item("Discord"), Item("Adobe Updater", StartupImpactLevel.Medium), Item("OneDrive"), Item("Contoso Agent", scope: AllUsers),
             Item("Contoso Once", scope: AllUsers, source: RegistryRunOnce), Item("Ghost", exists: false),
-            Item("Contoso Svc", scope: AllUsers, source: Service), Item("Mystery", StartupImpactLevel.Unknown), Item("Spotify", enabled: false),
+            Item("Contoso Svc", scope: AllUsers, source: StartupItemSource.Service), Item("Mystery", StartupImpactLevel.Unknown), Item("Spotify", enabled: false),
         ];
         var service = new StartupOptimizationService();
 
@@ -64,7 +64,7 @@ public sealed class StartupOptimizationTests : IDisposable
             new[]
             {
                 Item("NVIDIA Container", scope: AllUsers), Item("Contoso Agent", scope: AllUsers), Item("Discord"),
-                Item("Contoso Svc", scope: AllUsers, source: Service), Item("Backup", source: ScheduledTask),
+                Item("Contoso Svc", scope: AllUsers, source: StartupItemSource.Service), Item("Backup", source: ScheduledTask),
             }.Select(StartupAdminPolicy.ServiceRefusal));
         Assert.Equal([true, true, false], new[] { "Windows Defender notification", "Logitech G HUB", "Discord" }
             .Select(name => StartupOptimizationService.IsProtected(Item(name))));
