@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Sentinel.Core.Hardware.Profiles;
-using Sentinel.Core.Versioning;
 
 namespace Sentinel.Core.PerformanceLab;
 

@@ -168,7 +168,7 @@ public sealed class PerformanceLabGpuProgressionEngine
                 MinimumSoftwareValue: candidate.MinimumSoftwareValue,
                 MaximumSoftwareValue: candidate.MaximumSoftwareValue,
                 MinimumObservationDuration: policyResult.Policy.MinimumObservationDuration,
-                SampleIntervalSeconds: policyResult.Policy.Guardrails.MinimumSampleCount,
+                RequiredSampleCount: policyResult.Policy.Guardrails.MinimumSampleCount,
                 ChallengeId: challengeId,
                 ConfirmationText: confirmationText,
                 Reason: "Preview progression GPU prete. Aucune ecriture n'a ete effectuee.",
@@ -276,15 +276,13 @@ public sealed class PerformanceLabGpuProgressionEngine
             }
 
             // A new coordinator is built on each poll from the stored policy, so this engine keeps
-            // no coordinator state between polls. The restore-safety attribution provider is
-            // passed as null.
+            // no coordinator state between polls.
             var coordinator = new PerformanceLabSustainedValidationCoordinator(
                 _lab,
                 _telemetry,
                 _stability,
                 policy,
-                _utcNow,
-                restoreSafetyAttributionProvider: null);
+                _utcNow);
 
             var poll = coordinator.Poll(state.CurrentSessionId, workloadExecutableName);
             // The value under test is always ValidatedValue + Quantum; the target is never stored
@@ -299,7 +297,7 @@ public sealed class PerformanceLabGpuProgressionEngine
                     Status: PerformanceLabGpuProgressionStatus.Running,
                     ProgressionId: state.Id,
                     ValidatedValue: state.ValidatedValue,
-                    RelevantValue: attemptedValue,
+                    AttemptedValue: attemptedValue,
                     MinimumSoftwareValue: state.MinimumSoftwareValue,
                     MaximumSoftwareValue: state.MaximumSoftwareValue,
                     Quantum: state.Quantum,
@@ -736,7 +734,7 @@ public sealed class PerformanceLabGpuProgressionEngine
                 Status: attempt.State.Status,
                 ProgressionId: attempt.State.Id,
                 ValidatedValue: attempt.State.ValidatedValue,
-                RelevantValue: attempt.RelevantValue,
+                AttemptedValue: attempt.RelevantValue,
                 MinimumSoftwareValue: attempt.State.MinimumSoftwareValue,
                 MaximumSoftwareValue: attempt.State.MaximumSoftwareValue,
                 Quantum: attempt.State.Quantum,
@@ -756,7 +754,7 @@ public sealed class PerformanceLabGpuProgressionEngine
                 Status: attempt.State.Status,
                 ProgressionId: attempt.State.Id,
                 ValidatedValue: attempt.State.ValidatedValue,
-                RelevantValue: attempt.RelevantValue,
+                AttemptedValue: attempt.RelevantValue,
                 MinimumSoftwareValue: attempt.State.MinimumSoftwareValue,
                 MaximumSoftwareValue: attempt.State.MaximumSoftwareValue,
                 Quantum: attempt.State.Quantum,
@@ -776,7 +774,7 @@ public sealed class PerformanceLabGpuProgressionEngine
             Status: attempt.State.Status,
             ProgressionId: attempt.State.Id,
             ValidatedValue: attempt.State.ValidatedValue,
-            RelevantValue: attempt.RelevantValue,
+            AttemptedValue: attempt.RelevantValue,
             MinimumSoftwareValue: attempt.State.MinimumSoftwareValue,
             MaximumSoftwareValue: attempt.State.MaximumSoftwareValue,
             Quantum: attempt.State.Quantum,
@@ -823,7 +821,7 @@ public sealed class PerformanceLabGpuProgressionEngine
             Status: state.Status,
             ProgressionId: state.Id,
             ValidatedValue: state.ValidatedValue,
-            RelevantValue: state.Status == PerformanceLabGpuProgressionStatus.Running
+            AttemptedValue: state.Status == PerformanceLabGpuProgressionStatus.Running
                 ? state.ValidatedValue + state.Quantum
                 : null,
             MinimumSoftwareValue: state.MinimumSoftwareValue,
@@ -840,7 +838,7 @@ public sealed class PerformanceLabGpuProgressionEngine
             Status: PerformanceLabGpuProgressionStatus.StoppedOnFailure,
             ProgressionId: progressionId,
             ValidatedValue: null,
-            RelevantValue: null,
+            AttemptedValue: null,
             MinimumSoftwareValue: null,
             MaximumSoftwareValue: null,
             Quantum: null,
@@ -859,7 +857,7 @@ public sealed class PerformanceLabGpuProgressionEngine
             MinimumSoftwareValue: null,
             MaximumSoftwareValue: null,
             MinimumObservationDuration: null,
-            SampleIntervalSeconds: 0,
+            RequiredSampleCount: 0,
             ChallengeId: null,
             ConfirmationText: null,
             Reason: reason,

@@ -18,7 +18,7 @@ public sealed record PerformanceLabGpuProgressionState(
     PerformanceLabGpuProgressionStatus Status,
     double ValidatedValue,
     string Reason,
-    string Error)
+    string? Error = null)
 {
     public string? CurrentSessionId { get; init; }
 

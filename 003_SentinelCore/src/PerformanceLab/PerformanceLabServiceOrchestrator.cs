@@ -145,7 +145,7 @@ public sealed class PerformanceLabServiceOrchestrator
                 return Refused(open.Reason, open.Error);
             var session = result.Session;
 
-            if (session.Stage == PerformanceLabValidationStage.NotPrepared)
+            if (session.Stage == PerformanceLabValidationStage.Prepared)
             {
                 result = _lab.CaptureBaseline(session.Id);
                 if (!result.Success || result.Session is null)

@@ -99,4 +99,68 @@ namespace Sentinel.Core.PerformanceLab
             };
         }
     }
+
+    /// <summary>
+    /// Stability evidence from the Windows System and Application logs: hardware errors (WHEA), display
+    /// driver resets, unexpected power loss, bug checks, live kernel events, and a crash or hang of the
+    /// named workload. Any such event in the window is a failure; a log that cannot be read leaves the
+    /// evidence unavailable.
+    /// </summary>
+    public sealed class PerformanceLabStabilityEvidenceService : IPerformanceLabStabilitySource
+    {
+        private const string SourceName = "WMI Win32_NTLogEvent";
+        private readonly IPerformanceLabWindowsEventReader _reader;
+
+        public PerformanceLabStabilityEvidenceService()
+            : this(new WmiPerformanceLabWindowsEventReader())
+        {
+        }
+
+        internal PerformanceLabStabilityEvidenceService(IPerformanceLabWindowsEventReader reader)
+            => _reader = reader ?? throw new ArgumentNullException(nameof(reader));
+
+        public PerformanceLabStabilityEvidenceSummary Collect(DateTime sinceUtc, DateTime untilUtc, string? workloadExecutableName = null)
+        {
+            IReadOnlyList<PerformanceLabWindowsEvent> events;
+            try
+            {
+                events = _reader.Read(sinceUtc, untilUtc);
+            }
+            catch (Exception ex)
+            {
+                var root = ex.GetBaseException();
+                return new(sinceUtc, untilUtc, false, false, Array.Empty<PerformanceLabStabilitySignal>(), SourceName,
+                    "Journaux Windows illisibles : preuve de stabilite indisponible.", $"{root.GetType().Name}: {root.Message}");
+            }
+
+            var workload = string.IsNullOrWhiteSpace(workloadExecutableName) ? null : workloadExecutableName.Trim();
+            var signals = events
+                .Select(entry => (Entry: entry, Kind: Classify(entry, workload)))
+                .Where(value => value.Kind is not null)
+                .Select(value => new PerformanceLabStabilitySignal(value.Entry.TimestampUtc, value.Kind!.Value, value.Entry.LogName,
+                    value.Entry.SourceName, value.Entry.EventCode, value.Entry.Message))
+                .ToArray();
+            return new(sinceUtc, untilUtc, true, signals.Length > 0, signals, SourceName, signals.Length == 0
+                ? "Aucun evenement d'instabilite dans les journaux Windows pendant la fenetre."
+                : $"{signals.Length} evenement(s) d'instabilite Windows : " + string.Join(", ", signals.Select(signal => signal.Kind).Distinct()) + ".");
+        }
+
+        private static PerformanceLabStabilitySignalKind? Classify(PerformanceLabWindowsEvent entry, string? workload)
+        {
+            bool Is(string log, string source) => entry.LogName.Equals(log, StringComparison.OrdinalIgnoreCase)
+                && entry.SourceName.Equals(source, StringComparison.OrdinalIgnoreCase);
+            bool NamesWorkload() => workload is not null && entry.Message.Contains(workload, StringComparison.OrdinalIgnoreCase);
+
+            if (Is("System", "Microsoft-Windows-WHEA-Logger")) return PerformanceLabStabilitySignalKind.WheaHardwareError;
+            if (Is("System", "Display") && entry.EventCode == 4101) return PerformanceLabStabilitySignalKind.DisplayDriverRecovery;
+            if (Is("System", "Microsoft-Windows-Kernel-Power") && entry.EventCode == 41) return PerformanceLabStabilitySignalKind.KernelPowerFailure;
+            if ((Is("System", "Microsoft-Windows-WER-SystemErrorReporting") || Is("System", "BugCheck")) && entry.EventCode == 1001)
+                return PerformanceLabStabilitySignalKind.BugCheck;
+            if (Is("Application", "Windows Error Reporting") && entry.Message.Contains("LiveKernelEvent", StringComparison.OrdinalIgnoreCase))
+                return PerformanceLabStabilitySignalKind.LiveKernelEvent;
+            if (Is("Application", "Application Error") && entry.EventCode == 1000 && NamesWorkload()) return PerformanceLabStabilitySignalKind.WorkloadCrash;
+            if (Is("Application", "Application Hang") && entry.EventCode == 1002 && NamesWorkload()) return PerformanceLabStabilitySignalKind.WorkloadHang;
+            return null;
+        }
+    }
 }

@@ -16,10 +16,10 @@ public sealed record PerformanceLabValidationSession(
     DateTime CreatedAtUtc,
     DateTime UpdatedAtUtc,
     PerformanceLabValidationStage Stage,
-    GameBoostTuningProviderDescriptor Baseline,
-    bool HardwareWriteOccurred,
-    string Reason,
-    string Error)
+    GameBoostTuningProviderDescriptor? Baseline = null,
+    bool HardwareWriteOccurred = false,
+    string Reason = "",
+    string? Error = null)
 {
     /// <summary>
     /// The candidate being validated. Null when the session has no candidate.
@@ -65,9 +65,10 @@ public sealed record PerformanceLabValidationSession(
 
     /// <summary>True when the session reached a terminal stage and no further
     /// transition is expected.</summary>
-    public bool IsTerminal => Stage is PerformanceLabValidationStage.EvidenceCollected
-        or PerformanceLabValidationStage.Restored
-        or PerformanceLabValidationStage.Cancelled
+    public bool IsTerminal => Stage is PerformanceLabValidationStage.Validated
+        or PerformanceLabValidationStage.BaselineVerified
+        or PerformanceLabValidationStage.CandidateVerified
+        or PerformanceLabValidationStage.Aborted
         or PerformanceLabValidationStage.RecoveryRequired
         or PerformanceLabValidationStage.Failed;
 

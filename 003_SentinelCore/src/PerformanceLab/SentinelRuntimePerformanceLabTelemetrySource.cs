@@ -81,24 +81,24 @@ public sealed class SentinelRuntimePerformanceLabTelemetrySource : IPerformanceL
                     sample.Timestamp,
                     sample.CpuTemperatureC,
                     sample.GpuTemperatureC,
-                    ThrottlingDetected: criticalCount > 0 && index == samples.Length - 1,
-                    CoolingFailureDetected: false,
+                    CriticalAlertObserved: criticalCount > 0 && index == samples.Length - 1,
+                    StabilityFailureObserved: false,
                     sample.GpuLoadPercent))
                 .ToArray();
 
             return new PerformanceLabRuntimeTelemetryResult(
                 Success: true,
-                RequestedSinceUtc: since,
-                RequestedUntilUtc: until,
+                SinceUtc: since,
+                UntilUtc: until,
                 Window: window,
                 Observations: observations,
                 AlertCount: alerts.Length,
                 CriticalAlertCount: criticalCount,
-                DataNotYetAvailable: false,
+                StabilityEvidenceAvailable: false,
                 Reason: criticalCount == 0
                     ? "Telemetrie et alertes runtime Sentinel collectees en lecture seule."
                     : "Telemetrie runtime collectee ; au moins une alerte critique Sentinel est presente.",
-                TelemetryOutcome: PerformanceLabTelemetryOutcome.Success);
+                Outcome: PerformanceLabTelemetryOutcome.Success);
         }
         catch (Exception ex)
         {

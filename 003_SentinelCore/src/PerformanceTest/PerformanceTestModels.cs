@@ -1,5 +1,3 @@
-using Sentinel.Core.Benchmark;
-
 namespace Sentinel.Core.PerformanceTest;
 
 /// <summary>

@@ -178,7 +178,7 @@ public sealed partial class PerformanceTestService : IDisposable
         return baseline is null || candidate is null
             ? null
             : PerformanceComparer.Compare(
-                baseline, candidate, noise: PerformanceComparer.TypicalBetweenRunNoise);
+                baseline, candidate, betweenRunNoise: PerformanceComparer.TypicalBetweenRunNoise);
     }
 
     public FrameSeries? GetFrameSeries(string id)

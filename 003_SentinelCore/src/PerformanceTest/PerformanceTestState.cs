@@ -8,5 +8,6 @@ public enum PerformanceTestState
     Unavailable = 0,
     Idle = 1,
     Recording = 2,
-    Processing = 3
+    Processing = 3,
+    Starting = 4
 }

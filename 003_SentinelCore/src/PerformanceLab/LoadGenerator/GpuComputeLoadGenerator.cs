@@ -80,12 +80,12 @@ public sealed class GpuComputeLoadGenerator : IGpuLoadGenerator, IDisposable
     public GpuComputeLoadGenerator()
     {
         _diagnostics = new GpuLoadGeneratorDiagnostics(
-            Available: false,
+            IsAvailable: false,
             Stage: "NotStarted",
             AdapterDescription: null,
-            AdapterVendorId: null,
-            AdapterDeviceId: null,
-            AdapterIsSoftware: null,
+            VendorId: null,
+            DeviceId: null,
+            IsSoftwareAdapter: null,
             FeatureLevel: null,
             HResult: null,
             ExceptionType: null,
@@ -361,12 +361,12 @@ public sealed class GpuComputeLoadGenerator : IGpuLoadGenerator, IDisposable
             }
 
             _diagnostics = new GpuLoadGeneratorDiagnostics(
-                Available: true,
+                IsAvailable: true,
                 Stage: "Ready",
                 AdapterDescription: selectedDescription.Description,
-                AdapterVendorId: selectedDescription.VendorId,
-                AdapterDeviceId: selectedDescription.DeviceId,
-                AdapterIsSoftware: (selectedDescription.Flags & Vortice.DXGI.AdapterFlags.Software) != 0,
+                VendorId: selectedDescription.VendorId,
+                DeviceId: selectedDescription.DeviceId,
+                IsSoftwareAdapter: (selectedDescription.Flags & Vortice.DXGI.AdapterFlags.Software) != 0,
                 FeatureLevel: featureLevelText,
                 HResult: 0,
                 ExceptionType: null,
@@ -662,12 +662,12 @@ public sealed class GpuComputeLoadGenerator : IGpuLoadGenerator, IDisposable
         // Every failure publishes a new immutable snapshot with Available false, replacing any
         // earlier Ready snapshot as a whole.
         _diagnostics = new GpuLoadGeneratorDiagnostics(
-            Available: false,
+            IsAvailable: false,
             Stage: stage,
             AdapterDescription: adapterDescription,
-            AdapterVendorId: vendorId,
-            AdapterDeviceId: deviceId,
-            AdapterIsSoftware: isSoftwareAdapter,
+            VendorId: vendorId,
+            DeviceId: deviceId,
+            IsSoftwareAdapter: isSoftwareAdapter,
             FeatureLevel: null,
             HResult: hresult,
             ExceptionType: exceptionType,
