@@ -128,7 +128,7 @@ public sealed class GameBoostIpcHandlerTests
         Assert.Equal("unknown_gpu_load_probe_command", (await Send(handler.HandleAsync, "gpu-load-probe.pause")).Error!.Code);
     }
 
-    private sealed class FailingRuntime : ISentinelRuntimeController
+    internal sealed class FailingRuntime : ISentinelRuntimeController
     {
         public SentinelRuntimeSnapshot Collect(DateTime? nowUtc = null, bool forceNonCriticalRefresh = false) => throw new InvalidOperationException();
         public SentinelRuntimeSnapshot GetLastSnapshot() => throw new InvalidOperationException();
