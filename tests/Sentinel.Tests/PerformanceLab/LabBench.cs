@@ -81,7 +81,7 @@ internal sealed class LabBench : IDisposable, IPerformanceLabTelemetrySource, IP
         var profiles = new SentinelProfileStore(Path.Combine(Directory, "profiles.json"));
         Assert.True(profiles.Save([GameBoostBench.Profile]).Success);
         Profiles = new SentinelProfileService(store: profiles);
-        Engine = NewEngine();
+        Engine = new(Profiles, Gpu, new GameBoostTuningRecoveryJournal(Path.Combine(Directory, "recovery.json")), new GameBoostTuningRecoveryCodecRegistry([Gpu]));
         Stability = new PerformanceLabStabilityEvidenceService(Events);
         Lab = NewLab();
         var thresholds = new UpperAlertThresholds(70, 80, 90);
@@ -94,12 +94,8 @@ internal sealed class LabBench : IDisposable, IPerformanceLabTelemetrySource, IP
 
     public string StorePath => Path.Combine(Directory, "lab.json");
 
-    /// <summary>The session engine and lab service as a restarted program builds them, over the same files.</summary>
-    public GameBoostTuningSessionEngine NewEngine()
-        => new(Profiles, Gpu, new GameBoostTuningRecoveryJournal(Path.Combine(Directory, "recovery.json")), new GameBoostTuningRecoveryCodecRegistry([Gpu]));
-
-    public PerformanceLabValidationService NewLab(GameBoostTuningSessionEngine? engine = null)
-        => new(Profiles, Gpu, new PerformanceLabStore(StorePath), () => Now, engine ?? Engine);
+    /// <summary>A lab service as a restarted program builds it, over the same store.</summary>
+    public PerformanceLabValidationService NewLab() => new(Profiles, Gpu, new PerformanceLabStore(StorePath), () => Now, Engine);
 
     /// <summary>Runs the baseline window of the given length through the orchestrator and returns the verified session.</summary>
     public PerformanceLabValidationSession VerifiedBaseline(int seconds = 10)
