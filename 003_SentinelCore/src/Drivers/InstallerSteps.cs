@@ -1,8 +1,8 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
+using Sentinel.Core.GameMode.PawnIo;
 
 namespace Sentinel.Core.Drivers;
 
@@ -109,17 +109,15 @@ public sealed class HttpInstallerDownloader(HttpClient http) : IInstallerDownloa
 /// </summary>
 public sealed class AuthenticodeInstallerVerifier : IInstallerVerifier
 {
-    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
-
     public InstallerVerdict Verify(string path)
     {
         var sha256 = FileDigest.Sha256Hex(path);
         var bytes = new FileInfo(path).Length;
         try
         {
-            var status = WinVerifyTrust(path);
-            if (status != 0)
-                return new InstallerVerdict(false, null, sha256, bytes, $"signature refusée (0x{status:X8})");
+            var trust = new AuthenticodeSignatureVerifier(checkRevocation: false).VerifyAuthenticodeSignature(path);
+            if (!trust.Trusted)
+                return new InstallerVerdict(false, null, sha256, bytes, trust.Reason);
             // The signer is read from the signature itself; no loader replaces this call for signed files.
 #pragma warning disable SYSLIB0057
             using var signer = X509Certificate.CreateFromSignedFile(path);
@@ -130,56 +128,6 @@ public sealed class AuthenticodeInstallerVerifier : IInstallerVerifier
         {
             return new InstallerVerdict(false, null, sha256, bytes, "signature illisible : " + exception.GetBaseException().Message);
         }
-    }
-
-    private static int WinVerifyTrust(string path)
-    {
-        var pathText = Marshal.StringToHGlobalUni(path);
-        var file = new FileInfoData { Size = Marshal.SizeOf<FileInfoData>(), FilePath = pathText };
-        var filePointer = Marshal.AllocHGlobal(file.Size);
-        try
-        {
-            Marshal.StructureToPtr(file, filePointer, false);
-            // No UI, no revocation round trip, one file.
-            var data = new TrustData { Size = Marshal.SizeOf<TrustData>(), UiChoice = 2, UnionChoice = 1, FileInfo = filePointer };
-            var action = GenericVerifyV2;
-            return NativeWinVerifyTrust(IntPtr.Zero, ref action, ref data);
-        }
-        finally
-        {
-            Marshal.FreeHGlobal(filePointer);
-            Marshal.FreeHGlobal(pathText);
-        }
-    }
-
-    [DllImport("wintrust.dll", EntryPoint = "WinVerifyTrust")]
-    private static extern int NativeWinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct FileInfoData
-    {
-        public int Size;
-        public IntPtr FilePath;
-        public IntPtr File;
-        public IntPtr KnownSubject;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct TrustData
-    {
-        public int Size;
-        public IntPtr PolicyCallbackData;
-        public IntPtr SipClientData;
-        public int UiChoice;
-        public int RevocationChecks;
-        public int UnionChoice;
-        public IntPtr FileInfo;
-        public int StateAction;
-        public IntPtr StateData;
-        public IntPtr UrlReference;
-        public int ProviderFlags;
-        public int UiContext;
-        public IntPtr SignatureSettings;
     }
 }
 
