@@ -15,16 +15,6 @@ public sealed record HealthReport(
     HealthStopsSummary Stops,
     IReadOnlyList<HealthFinding> Findings);
 
-public sealed record HealthPeriod(
-    DateTime FromUtc,
-    DateTime ToUtc,
-    double HoursMonitored,
-    long Samples,
-    HealthTemperature Cpu,
-    HealthTemperature Gpu,
-    HealthLoad Load,
-    HealthMemory Memory);
-
 public sealed record HealthTemperature(
     double? Average,
     double? Maximum,

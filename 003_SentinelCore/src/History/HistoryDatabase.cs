@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Sentinel.Core.Alerts;
-using Sentinel.Core.Services.Temperature;
-using Sentinel.Core.Services.Diagnostics;
 
 namespace Sentinel.Core.History;
 

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
 using Sentinel.Core;
-using Sentinel.Core.Logging;
 
 namespace Sentinel.Core.History;
 

@@ -192,6 +192,54 @@ ON CONFLICT(timestamp_utc) DO UPDATE SET
         }
     }
 
+    /// <summary>
+    /// Keyset page for a single pass over a period: the samples strictly after afterUtc up to
+    /// untilUtc inclusive, oldest first, at most take rows, never thinned.
+    /// </summary>
+    public IReadOnlyList<MonitoringSample> ReadMonitoringSamplesAfter(
+        DateTime afterUtc,
+        DateTime untilUtc,
+        int take)
+    {
+        ValidateLimit(take);
+
+        lock (_sync)
+        {
+            ThrowIfDisposed();
+            using var statement = _connection.Prepare(
+                """
+SELECT timestamp_utc,
+       cpu_load_percent,
+       cpu_temperature_c,
+       cpu_frequency_mhz,
+       gpu_load_percent,
+       gpu_temperature_c,
+       gpu_memory_used_mb,
+       gpu_memory_total_mb,
+       memory_load_percent,
+       used_memory_gb,
+       total_memory_gb,
+       download_bytes_per_second,
+       upload_bytes_per_second
+FROM monitoring_samples
+WHERE timestamp_utc > ? AND timestamp_utc <= ?
+ORDER BY timestamp_utc ASC
+LIMIT ?;
+""");
+            statement.Bind(1, FormatUtc(afterUtc));
+            statement.Bind(2, FormatUtc(untilUtc));
+            statement.Bind(3, take);
+
+            var results = new List<MonitoringSample>();
+            while (statement.Step() == SqliteStepResult.Row)
+            {
+                results.Add(ReadMonitoringSample(statement));
+            }
+
+            return results;
+        }
+    }
+
     public void SaveAlert(SentinelAlert alert)
     {
         ArgumentNullException.ThrowIfNull(alert);

@@ -9,4 +9,8 @@ public enum MaintenanceCleanErrorKind
     AccessDenied,
     DirectoryNotEmpty,
     Other,
+    /// <summary>The entry needs rights the service does not hold; an expected skip.</summary>
+    Privileged,
+    /// <summary>The location is refused by the cleaning policy; an expected skip.</summary>
+    PathProtected,
 }

@@ -45,3 +45,15 @@ public sealed record MaintenanceCleanResult(
     /// </summary>
     public int HardErrorCount => Errors.Count - ExpectedSkipCount;
 }
+
+/// <summary>
+/// Outcome of an aged clean: SkippedItems counts the expected skips (in use, privileged,
+/// protected), HardErrorCount every other failure.
+/// </summary>
+public sealed record MaintenanceAgedCleanResult(
+    int DeletedFiles,
+    int DeletedDirectories,
+    long ReclaimedBytes,
+    int KeptRecentFiles,
+    int SkippedItems,
+    int HardErrorCount);

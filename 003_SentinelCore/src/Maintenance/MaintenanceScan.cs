@@ -21,3 +21,12 @@ public sealed record MaintenanceTargetSnapshot(
     /// </summary>
     public bool CanClean => IsAvailable && Errors.Count == 0;
 }
+
+/// <summary>
+/// What an aged clean would remove: per target, the entries older than the cut-off; newer files
+/// are only counted.
+/// </summary>
+public sealed record MaintenanceAgedScanResult(
+    DateTime Timestamp,
+    IReadOnlyList<MaintenanceTargetSnapshot> Targets,
+    int KeptRecentFiles);

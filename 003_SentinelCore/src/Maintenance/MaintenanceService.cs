@@ -140,6 +140,182 @@ public sealed class MaintenanceService
             errors.ToArray());
     }
 
+    /// <summary>
+    /// Scheduled cleaning: removes from the selected targets only the files last written before
+    /// nowUtc - age, and the folders left empty that were older too. Newer files are kept and
+    /// counted. The recycle bin has no aged form and is left alone.
+    /// </summary>
+    public MaintenanceAgedCleanResult CleanOlderThan(
+        IReadOnlyCollection<MaintenanceCategory> categories,
+        TimeSpan age,
+        DateTime nowUtc,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(categories);
+
+        var tally = new AgedTally(nowUtc - age, true, cancellationToken);
+        foreach (var definition in AgedDefinitions(categories))
+        {
+            if (definition.UnavailableReason is { } reason)
+            {
+                tally.Errors.Add(new MaintenanceCleanError(definition.DisplayLocation, reason));
+            }
+
+            foreach (var root in definition.Roots)
+            {
+                if (!IsAllowedRoot(definition.Category, root))
+                {
+                    tally.Errors.Add(new MaintenanceCleanError(
+                        root,
+                        "Nettoyage bloqué par la politique de sécurité.",
+                        MaintenanceCleanErrorKind.PathProtected));
+                }
+                else if (Directory.Exists(root))
+                {
+                    WalkAged(root, tally);
+                }
+            }
+        }
+
+        var outcome = new MaintenanceCleanResult(DateTime.Now, tally.Files, tally.Directories, tally.Bytes, tally.Errors);
+        return new MaintenanceAgedCleanResult(
+            tally.Files,
+            tally.Directories,
+            tally.Bytes,
+            tally.KeptRecent,
+            outcome.ExpectedSkipCount,
+            outcome.HardErrorCount);
+    }
+
+    /// <summary>
+    /// What <see cref="CleanOlderThan"/> would remove with the same arguments, without touching
+    /// anything.
+    /// </summary>
+    public MaintenanceAgedScanResult AnalyzeOlderThan(
+        IEnumerable<MaintenanceCategory> categories,
+        TimeSpan age,
+        DateTime nowUtc,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(categories);
+
+        var kept = 0;
+        var targets = new List<MaintenanceTargetSnapshot>();
+        foreach (var definition in AgedDefinitions(categories))
+        {
+            var tally = new AgedTally(nowUtc - age, false, cancellationToken);
+            foreach (var root in definition.Roots.Where(Directory.Exists))
+            {
+                WalkAged(root, tally);
+            }
+
+            kept += tally.KeptRecent;
+            var errors = definition.UnavailableReason is { } reason
+                ? new[] { new MaintenanceScanError(definition.DisplayLocation, reason) }
+                : tally.Errors.Select(error => new MaintenanceScanError(error.Location, error.Error)).ToArray();
+            targets.Add(new MaintenanceTargetSnapshot(
+                definition.Category,
+                definition.DisplayName,
+                definition.DisplayLocation,
+                tally.Bytes,
+                tally.Files,
+                tally.Directories,
+                definition.UnavailableReason is null,
+                errors));
+        }
+
+        return new MaintenanceAgedScanResult(DateTime.Now, targets, kept);
+    }
+
+    private IEnumerable<TargetDefinition> AgedDefinitions(IEnumerable<MaintenanceCategory> categories)
+    {
+        var selected = categories.ToHashSet();
+        return GetDefinitions().Where(definition => selected.Contains(definition.Category));
+    }
+
+    /// <summary>
+    /// Walks one folder: files older than the cut-off are counted, and deleted when cleaning;
+    /// newer ones are kept. A subfolder goes once it is left empty, if it was older too. Reparse
+    /// points are neither entered nor removed. Returns whether the folder is left empty.
+    /// </summary>
+    private static bool WalkAged(string directory, AgedTally tally)
+    {
+        string[] entries;
+        try
+        {
+            entries = Directory.GetFileSystemEntries(directory);
+        }
+        catch (Exception exception)
+        {
+            tally.Errors.Add(new MaintenanceCleanError(directory, Describe(exception), ClassifyCleanError(exception)));
+            return false;
+        }
+
+        var empty = true;
+        foreach (var entry in entries)
+        {
+            tally.Token.ThrowIfCancellationRequested();
+            try
+            {
+                var attributes = File.GetAttributes(entry);
+                if ((attributes & FileAttributes.Directory) != 0)
+                {
+                    // Read before the walk, which changes it as entries go.
+                    var written = Directory.GetLastWriteTimeUtc(entry);
+                    if ((attributes & FileAttributes.ReparsePoint) != 0 || !WalkAged(entry, tally) || written >= tally.CutoffUtc)
+                    {
+                        empty = false;
+                        continue;
+                    }
+
+                    if (tally.Delete)
+                    {
+                        Directory.Delete(entry, false);
+                    }
+
+                    tally.Directories++;
+                    continue;
+                }
+
+                var file = new FileInfo(entry);
+                if (file.LastWriteTimeUtc >= tally.CutoffUtc)
+                {
+                    tally.KeptRecent++;
+                    empty = false;
+                    continue;
+                }
+
+                var length = file.Length;
+                if (tally.Delete)
+                {
+                    file.Delete();
+                }
+
+                tally.Files++;
+                tally.Bytes += length;
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                empty = false;
+                tally.Errors.Add(new MaintenanceCleanError(entry, Describe(exception), ClassifyCleanError(exception)));
+            }
+        }
+
+        return empty;
+    }
+
+    private sealed class AgedTally(DateTime cutoffUtc, bool delete, CancellationToken token)
+    {
+        public readonly DateTime CutoffUtc = cutoffUtc;
+        public readonly bool Delete = delete;
+        public readonly CancellationToken Token = token;
+        public readonly List<MaintenanceCleanError> Errors = new();
+        public int Files;
+        public int Directories;
+        public int KeptRecent;
+        public long Bytes;
+    }
+
     private MaintenanceTargetSnapshot AnalyzeTarget(
         TargetDefinition definition,
         CancellationToken cancellationToken)

@@ -10,6 +10,7 @@ public sealed class RgbAudioFrame
     /// </summary>
     public static readonly RgbAudioFrame Silent = new(0, 0, 0, 0, 0, 10, new double[16]);
     public const int BandCount = 16;
+    public const int Bands = BandCount;
 
     public RgbAudioFrame(double level, double bass, double mid, double treble, double beat,
         double secondsSinceBeat, IReadOnlyList<double> spectrum)

@@ -6,7 +6,7 @@ namespace Sentinel.Core.Rgb
     /// <summary>
     /// Other covers any service state that is neither stopped nor running.
     /// </summary>
-    public enum RgbServiceState { NotFound, Stopped, Running, Other }
+    public enum RgbServiceState { NotFound, Stopped, Running, Other, Unavailable = NotFound }
 
     /// <summary>
     /// Finds and stops processes and services that compete for lighting devices.

@@ -110,7 +110,7 @@ public sealed class RgbEngineSupervisor : IDisposable
                 if (enabled && Desired)
                     guard.Sweep();
                 else if (!enabled)
-                    guard.Release(forever: true);
+                    guard.Release(waitForServices: true);
             });
         }
 
@@ -318,13 +318,13 @@ public sealed class RgbEngineSupervisor : IDisposable
     {
         PawnIoAvailabilityInfo pawnIo = _availability.CheckAvailability();
         return new RgbEngineStatus(
-            ServerReachable: _engine.IsServerReachable(_host, _port),
-            StartedByThisInstance: _engine.StartedByThisInstance,
+            Reachable: _engine.IsServerReachable(_host, _port),
+            Running: _engine.StartedByThisInstance,
             PawnIoAvailable: pawnIo.Status == PawnIoAvailabilityStatus.Available,
-            LastDriverMessage: _lastDriverMessage,
-            LastEngineError: _lastEngineError,
+            PawnIoMessage: _lastDriverMessage,
+            Error: _lastEngineError,
             Busy: Volatile.Read(ref _busy) == 1,
-            ConflictSeizureEnabled: Exclusive,
+            ExclusiveControl: Exclusive,
             PausedApps: _conflicts?.PausedApps);
     }
 
@@ -388,9 +388,9 @@ public sealed class RgbEngineSupervisor : IDisposable
         _cts.Dispose();
         try
         {
-            // Dispose releases paused apps temporarily (forever: false), unlike turning
+            // Dispose releases paused apps without waiting for their services, unlike turning
             // exclusivity off.
-            _conflicts?.Release(forever: false);
+            _conflicts?.Release(waitForServices: false);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

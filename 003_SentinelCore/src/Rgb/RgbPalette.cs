@@ -7,7 +7,7 @@ public static class RgbPalette
     /// first: four colours at 0.9 → 60% of the way from colours[3] to colours[0]. When not looping,
     /// position 1 returns the last colour exactly.
     /// </summary>
-    public static RgbColor Sample(IReadOnlyList<RgbColor> colors, double position, bool loop)
+    public static RgbColor Sample(IReadOnlyList<RgbColor> colors, double position, bool wrap)
     {
         if (colors.Count == 0)
         {
@@ -19,7 +19,7 @@ public static class RgbPalette
             return colors[0];
         }
 
-        if (loop)
+        if (wrap)
         {
             position -= Math.Floor(position);
             var scaled = position * colors.Count;

@@ -5,9 +5,10 @@ namespace Sentinel.Core.Rgb
     public enum RgbEffectCategory { Basic, Animated, Ambient, System, Audio }
 
     /// <summary>
-    /// What lighting does while a game runs.
+    /// What lighting does while a game runs. None (stored as Resume) is the default, no policy
+    /// chosen: effects pause during the game and resume after it. Ambient is KeepRunning.
     /// </summary>
-    public enum RgbGamePolicy { Freeze, KeepRunning, SwitchProfile, TurnOff }
+    public enum RgbGamePolicy { Freeze, KeepRunning, SwitchProfile, TurnOff, None, Ambient = KeepRunning, Resume = None }
 
     /// <summary>
     /// HottestTemperature follows whichever temperature reading is highest.
@@ -22,5 +23,5 @@ namespace Sentinel.Core.Rgb
         HottestTemperature
     }
 
-    public enum RgbAudioSource { All, Bass, Mid, Treble }
+    public enum RgbAudioSource { All, Bass, Mid, Treble, Level = All }
 }

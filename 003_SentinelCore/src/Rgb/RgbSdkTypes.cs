@@ -40,7 +40,8 @@ namespace Sentinel.Core.Rgb
 
     /// <summary>
     /// Unmanaged leaves the device alone; Hardware uses firmware effects and Software sets colours
-    /// from this program.
+    /// from this program. Inherit and Effect are the other names the profile code gives the first
+    /// and the last.
     /// </summary>
-    public enum RgbDriveMode { Unmanaged, Off, Hardware, Software }
+    public enum RgbDriveMode { Unmanaged, Off, Hardware, Software, Inherit = Unmanaged, Effect = Software }
 }
