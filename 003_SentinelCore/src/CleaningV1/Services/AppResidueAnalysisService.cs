@@ -90,11 +90,12 @@ public sealed class AppResidueAnalysisService : IAppResidueAnalysisService
         try
         {
             var names = new List<string>();
-            foreach (var hive in new[] { Registry.LocalMachine, Registry.CurrentUser })
+            foreach (var hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
             {
+                using var root = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
                 foreach (var path in UninstallKeys)
                 {
-                    using var uninstall = hive.OpenSubKey(path);
+                    using var uninstall = root.OpenSubKey(path);
                     foreach (var entry in uninstall?.GetSubKeyNames() ?? [])
                     {
                         using var program = uninstall!.OpenSubKey(entry);
@@ -113,7 +114,7 @@ public sealed class AppResidueAnalysisService : IAppResidueAnalysisService
 
             return names;
         }
-        catch (Exception exception) when (exception is PlatformNotSupportedException or TypeInitializationException or IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception exception) when (exception is PlatformNotSupportedException or IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
             return null;
         }
