@@ -8,7 +8,7 @@ namespace Sentinel.Core.Ipc;
 /// Routes the controlled GameBoost preview and execute commands; parsing happens here, the service
 /// does the work.
 /// </summary>
-public sealed class ControlledGameBoostWriteIpcHandler
+public sealed class ControlledGameBoostWriteIpcHandler : IIpcCommandHandler
 {
     private readonly ControlledGameBoostWriteTestService _service;
 

@@ -8,7 +8,7 @@ namespace Sentinel.Core.Ipc;
 /// Same request shape and validation as the controlled GameBoost handler, routed to the
 /// changed-value smoke service.
 /// </summary>
-public sealed class CpuChangedValueWriteSmokeIpcHandler
+public sealed class CpuChangedValueWriteSmokeIpcHandler : IIpcCommandHandler
 {
     private readonly CpuChangedValueWriteSmokeService _service;
 

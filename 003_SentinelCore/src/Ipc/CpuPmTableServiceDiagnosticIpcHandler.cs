@@ -5,7 +5,7 @@ namespace Sentinel.Core.Ipc;
 /// <summary>
 /// Serves two read commands; neither reads a payload.
 /// </summary>
-public sealed class CpuPmTableServiceDiagnosticIpcHandler
+public sealed class CpuPmTableServiceDiagnosticIpcHandler : IIpcCommandHandler
 {
     private readonly CpuPmTableServiceDiagnosticService _service;
 

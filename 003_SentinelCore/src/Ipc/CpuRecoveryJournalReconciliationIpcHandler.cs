@@ -5,7 +5,7 @@ namespace Sentinel.Core.Ipc;
 /// <summary>
 /// Takes no payload; each request triggers one reconciliation pass.
 /// </summary>
-public sealed class CpuRecoveryJournalReconciliationIpcHandler
+public sealed class CpuRecoveryJournalReconciliationIpcHandler : IIpcCommandHandler
 {
     private readonly CpuRecoveryJournalReconciliationService _service;
 

@@ -4,7 +4,7 @@ namespace Sentinel.Core.Ipc;
 /// Handles the two CPU same-value smoke commands: preview issues what execute later needs, and
 /// execute takes a challenge id plus a confirmation string.
 /// </summary>
-public sealed class CpuSameValueWriteSmokeIpcHandler
+public sealed class CpuSameValueWriteSmokeIpcHandler : IIpcCommandHandler
 {
     private readonly Sentinel.Core.GameMode.CpuSameValueWriteSmokeService _service;
 

@@ -7,7 +7,7 @@ namespace Sentinel.Core.Ipc;
 /// Validates driver admin payloads before passing them to DriverAdminService; any failure other
 /// than cancellation becomes a drivers_admin_failed response.
 /// </summary>
-public sealed class DriverAdminIpcHandler
+public sealed class DriverAdminIpcHandler : IIpcCommandHandler
 {
     /// <summary>
     /// Upper bound on text fields read through TryReadText.

@@ -7,7 +7,7 @@ namespace Sentinel.Core.Ipc;
 /// <summary>
 /// Gère les commandes "gpu-load-probe.*" pour démarrer, interroger et arrêter une charge GPU.
 /// </summary>
-public sealed class GpuLoadGeneratorProbeIpcHandler
+public sealed class GpuLoadGeneratorProbeIpcHandler : IIpcCommandHandler
 {
     private readonly IGpuLoadGenerator _generator;
     private readonly ISentinelRuntimeController _runtime;

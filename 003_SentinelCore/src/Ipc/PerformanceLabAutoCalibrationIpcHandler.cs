@@ -7,7 +7,7 @@ namespace Sentinel.Core.Ipc;
 /// <summary>
 /// Adapte le protocole JSON de l'interface en appels directs vers le moteur d'automatisation.
 /// </summary>
-public sealed class PerformanceLabAutoCalibrationIpcHandler
+public sealed class PerformanceLabAutoCalibrationIpcHandler : IIpcCommandHandler
 {
     private readonly PerformanceLabAutoCalibrationEngine _engine;
 

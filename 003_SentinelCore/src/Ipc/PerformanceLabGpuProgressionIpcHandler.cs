@@ -7,7 +7,7 @@ namespace Sentinel.Core.Ipc;
 /// <summary>
 /// Adapte le protocole JSON de l'interface en appels directs vers le moteur GPU.
 /// </summary>
-public sealed class PerformanceLabGpuProgressionIpcHandler
+public sealed class PerformanceLabGpuProgressionIpcHandler : IIpcCommandHandler
 {
     private readonly PerformanceLabGpuProgressionEngine _engine;
 
