@@ -8,7 +8,7 @@ var builder = Host.CreateApplicationBuilder(args);
 var nomeServico = builder.Configuration["Sentinel:NomeServicoWindows"] ?? "SentinelAgent";
 builder.Services.AddWindowsService(o => o.ServiceName = nomeServico);
 builder.Logging.AddProvider(new LogArquivoProvider());
-builder.Services.AdicionarSentinelCore(builder.Configuration, sessaoInterativa: false).AdicionarModulos();
+builder.Services.AdicionarSentinelCore(builder.Configuration, sessaoInterativa: false).AdicionarModulos().AdicionarMonitoramento();
 
 using var host = builder.Build();
 
