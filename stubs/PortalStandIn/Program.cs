@@ -21,6 +21,8 @@
 //   activations, telemetry, machines, metrics, events, acks, update-progress, auto-register,
 //   admin-logins, terms (refused with 422 without patrimony, employee.name or employee.email), returns, checkouts, keys.
 //
+// It also stands in for the licence server's verify route, which always refuses (403).
+//
 // Start: dotnet run --project stubs/PortalStandIn -- --urls http://127.0.0.1:5080
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
@@ -73,6 +75,8 @@ app.MapPost("/standin/{lista}", (string lista, JsonNode corpo) =>
 
 // Unsigned routes.
 app.MapGet("/health", () => Results.Json(new { status = "ok" }));
+// Stand-in for the licence server's verify route (SentinelLicenseApiClient): it always refuses.
+app.MapPost("/api/v1/sentinel/license/verify", () => Erro(403, "Licença recusada."));
 app.MapPost("/api/agent/activate", (JsonObject corpo, HttpRequest r) =>
 {
     Recebido("activations", r, corpo);
