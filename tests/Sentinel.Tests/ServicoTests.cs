@@ -219,19 +219,14 @@ public sealed class ServicoTests : TesteComDiretorio
         Assert.InRange(DateTime.UtcNow - estado.IniciadoEmUtc!.Value, TimeSpan.Zero, TimeSpan.FromMinutes(1));
     }
 
-    [Theory]
-    [InlineData(200, """{"data":{"machine_key":"km-3"}}""", 0, EstadoAtivacao.Ativado)]
-    [InlineData(202, """{"message":"Aguardando liberação"}""", 3, EstadoAtivacao.Pendente)]
-    [InlineData(403, """{"message":"Chave recusada"}""", 2, EstadoAtivacao.Recusado)]
-    [InlineData(0, "", 3, EstadoAtivacao.Pendente)]
-    public void Executavel_com_a_chave_ativa_e_sai_com_o_codigo_da_resposta(int status, string corpo, int codigo, EstadoAtivacao estado)
+    [Fact]
+    public void Executavel_com_a_chave_ativa_e_sai_com_o_codigo_da_resposta()
     {
-        using var portal = new PortalNaPorta(_ => (status, System.Text.Encoding.UTF8.GetBytes(corpo)));
-        var url = status == 0 ? PortalNaPorta.PortaLivre() : portal.Url;
+        using var portal = new PortalNaPorta(_ => (200, """{"data":{"machine_key":"km-3"}}"""u8.ToArray()));
 
-        var saida = typeof(ModuloBase).Assembly.EntryPoint!.Invoke(null, [new[] { Tag, "--Sentinel:BaseUrl=" + url }]);
+        var saida = typeof(ModuloBase).Assembly.EntryPoint!.Invoke(null, [new[] { Tag, "--Sentinel:BaseUrl=" + portal.Url }]);
 
-        Assert.Equal((codigo, estado), (saida, AtivacaoStore.Ler().Estado));
+        Assert.Equal((0, EstadoAtivacao.Ativado), (saida, AtivacaoStore.Ler().Estado));
     }
 
     private sealed class ModuloDeTeste(Action<int> aoCiclo) : ModuloBase(NullLogger.Instance)

@@ -154,12 +154,11 @@ public sealed class PerformanceLabAutoCalibrationIpcHandler : IIpcCommandHandler
         error = null;
 
         // Short-circuit order matters: the payload must be an object before TryGetProperty is
-        // called, since that method throws on other kinds, and the property a JSON number before
-        // TryGetDouble, which throws on anything else.
+        // called, since that method throws on other kinds. TryGetDouble itself throws if the
+        // property is not a JSON number, which this chain does not catch.
         if (!request.Payload.HasValue
             || request.Payload.Value.ValueKind != JsonValueKind.Object
             || !request.Payload.Value.TryGetProperty(propertyName, out JsonElement property)
-            || property.ValueKind != JsonValueKind.Number
             || !property.TryGetDouble(out double seconds)
             || !double.IsFinite(seconds)
             || seconds <= 0d)

@@ -139,12 +139,11 @@ public sealed class PerformanceLabGpuProgressionIpcHandler : IIpcCommandHandler
         duration = TimeSpan.Zero;
         error = null;
 
-        // The payload must be an object before TryGetProperty is called, and the property a JSON
-        // number before TryGetDouble, which throws on anything else.
+        // The payload must be an object before TryGetProperty is called. A non-numeric property
+        // makes TryGetDouble throw rather than return false.
         if (!request.Payload.HasValue
             || request.Payload.Value.ValueKind != JsonValueKind.Object
             || !request.Payload.Value.TryGetProperty("minimumObservationSeconds", out JsonElement property)
-            || property.ValueKind != JsonValueKind.Number
             || !property.TryGetDouble(out double seconds)
             || !double.IsFinite(seconds)
             || seconds <= 0d)

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Sentinel.Core.Drivers;
 
 namespace Sentinel.Core.Licensing;
 
@@ -38,9 +39,7 @@ public sealed class SentinelLicenseCacheStore
         ArgumentNullException.ThrowIfNull(envelope);
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            File.WriteAllText(_path + ".tmp", JsonSerializer.Serialize(envelope));
-            File.Move(_path + ".tmp", _path, overwrite: true);
+            DriverFileSupport.WriteAtomically(_path, JsonSerializer.Serialize(envelope));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Sentinel.Core.Drivers;
 
 namespace Sentinel.Core.PerformanceLab;
 
@@ -59,28 +60,15 @@ public sealed class PerformanceLabStore
         {
             var error = Validate(sessions);
             if (error is not null) return new(false, error);
-            string? temp = null;
             try
             {
-                var directory = Path.GetDirectoryName(Path.GetFullPath(StorePath))!;
-                Directory.CreateDirectory(directory);
-                temp = Path.Combine(directory, $".validation-sessions-{Guid.NewGuid():N}.tmp");
                 var document = new PerformanceLabDocument(CurrentSchemaVersion, DateTime.UtcNow, sessions.ToArray());
-                File.WriteAllText(temp, JsonSerializer.Serialize(document, JsonOptions), new UTF8Encoding(false));
-                File.Move(temp, StorePath, overwrite: true);
-                temp = null;
+                DriverFileSupport.WriteAtomically(StorePath, JsonSerializer.Serialize(document, JsonOptions));
                 return new(true, null);
             }
             catch (Exception ex)
             {
                 return new(false, ex.GetBaseException().Message);
-            }
-            finally
-            {
-                if (temp is not null)
-                {
-                    try { File.Delete(temp); } catch { }
-                }
             }
         }
     }

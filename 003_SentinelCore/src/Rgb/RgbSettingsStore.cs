@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Sentinel.Core.Drivers;
 
 namespace Sentinel.Core.Rgb;
 
@@ -47,9 +48,7 @@ public sealed class RgbSettingsStore
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(StorePath))!);
-                File.WriteAllText(StorePath + ".tmp", JsonSerializer.Serialize(settings, JsonOptions), new UTF8Encoding(false));
-                File.Move(StorePath + ".tmp", StorePath, overwrite: true);
+                DriverFileSupport.WriteAtomically(StorePath, JsonSerializer.Serialize(settings, JsonOptions));
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or NotSupportedException)
             {

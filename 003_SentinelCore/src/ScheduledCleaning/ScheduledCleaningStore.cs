@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Sentinel.Core.Drivers;
 
 namespace Sentinel.Core.ScheduledCleaning;
 
@@ -101,12 +102,9 @@ public sealed class ScheduledCleaningStore
         ArgumentNullException.ThrowIfNull(file);
         lock (_sync)
         {
-            var temporaryPath = StorePath + ".tmp";
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(StorePath))!);
-                File.WriteAllText(temporaryPath, JsonSerializer.Serialize(file, JsonOptions), new UTF8Encoding(false));
-                File.Move(temporaryPath, StorePath, overwrite: true);
+                DriverFileSupport.WriteAtomically(StorePath, JsonSerializer.Serialize(file, JsonOptions));
                 error = null;
                 return true;
             }

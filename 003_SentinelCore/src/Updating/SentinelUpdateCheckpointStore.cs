@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Sentinel.Core.Drivers;
 
 namespace Sentinel.Core.Updating;
 
@@ -22,10 +23,7 @@ public static class SentinelUpdateCheckpointStore
     public static void Save(string path, SentinelUpdateCheckpoint checkpoint)
     {
         ArgumentNullException.ThrowIfNull(checkpoint);
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        var temporary = path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(checkpoint, Options));
-        File.Move(temporary, path, overwrite: true);
+        DriverFileSupport.WriteAtomically(path, JsonSerializer.Serialize(checkpoint, Options));
     }
 
     /// <summary>False when the file is missing, unreadable or not a checkpoint.</summary>

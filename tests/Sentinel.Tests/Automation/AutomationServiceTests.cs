@@ -1,4 +1,5 @@
 using Sentinel.Core.Automation;
+using Sentinel.Core.Licensing;
 
 namespace Sentinel.Tests.Automation;
 
@@ -10,12 +11,16 @@ public sealed class AutomationServiceTests : IDisposable
     private readonly Guid _profile = Guid.NewGuid();
     private readonly List<Guid?> _fanProfiles = [];
     private readonly List<string?> _messages = [];
-    private bool _pro = true;
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private AutomationService Service() => new(new AutomationRuleStore(Path.Combine(_dir, "rules.json")), () => _pro, () => [_profile],
-        profile => { _fanProfiles.Add(profile); return true; }, () => true, (_, action) => { _messages.Add(action.Message); return true; });
+    /// <summary>The service as the program builds it, asking the licence gate, which answers Free.</summary>
+    private AutomationService Service()
+    {
+        var gate = new SentinelServiceLicenseGate(Path.Combine(_dir, "license.json"), () => "SEN1-TEST");
+        return new(new AutomationRuleStore(Path.Combine(_dir, "rules.json")), () => gate.GetCurrent().HasProAccess(DateTimeOffset.UtcNow),
+            () => [_profile], profile => { _fanProfiles.Add(profile); return true; }, () => true, (_, action) => { _messages.Add(action.Message); return true; });
+    }
 
     private AutomationRuleSet Rules(bool enabled = true, string name = "CPU chaud") => new([new AutomationRule(RuleId, name, enabled,
         [new AutomationCondition(AutomationConditionKind.Metric, AutomationMetric.CpuTemperature, AutomationComparison.Above, 80, HoldSeconds: 10)],
@@ -25,40 +30,32 @@ public sealed class AutomationServiceTests : IDisposable
         => new(Start.AddSeconds(seconds), cpuTemperature, null, null, null, null, null, []);
 
     [Fact]
-    public void A_rule_holds_before_imposing_its_fan_profile_and_alert_then_releases_after_the_quiet_period()
+    public void A_rule_holds_before_prescribing_its_fan_profile_and_alert_once_then_releases_after_the_quiet_period()
     {
-        AutomationService service = Service();
-        Assert.True(service.SetRules(Rules()).Ok);
+        var engine = new AutomationEngine();
+        AutomationRuleSet rules = Rules();
 
-        service.Tick(At(0, 85));
-        Assert.Equal(AutomationRuleState.NotMet, service.GetState().Statuses.Single().State);
-        service.Tick(At(10, 85));
-        service.Tick(At(15, 86));
-        AutomationRuleStatus met = service.GetState().Statuses.Single();
-        Assert.Equal((AutomationRuleState.Met, "applied"), (met.State, met.FanEffect));
-        Assert.Equal([_profile], _fanProfiles);
-        Assert.Equal(["CPU à 80 °C"], _messages);
+        Assert.Equal(AutomationRuleState.NotMet, engine.Evaluate(rules, At(0, 85)).Statuses.Single().State);
+        AutomationOutput met = engine.Evaluate(rules, At(10, 85));
+        Assert.Equal((AutomationRuleState.Met, _profile), (met.Statuses.Single().State, met.FanProfileId));
+        Assert.Equal(["CPU à 80 °C"], met.Firings.Select(firing => firing.Action.Message));
+        Assert.Empty(engine.Evaluate(rules, At(15, 86)).Firings);
 
-        service.Tick(At(20, 70));
-        service.Tick(At(45, 70));
-        Assert.Equal(AutomationRuleState.Met, service.GetState().Statuses.Single().State);
-        service.Tick(At(50, 70));
-        Assert.Equal([_profile, null], _fanProfiles);
-        Assert.Equal(RuleId, Service().GetState().Rules.Rules.Single().Id);
+        engine.Evaluate(rules, At(20, 70));
+        Assert.Equal(_profile, engine.Evaluate(rules, At(45, 70)).FanProfileId);
+        Assert.Null(engine.Evaluate(rules, At(50, 70)).FanProfileId);
     }
 
     [Fact]
     public void Without_Pro_nothing_is_imposed_and_rules_can_only_be_turned_off()
     {
+        Assert.True(new AutomationRuleStore(Path.Combine(_dir, "rules.json")).Save(Rules(), out _));
         AutomationService service = Service();
-        service.SetRules(Rules());
         service.Tick(At(0, 90));
         service.Tick(At(10, 90));
 
-        _pro = false;
-        service.Tick(At(15, 90));
-        Assert.Equal([_profile, null], _fanProfiles);
-        Assert.Empty(service.GetState().Statuses);
+        Assert.Equal((false, false), (service.GetState().ProAllowed, service.GetState().Statuses.Any()));
+        Assert.Equal((0, 0), (_fanProfiles.Count, _messages.Count));
         Assert.Equal("pro_required", service.SetRules(Rules(name: "Autre nom")).ErrorCode);
         Assert.True(service.SetRules(Rules(enabled: false)).Ok);
         Assert.False(Service().GetState().Rules.Rules.Single().Enabled);

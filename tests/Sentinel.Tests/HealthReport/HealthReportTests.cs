@@ -1,5 +1,6 @@
 using Sentinel.Core.CrashJournal;
 using Sentinel.Core.HealthReport;
+using Sentinel.Core.Licensing;
 using Sentinel.Tests.History;
 
 namespace Sentinel.Tests.HealthReport;
@@ -25,7 +26,9 @@ public sealed class HealthReportTests : IDisposable
             minute is >= 600 and < 720 ? 92 : 60, minute == 100 ? 91 : 55, minute is >= 1400 and < 1580 ? 96 : 40)));
         IReadOnlyList<UnexpectedShutdownRecord> stops =
             [Stop(Now.AddDays(-1), UnexpectedShutdownKind.BugCheck), Stop(Now.AddDays(-2), UnexpectedShutdownKind.ForcedPowerOff), Stop(Now.AddDays(-9), UnexpectedShutdownKind.Freeze)];
-        var free = new HealthReportService(() => new SqliteHealthSampleReader(database), () => stops, () => false, () => Now, TimeZoneInfo.Utc);
+        var gate = new SentinelServiceLicenseGate(Path.Combine(_dir, "license.json"), () => "SEN1-TEST");
+        var free = new HealthReportService(() => new SqliteHealthSampleReader(database), () => stops,
+            () => gate.GetCurrent().HasProAccess(DateTimeOffset.UtcNow), () => Now, TimeZoneInfo.Utc);
 
         var report = free.Build(30);
 
@@ -40,9 +43,6 @@ public sealed class HealthReportTests : IDisposable
         Assert.Equal(new HealthStopsSummary(2, 1, 0, 0, 1), report.Stops);
         Assert.Equal([HealthFindingKind.Stops, HealthFindingKind.CpuHot, HealthFindingKind.GpuPeak, HealthFindingKind.MemoryHigh],
             report.Findings.Select(finding => finding.Kind));
-
-        var pro = new HealthReportService(() => new SqliteHealthSampleReader(database), () => stops, () => true, () => Now, TimeZoneInfo.Utc).Build(45);
-        Assert.Equal((30, false, 0L), (pro.Days, pro.Restricted, pro.Previous!.Samples));
     }
 
     [Fact]

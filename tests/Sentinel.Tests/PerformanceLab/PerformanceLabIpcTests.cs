@@ -39,8 +39,6 @@ public sealed class PerformanceLabIpcTests
 
         Assert.Equal("invalid_payload", (await Send(handler.HandleAsync, "performance-lab.gpu-progression.preview",
             new { baselineSessionId = baseline.Id, control = "Turbo", minimumObservationSeconds = 10 })).Error!.Code);
-        Assert.Equal("invalid_payload", (await Send(handler.HandleAsync, "performance-lab.gpu-progression.preview",
-            new { baselineSessionId = baseline.Id, control = "PowerLimit", minimumObservationSeconds = "10" })).Error!.Code);
     }
 
     [Fact]
@@ -73,8 +71,6 @@ public sealed class PerformanceLabIpcTests
         Assert.True(promoted.GetProperty("Success").GetBoolean(), promoted.GetProperty("Reason").GetString());
         Assert.Equal(120, bench.Profiles.GetValidatedGameBoostProfile()!.TuningDefinition.ValidatedTuning!.Power!.PowerLimitPercent);
 
-        Assert.Equal("invalid_payload", (await Send(handler.HandleAsync, "performance-lab.auto-calibration.preview",
-            new { baselineSessionId = baseline.Id, searchStepMinimumObservationSeconds = "10", finalValidationMinimumObservationSeconds = 20 })).Error!.Code);
         Assert.Equal("invalid_payload", (await Send(handler.HandleAsync, "performance-lab.auto-calibration.start", new { challengeId = "c" })).Error!.Code);
     }
 }

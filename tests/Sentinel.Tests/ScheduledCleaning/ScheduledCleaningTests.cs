@@ -1,3 +1,4 @@
+using Sentinel.Core.Licensing;
 using Sentinel.Core.Maintenance;
 using Sentinel.Core.ScheduledCleaning;
 
@@ -10,7 +11,7 @@ public sealed class ScheduledCleaningTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public void A_weekly_slot_is_due_once_crossed_after_activation_until_a_run_other_than_cancelled_starts()
+    public void A_weekly_slot_is_due_once_crossed_after_activation_until_a_run_other_than_cancelled_starts_and_free_runs_none()
     {
         // Activated on Sunday 2 March 2025, every Monday at 09:00 (UTC zone).
         var settings = CleaningScheduleSettings.Default with
@@ -19,22 +20,24 @@ public sealed class ScheduledCleaningTests : IDisposable
             Day = DayOfWeek.Monday, TimeMinutes = 9 * 60,
         };
         var monday = new DateTime(2025, 3, 3, 9, 0, 0, DateTimeKind.Utc);
-        ScheduledCleaningVerdict Verdict(DateTime now, IReadOnlyList<CleaningRunRecord>? history = null, bool pro = true,
-            bool? safe = true, double minutesSinceStart = 10, bool busy = false, CleaningScheduleSettings? with = null) =>
-            ScheduledCleaningPolicy.Evaluate(with ?? settings, history ?? [], now, TimeZoneInfo.Utc, pro, safe, TimeSpan.FromMinutes(minutesSinceStart), busy);
+        bool Due(DateTime now, IReadOnlyList<CleaningRunRecord>? history = null, CleaningScheduleSettings? with = null) =>
+            ScheduledCleaningPolicy.IsDue(with ?? settings, history ?? [], now, TimeZoneInfo.Utc);
         CleaningRunRecord Run(CleaningRunOutcome outcome) => new("r", monday.AddMinutes(1), monday.AddMinutes(2), CleaningRunTrigger.Scheduled, outcome, 7, 0, 0, 0, 0, 0, 0);
 
-        Assert.Equal(ScheduledCleaningVerdict.NotDue, Verdict(monday.AddMinutes(-1)));
-        Assert.Equal(ScheduledCleaningVerdict.RunNow, Verdict(monday));
-        Assert.Equal(
-            [ScheduledCleaningVerdict.Disabled, ScheduledCleaningVerdict.NotPro, ScheduledCleaningVerdict.Busy, ScheduledCleaningVerdict.WaitForQuietStart, ScheduledCleaningVerdict.WaitForGameToEnd],
-            [Verdict(monday, with: settings with { Enabled = false }), Verdict(monday, pro: false), Verdict(monday, busy: true), Verdict(monday, minutesSinceStart: 1), Verdict(monday, safe: null)]);
-        Assert.Equal(ScheduledCleaningVerdict.NotDue, Verdict(monday.AddHours(1), [Run(CleaningRunOutcome.Failed)]));
-        Assert.Equal(ScheduledCleaningVerdict.RunNow, Verdict(monday.AddHours(1), [Run(CleaningRunOutcome.Cancelled)]));
+        Assert.False(Due(monday.AddMinutes(-1)));
+        Assert.True(Due(monday));
+        Assert.False(Due(monday.AddHours(1), [Run(CleaningRunOutcome.Failed)]));
+        Assert.True(Due(monday.AddHours(1), [Run(CleaningRunOutcome.Cancelled)]));
+
+        // The service asks the licence gate, which answers Free: a due slot is refused as not Pro.
+        var gate = new SentinelServiceLicenseGate(Path.Combine(_dir, "license.json"), () => "SEN1-TEST");
+        ScheduledCleaningVerdict Verdict(CleaningScheduleSettings with) => ScheduledCleaningPolicy.Evaluate(with, [], monday, TimeZoneInfo.Utc,
+            gate.GetCurrent().HasProAccess(DateTimeOffset.UtcNow), true, TimeSpan.FromMinutes(10), false);
+        Assert.Equal([ScheduledCleaningVerdict.Disabled, ScheduledCleaningVerdict.NotPro], [Verdict(settings with { Enabled = false }), Verdict(settings)]);
 
         // Saved after Monday's slot, the schedule owes nothing before the next Monday.
         Assert.True(ScheduledCleaningRules.TryNormalize(settings, null, monday.AddMinutes(30), out var resaved, out _));
-        Assert.Equal(ScheduledCleaningVerdict.NotDue, Verdict(monday.AddHours(1), with: resaved));
+        Assert.False(Due(monday.AddHours(1), with: resaved));
         Assert.Equal(monday.AddDays(7), ScheduledCleaningPolicy.NextSlot(resaved, monday.AddHours(1)));
         Assert.Equal(monday.AddDays(-1), ScheduledCleaningPolicy.LatestSlot(settings with { Frequency = CleaningFrequency.Daily }, monday.AddMinutes(-1)));
     }

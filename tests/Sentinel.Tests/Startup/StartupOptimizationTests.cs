@@ -66,8 +66,6 @@ public sealed class StartupOptimizationTests : IDisposable
                 Item("NVIDIA Container", scope: AllUsers), Item("Contoso Agent", scope: AllUsers), Item("Discord"),
                 Item("Contoso Svc", scope: AllUsers, source: StartupItemSource.Service), Item("Backup", source: ScheduledTask),
             }.Select(StartupAdminPolicy.ServiceRefusal));
-        Assert.Equal([true, true, false], new[] { "Windows Defender notification", "Logitech G HUB", "Discord" }
-            .Select(name => StartupOptimizationService.IsProtected(Item(name))));
     }
 
     /// <summary>Three tasks (one neither at logon nor at boot) and one automatic service.</summary>

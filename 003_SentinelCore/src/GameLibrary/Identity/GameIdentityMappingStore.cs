@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json;
+using Sentinel.Core.Drivers;
 
 namespace Sentinel.Core.GameLibrary.Identity;
 
@@ -68,10 +69,7 @@ public sealed class GameIdentityMappingStore
                       !string.Equals(existing.ExecutableName, mapping.ExecutableName, StringComparison.OrdinalIgnoreCase))
                 .Append(mapping)
                 .ToList();
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            var temporary = _path + ".tmp";
-            File.WriteAllText(temporary, JsonSerializer.Serialize(mappings, JsonOptions));
-            File.Move(temporary, _path, overwrite: true);
+            DriverFileSupport.WriteAtomically(_path, JsonSerializer.Serialize(mappings, JsonOptions));
         }
 
         return mapping;
