@@ -12,13 +12,24 @@ using Monitoring;
 using Newtonsoft.Json;
 using Xunit;
 
+// The test classes share one settings file, and Mono makes its machine DPAPI key on the first
+// Protect without a lock: one class at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Belnevex.Tests
 {
     public class EngineTests
     {
+        /// <summary>
+        /// The portal login and no proxy, whatever another test class left in the shared settings file.
+        /// </summary>
         private static AppSettingsProvider Login(string username)
         {
-            return new AppSettingsProvider { PortalUsername = username, PortalPassword = "pw".ToSecureString() };
+            return new AppSettingsProvider
+            {
+                PortalUsername = username, PortalPassword = "pw".ToSecureString(),
+                UseWebProxy = false, ProxyUrl = null, ProxyAuthenticationRequired = false, ProxyUsername = null, ProxyPassword = null
+            };
         }
 
         [Fact]
