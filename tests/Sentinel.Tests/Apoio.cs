@@ -5,6 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Sentinel.Core;
 using Sentinel.Core.Api;
 using Sentinel.Core.Armazenamento;
+using Sentinel.Core.Coleta.Localizacao;
+using Sentinel.Core.Modelos;
 using Sentinel.Service;
 
 // Os stores gravam num diretório compartilhado apontado por variável de ambiente: um teste por vez.
@@ -41,6 +43,9 @@ public abstract class TesteComDiretorio : IDisposable
         var servicos = new ServiceCollection().AddLogging();
         servicos.AdicionarSentinelCore(config, sessaoInterativa: false).AdicionarModulos();
         servicos.AddSingleton<IIdentidadeMaquina>(new IdentidadeMaquina("PC-01", "SER123"));
+        // A impressão de rede lê o Wi-Fi por um tipo do Windows Runtime cujo finalizador encerra o processo fora
+        // do Windows, na primeira coleta de lixo: aqui a rede não tem gateway nem SSID.
+        servicos.AddSingleton<IImpressaoRedeColetor, RedeSemImpressao>();
         foreach (var nome in new[] { "sentinel", "sentinel-auth" })
         {
             servicos.AddHttpClient(nome).ConfigurePrimaryHttpMessageHandler(() => new PortalLocal(pedido =>
@@ -54,6 +59,11 @@ public abstract class TesteComDiretorio : IDisposable
 
     protected static HttpResponseMessage Resposta(int status, string corpo = "") =>
         new((HttpStatusCode)status) { Content = new StringContent(corpo, Encoding.UTF8, "application/json") };
+
+    private sealed class RedeSemImpressao : IImpressaoRedeColetor
+    {
+        public Task<ImpressaoRedeInfo> ColetarAsync(CancellationToken ct = default) => Task.FromResult(new ImpressaoRedeInfo());
+    }
 
     private sealed class PortalLocal(Func<HttpRequestMessage, HttpResponseMessage> responder) : HttpMessageHandler
     {

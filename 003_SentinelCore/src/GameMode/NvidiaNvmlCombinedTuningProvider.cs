@@ -231,3 +231,35 @@ public sealed class NvidiaNvmlCombinedTuningProvider : IGameBoostTuningProvider,
         }
     }
 }
+
+/// <summary>
+/// One candidate per GPU that NVML lists, with priority 200 so that a GPU NVML can write to is
+/// preferred over the read-only LibreHardwareMonitor provider (100). Without NVML the discovery
+/// throws, and the selection goes on with the other factories' candidates.
+/// </summary>
+public sealed class NvidiaNvmlCombinedTuningProviderFactory : IGameBoostTuningProviderFactory
+{
+    public string Name => "NVIDIA / NVML";
+
+    public IReadOnlyList<GameBoostTuningProviderCandidate> DiscoverCandidates() => WindowsNvidiaNvmlPowerLimitApi.Discover()
+        .Where(device => !string.IsNullOrWhiteSpace(device.Uuid))
+        .GroupBy(device => device.Uuid, StringComparer.OrdinalIgnoreCase).Select(group => group.First())
+        .OrderBy(device => device.Uuid, StringComparer.OrdinalIgnoreCase)
+        .Select(device => new GameBoostTuningProviderCandidate(device.Uuid, 200, () => Create(device.Uuid)))
+        .ToArray();
+
+    /// <summary>One NVML instance serves the power limit and the clock offsets; the provider disposes it.</summary>
+    private static IGameBoostTuningProvider Create(string deviceUuid)
+    {
+        var api = new WindowsNvidiaNvmlPowerLimitApi();
+        try
+        {
+            return new NvidiaNvmlCombinedTuningProvider(deviceUuid, api, api);
+        }
+        catch
+        {
+            api.Dispose();
+            throw;
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.NetworkInformation;
 using Sentinel.Core.Alerts;
 using Sentinel.Core.Diagnostics;
 using Sentinel.Core.GameMode;
@@ -64,6 +65,7 @@ public sealed class SentinelRuntime : ISentinelRuntimeController
     private DateTime? _nonCriticalUtc;
     private DateTime? _persistedUtc;
     private DateTime _lastPersistedSample = DateTime.MinValue;
+    private (long Received, long Sent, DateTime Utc)? _network;
 
     public SentinelRuntime(HardwareManager hardware, StorageMonitor storage, StartupMonitor startup, AlertEngine alerts,
         DiagnosticEngine diagnostics, GameModeManager gameMode, MonitoringHistory history, SqliteHistoryStore store)
@@ -112,11 +114,13 @@ public sealed class SentinelRuntime : ISentinelRuntimeController
                 .Select(volume => new DriveSnapshot(volume.RootPath, volume.Label ?? string.Empty, volume.TotalBytes!.Value / Gibibyte,
                     (volume.FreeBytes ?? 0) / Gibibyte, volume.UsedPercent ?? 0))
                 .ToArray();
-            // No memory or network reader exists beside the sensors: those values stay 0, which the
-            // diagnostic reports as unavailable.
+            // A memory or network reading that fails stays 0, which the diagnostic reports as unavailable.
+            var (totalMemoryGb, usedMemoryGb, memoryLoadPercent) = Read("Memory", ReadMemory, (0d, 0d, 0d));
+            var (download, upload) = Read("Network", () => ReadNetwork(now), (0d, 0d));
             var system = new SystemSnapshot(now.ToLocalTime(), hardware.CpuName ?? SystemSnapshot.Empty.CpuName, hardware.CpuLoadPercent,
                 hardware.CpuTemperature.Value, hardware.CpuFrequencyMhz, hardware.GpuName ?? SystemSnapshot.Empty.GpuName, hardware.GpuLoadPercent,
-                hardware.GpuFrequencyMhz, hardware.GpuTemperature.Value, hardware.GpuMemoryUsedMb, hardware.GpuMemoryTotalMb, 0, 0, 0, 0, 0, drives)
+                hardware.GpuFrequencyMhz, hardware.GpuTemperature.Value, hardware.GpuMemoryUsedMb, hardware.GpuMemoryTotalMb,
+                totalMemoryGb, usedMemoryGb, memoryLoadPercent, download, upload, drives)
             {
                 CpuPowerWatts = hardware.CpuPowerWatts,
                 GpuPowerWatts = hardware.GpuPowerWatts,
@@ -179,6 +183,39 @@ public sealed class SentinelRuntime : ISentinelRuntimeController
         foreach (var alert in alerts)
             _store.SaveAlert(alert);
         return true;
+    }
+
+    /// <summary>
+    /// The machine's memory as the .NET runtime measures it, on Windows and elsewhere. The runtime takes
+    /// the memory load at each garbage collection, so a generation-0 collection first makes it current.
+    /// </summary>
+    private static (double TotalGb, double UsedGb, double LoadPercent) ReadMemory()
+    {
+        GC.Collect(0);
+        var memory = GC.GetGCMemoryInfo();
+        return (memory.TotalAvailableMemoryBytes / Gibibyte, memory.MemoryLoadBytes / Gibibyte,
+            100d * memory.MemoryLoadBytes / memory.TotalAvailableMemoryBytes);
+    }
+
+    /// <summary>
+    /// Bytes per second received and sent by the active interfaces other than loopback since the
+    /// previous cycle; the first cycle has no earlier read and gives 0.
+    /// </summary>
+    private (double Download, double Upload) ReadNetwork(DateTime nowUtc)
+    {
+        var statistics = NetworkInterface.GetAllNetworkInterfaces()
+            .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up && adapter.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+            .Select(adapter => adapter.GetIPv4Statistics())
+            .ToArray();
+        long received = statistics.Sum(item => item.BytesReceived), sent = statistics.Sum(item => item.BytesSent);
+        var previous = _network;
+        _network = (received, sent, nowUtc);
+        if (previous is not { } last || nowUtc <= last.Utc)
+            return (0, 0);
+
+        // An interface that goes down between two reads lowers the totals: that cycle reads 0.
+        var seconds = (nowUtc - last.Utc).TotalSeconds;
+        return (Math.Max(0, received - last.Received) / seconds, Math.Max(0, sent - last.Sent) / seconds);
     }
 
     /// <summary>

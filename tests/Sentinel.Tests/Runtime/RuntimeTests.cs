@@ -49,6 +49,7 @@ public sealed class RuntimeTests : IDisposable
         SentinelAlert hot = Assert.Single(first.ActiveAlerts, alert => alert.Type == AlertType.CpuTemperature);
         Assert.Equal(AlertSeverity.Critical, hot.Severity);
         Assert.Contains(first.Processes, process => process.ProcessId == Environment.ProcessId);
+        Assert.True(first.System is { TotalMemoryGb: > 0, UsedMemoryGb: > 0, MemoryLoadPercent: > 0 and < 100 });
 
         // Two seconds later: sensors only, the sample kept in memory until the minute's flush.
         SentinelRuntimeSnapshot second = runtime.Collect(start.AddSeconds(2));

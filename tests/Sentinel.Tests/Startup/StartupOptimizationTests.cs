@@ -36,6 +36,19 @@ public sealed class StartupOptimizationTests : IDisposable
     }
 
     [Fact]
+    public void A_running_entry_without_a_log_line_is_measured_from_its_process()
+    {
+        var sources = new Sources(Environment.ProcessPath!);
+
+        var scan = new StartupMonitor(includeTasksAndServices: true, sources, sources).ReadSnapshot();
+
+        StartupItem running = scan.Items.Single(item => item.Name == "Discord Update");
+        Assert.True(running.ImpactCpuMilliseconds > 0);
+        Assert.Equal(StartupImpactPolicy.Classify(running.ImpactCpuMilliseconds!.Value, running.ImpactDiskBytes!.Value), running.ImpactLevel);
+        Assert.Equal(StartupImpactLevel.Unknown, scan.Items.Single(item => item.Name == "Nightly Backup").ImpactLevel);
+    }
+
+    [Fact]
     public void Optional_heavy_apps_are_recommended_and_machine_entries_are_offered_through_the_service()
     {
         StartupItem[] items =

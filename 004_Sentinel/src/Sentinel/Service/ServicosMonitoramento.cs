@@ -57,12 +57,13 @@ public static class ServicosMonitoramento
         servicos.AddSingleton<SqliteHistoryStore>();
         servicos.AddSingleton<ISentinelRuntimeController, SentinelRuntime>();
 
-        // GameBoost: o provedor da CPU (PawnIO) e o da GPU, combinados quando os dois existem.
+        // GameBoost: o provedor da CPU (PawnIO) e o da GPU (NVML, que escreve, antes do LibreHardwareMonitor, só leitura),
+        // combinados quando os dois existem.
         servicos.AddSingleton<SentinelProfileService>();
         servicos.AddSingleton(_ =>
         {
             var cpu = GameBoostTuningProviderDiscovery.Select([new PawnIoAmdCpuTuningProviderFactory()]);
-            var gpu = GameBoostTuningProviderDiscovery.Select([new NvidiaLibreHardwareMonitorTuningProviderFactory()]);
+            var gpu = GameBoostTuningProviderDiscovery.Select([new NvidiaNvmlCombinedTuningProviderFactory(), new NvidiaLibreHardwareMonitorTuningProviderFactory()]);
             return gpu.IsHardwareProvider
                 ? new CombinedGpuCpuTuningProvider(gpu.Provider, cpu.IsHardwareProvider ? cpu.Provider : null)
                 : cpu.Provider;
