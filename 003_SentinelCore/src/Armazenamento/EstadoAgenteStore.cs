@@ -1,3 +1,4 @@
+using Sentinel.Core.Api;
 using Sentinel.Core.Modelos;
 
 namespace Sentinel.Core.Armazenamento;
@@ -40,6 +41,22 @@ public sealed class EstadoAgente
     public int EnviosComSucesso { get; set; }
 
     public int EnviosComFalha { get; set; }
+
+    /// <summary>Conta um envio de telemetria: o sucesso guarda o instante e limpa o erro, a falha guarda a mensagem.</summary>
+    public void RegistrarEnvio(ResultadoApi resultado)
+    {
+        if (resultado.Sucesso)
+        {
+            UltimoEnvioUtc = DateTime.UtcNow;
+            UltimoErroEnvio = null;
+            EnviosComSucesso++;
+        }
+        else
+        {
+            UltimoErroEnvio = resultado.Mensagem;
+            EnviosComFalha++;
+        }
+    }
 
     /// <summary>
     /// Quando o agente enviou o lote de eventos de segurança mais recente (independente do

@@ -101,17 +101,7 @@ public sealed class SincronizacaoManual
                 estado.UltimaSeguranca = payload.Seguranca;
                 estado.UltimaLocalizacao = payload.Localizacao;
                 estado.UltimosDiscos = payload.Discos;
-                if (resultado.Sucesso)
-                {
-                    estado.UltimoEnvioUtc = DateTime.UtcNow;
-                    estado.UltimoErroEnvio = null;
-                    estado.EnviosComSucesso++;
-                }
-                else
-                {
-                    estado.UltimoErroEnvio = resultado.Mensagem;
-                    estado.EnviosComFalha++;
-                }
+                estado.RegistrarEnvio(resultado);
             });
 
             relogio.Stop();

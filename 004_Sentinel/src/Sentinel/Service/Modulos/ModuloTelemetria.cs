@@ -47,17 +47,7 @@ public sealed class ModuloTelemetria : ModuloBase
         EstadoAgenteStore.Atualizar(e =>
         {
             e.UltimasMetricas = metricas;
-            if (resultado.Sucesso)
-            {
-                e.UltimoEnvioUtc = DateTime.UtcNow;
-                e.UltimoErroEnvio = null;
-                e.EnviosComSucesso++;
-            }
-            else
-            {
-                e.UltimoErroEnvio = resultado.Mensagem;
-                e.EnviosComFalha++;
-            }
+            e.RegistrarEnvio(resultado);
         });
         if (!resultado.Sucesso)
         {
