@@ -27,6 +27,8 @@ public sealed class IconeBandeja : IDisposable
     /// when nothing is pending, so a version that comes back is announced again.
     /// </summary>
     private string? _versaoNotificada;
+    /// <summary>True while the last balloon shown is the new-version one.</summary>
+    private bool _balaoAtualizacao;
     private bool _descartado;
 
     public event Action? PainelSolicitado;
@@ -67,8 +69,8 @@ public sealed class IconeBandeja : IDisposable
         _icone.ContextMenuStrip = menu;
         AtualizarMenu();
         // Every balloon raises this event, including toggle and Notificar messages. The update
-        // runs only while a version is pending.
-        _icone.BalloonTipClicked += (_, _) => { if (_versaoNotificada is not null) AtualizarAgora(); };
+        // runs only from the new-version balloon while a version is pending.
+        _icone.BalloonTipClicked += (_, _) => { if (_versaoNotificada is not null && _balaoAtualizacao) AtualizarAgora(); };
 
         _timerAtualizacao.Tick += (_, _) => VerificarAtualizacaoPendente();
         _timerAtualizacao.Start();
@@ -99,6 +101,7 @@ public sealed class IconeBandeja : IDisposable
                 AgendarReabertura();
                 return;
             }
+            _balaoAtualizacao = true;
             _icone.ShowBalloonTip(
                 15000,
                 "Atualização do Sentinel",
@@ -143,6 +146,7 @@ public sealed class IconeBandeja : IDisposable
     /// <summary>Aplica a atualização a pedido e reabre o Sentinel depois da instalação.</summary>
     private void AtualizarAgora()
     {
+        _balaoAtualizacao = false;
         // If the request fails, no reopen is launched.
         if (!AtualizacaoAgoraStore.Solicitar())
         {
@@ -227,6 +231,7 @@ public sealed class IconeBandeja : IDisposable
         // Turning sharing off also clears stored location data.
         if (!consentimento.Ativo) LocalizacaoStore.Limpar();
         AtualizarMenu();
+        _balaoAtualizacao = false;
         _icone.ShowBalloonTip(
             3000,
             "Sentinel",
@@ -246,8 +251,11 @@ public sealed class IconeBandeja : IDisposable
         AtualizarMenu();
     }
 
-    public void Notificar(string titulo, string mensagem) =>
+    public void Notificar(string titulo, string mensagem)
+    {
+        _balaoAtualizacao = false;
         _icone.ShowBalloonTip(4000, titulo, mensagem, ToolTipIcon.Info);
+    }
 
     public void Dispose()
     {
