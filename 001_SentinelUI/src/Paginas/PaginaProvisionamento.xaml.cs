@@ -41,7 +41,15 @@ public partial class PaginaProvisionamento : UserControl, IPaginaAtualizavel
         _timerResultado = new DispatcherTimer { Interval = System.TimeSpan.FromSeconds(2) };
         _timerResultado.Tick += (_, _) => VerificarResultado();
 
-        Loaded += (_, _) => CarregarEstado();
+        Loaded += (_, _) =>
+        {
+            CarregarEstado();
+            // Resumes polling if a request was still waiting when the page was unloaded.
+            if (_idAguardado is not null)
+            {
+                _timerResultado.Start();
+            }
+        };
         // Stops polling when the page leaves the visual tree.
         Unloaded += (_, _) => _timerResultado.Stop();
     }
