@@ -34,7 +34,7 @@ namespace App.Logging
             RetrievedJob = null;
             bool result = await Task.Run(() => TryRetrieveJob(jobId));
             OnFinished(result, RetrievedJob);
-            return true;
+            return result;
         }
         public delegate void JobRetrievedHandler(bool result, JobRecord newJob);
         public event JobRetrievedHandler Finished;
