@@ -110,6 +110,21 @@ namespace Belnevex.Tests
         }
 
         [Fact]
+        public void DispatchGoesOnPastACommandThatThrows()
+        {
+            var settings = Login("sentinel");
+            var web = new WebWrapper(settings, 5000);
+            var keepalive = new SentinelClient("http://127.0.0.1:9/", web, settings, 50);
+            var job = new RecordingJob();
+            var host = new RecordingJob();
+            var client = new SentinelClient2(keepalive, job, job, job, host, job, new RemoteLogSender("http://127.0.0.1:9/", web), new ConsoleLogger("", "", ""), "Service");
+
+            client.DispatchMessages(new List<JobCommand> { null, new JobCommand { Type = "Host", JobId = 7 } });
+
+            Assert.Equal(7, Assert.Single(host.Updates).JobId);
+        }
+
+        [Fact]
         public void KeepaliveWithoutLoginReportsMissingCredentials()
         {
             var settings = Login(null);

@@ -400,7 +400,8 @@ namespace App.Logging
         #region Events handlers
         /// <summary>
         /// Commands with an unknown Type are ignored. Any exception, including one from a null
-        /// sequence, ends the loop quietly, and the commands after it are not dispatched.
+        /// sequence, is logged through the log writer; a command that throws does not stop
+        /// the commands after it.
         /// </summary>
         public void DispatchMessages(IEnumerable<JobCommand> messages)
         {
@@ -408,28 +409,36 @@ namespace App.Logging
             {
                 foreach (var message in messages)
                 {
-                    switch (message.Type)
+                    try
                     {
-                        case nameof(SentinelStateType.Task):
-                            mTask.Update(message);
-                            break;
-                        case nameof(SentinelStateType.TcpScan):
-                            _tcpScan.Update(message);
-                            break;
-                        case nameof(SentinelStateType.SnmpScan):
-                            _snmpWalk.Update(message);
-                            break;
-                        case nameof(SentinelStateType.Host):
-                            mHost.Update(message);
-                            break;
-                        case nameof(SentinelStateType.PingReachability):
-                            _pingReachability.Update(message);
-                            break;
+                        switch (message.Type)
+                        {
+                            case nameof(SentinelStateType.Task):
+                                mTask.Update(message);
+                                break;
+                            case nameof(SentinelStateType.TcpScan):
+                                _tcpScan.Update(message);
+                                break;
+                            case nameof(SentinelStateType.SnmpScan):
+                                _snmpWalk.Update(message);
+                                break;
+                            case nameof(SentinelStateType.Host):
+                                mHost.Update(message);
+                                break;
+                            case nameof(SentinelStateType.PingReachability):
+                                _pingReachability.Update(message);
+                                break;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        _logWriter.LogError(ex.ToString());
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logWriter.LogError(ex.ToString());
             }
         }
         #endregion
