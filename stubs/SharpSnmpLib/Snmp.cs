@@ -140,6 +140,14 @@ namespace Lextm.SharpSnmpLib.Messaging
         }
     }
 
+    public sealed class SetRequestMessage : RequestMessage
+    {
+        public SetRequestMessage(int requestId, VersionCode version, OctetString community, IList<Variable> variables)
+            : base(version, variables)
+        {
+        }
+    }
+
     public sealed class ReportMessage : ISnmpMessage
     {
         public Scope Scope { get; private set; }

@@ -42,9 +42,9 @@ namespace App.Logging
 
             var generator = new NumberGenerator(Int32.MinValue, Int32.MaxValue);
 
-            // This sends a get-next, not a set, so it reads the variables following the given
+            // This sends a set, so it writes the given values to the given
             // OIDs.
-            var response = new GetNextRequestMessage(generator.NextId, version, new OctetString(community), variables).GetResponse(timeout, receiver);
+            var response = new SetRequestMessage(generator.NextId, version, new OctetString(community), variables).GetResponse(timeout, receiver);
             return response;
         }
 
