@@ -111,6 +111,7 @@ timeout)
             // replaced.
             if (!this.IsRunning)
             {
+                this.countdownEvent = new CountdownEvent(1);
                 this.ipAddresses = ipAddresses;
                 this.oids = 
 oids;
@@ -143,6 +144,10 @@ TaskScheduler.Default);
                 }
                 catch (OperationCanceledException)
                 {
+                }
+                finally
+                {
+                    this.countdownEvent.Signal();
                 }
                 // Completion is reported only through ResultReceived, because this async void
                 // method returns no task to await.
@@ -197,8 +202,10 @@ Dictionary<string, string>();
 oid);
                             // A miss is stored as a null value before the next OID is tried, so
                             // the group shows every OID that was attempted.
-                            hostResult.TargetOidTableResultList.
-Add(oid, value);
+                            if (!hostResult.TargetOidTableResultList.ContainsKey(oid) || value != null)
+                            {
+                                hostResult.TargetOidTableResultList[oid] = value;
+                            }
                             // The first non-null answer ends the group, and later OIDs in that
                             // group are not queried.
                             if (value != null)
