@@ -91,10 +91,13 @@ public sealed class AutenticadorAdminApi : IAutenticadorAdmin
                     MetodoAutenticacao.CredencialServidor, nome));
             }
 
-            // Any non-2xx status counts as a rejected credential. The server's "message" is shown
-            // when it is a JSON string, otherwise the status code is.
-            return ResultadoLoginServidor.Invalida(
-                LerTexto(raiz, "message") ?? $"Login recusado (HTTP {status}).");
+            // Only 401/403 count as a rejected credential; any other status is an operational
+            // error. The server's "message" is shown when it is a JSON string, otherwise the
+            // status code is.
+            string mensagem = LerTexto(raiz, "message") ?? $"Login recusado (HTTP {status}).";
+            return status is 401 or 403
+                ? ResultadoLoginServidor.Invalida(mensagem)
+                : ResultadoLoginServidor.Erro(mensagem);
         }
         catch (Exception ex) when (
             ex is HttpRequestException or TaskCanceledException or System.Net.Sockets.SocketException)
