@@ -93,7 +93,7 @@ public sealed class DeepScanCoordinator : IDeepScanCoordinator
             // Duplicate resolution
             if (options.IncludeDuplicates)
             {
-                errorTracker.Report(new DeepScanProgress { CurrentPhase = "Résolution des doublons", PercentComplete = null });
+                errorTracker.BeginPhase("Résolution des doublons");
 
                 DeepCleanDiagnosticLog.Log("Coordinator:Duplicates:start");
                 stopwatch.Restart();
@@ -139,7 +139,7 @@ public sealed class DeepScanCoordinator : IDeepScanCoordinator
             // App residue analysis
             if (options.IncludeAppResidue)
             {
-                errorTracker.Report(new DeepScanProgress { CurrentPhase = "Analyse des résidus d'applications", PercentComplete = null });
+                errorTracker.BeginPhase("Analyse des résidus d'applications");
 
                 DeepCleanDiagnosticLog.Log("Coordinator:AppResidue:start");
                 stopwatch.Restart();
@@ -187,7 +187,7 @@ public sealed class DeepScanCoordinator : IDeepScanCoordinator
             // Recycle Bin analysis
             if (options.IncludeRecycleBin)
             {
-                errorTracker.Report(new DeepScanProgress { CurrentPhase = "Analyse de la Corbeille", PercentComplete = null });
+                errorTracker.BeginPhase("Analyse de la Corbeille");
 
                 DeepCleanDiagnosticLog.Log("Coordinator:RecycleBin:start");
                 stopwatch.Restart();
@@ -216,7 +216,7 @@ public sealed class DeepScanCoordinator : IDeepScanCoordinator
             // Windows Leftovers analysis
             if (options.IncludeWindowsLeftovers)
             {
-                errorTracker.Report(new DeepScanProgress { CurrentPhase = "Analyse des restes Windows", PercentComplete = null });
+                errorTracker.BeginPhase("Analyse des restes Windows");
 
                 DeepCleanDiagnosticLog.Log("Coordinator:WindowsLeftovers:start");
                 stopwatch.Restart();
@@ -393,13 +393,14 @@ public sealed class DeepScanCoordinator : IDeepScanCoordinator
     }
 
     /// <summary>
-    /// Passes every report through and keeps the latest ErrorsEncountered so the summary can
-    /// include it. Reports may arrive from several threads; the count is simply whichever report
-    /// came last.
+    /// Passes every report through and keeps the latest ErrorsEncountered, added to the earlier
+    /// phases' total, so the summary can include it. Reports may arrive from several threads; the
+    /// count is simply whichever report came last.
     /// </summary>
     private sealed class ErrorTrackingProgress : IProgress<DeepScanProgress>
     {
         private readonly IProgress<DeepScanProgress>? _inner;
+        private int _earlierPhasesErrorCount;
 
         public int LastKnownErrorCount { get; private set; }
 
@@ -408,9 +409,18 @@ public sealed class DeepScanCoordinator : IDeepScanCoordinator
             _inner = inner;
         }
 
+        /// <summary>
+        /// Each phase's service counts its errors from zero, so the total so far is carried over.
+        /// </summary>
+        public void BeginPhase(string phase)
+        {
+            _earlierPhasesErrorCount = LastKnownErrorCount;
+            Report(new DeepScanProgress { CurrentPhase = phase, PercentComplete = null });
+        }
+
         public void Report(DeepScanProgress value)
         {
-            LastKnownErrorCount = value.ErrorsEncountered;
+            LastKnownErrorCount = _earlierPhasesErrorCount + value.ErrorsEncountered;
             _inner?.Report(value);
         }
     }
