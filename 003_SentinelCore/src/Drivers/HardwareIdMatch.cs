@@ -93,13 +93,19 @@ public static class HardwareIdMatch
         int best = -1;
         foreach (string id in supported)
             {
-            // Each id is trimmed and compared case-insensitively. The list index is the rank, so a
-            // smaller number means a more specific match.
-            int rank = IndexOf(variants, id.Trim());
-            // Keeps the lowest rank across all ids, so one weak match elsewhere cannot override a
-            // stronger one.
-            if (rank >= 0 && (best < 0 || rank < best))
-                best = rank;
+            // Each id is trimmed, its tokens are dropped as the device's are, and each spelling is
+            // compared case-insensitively. The list index is the rank, so a smaller number means a
+            // more specific match.
+            if (string.IsNullOrWhiteSpace(id))
+                continue;
+            foreach (string spelling in Variants(id))
+                {
+                int rank = IndexOf(variants, spelling);
+                // Keeps the lowest rank across all ids, so one weak match elsewhere cannot override a
+                // stronger one.
+                if (rank >= 0 && (best < 0 || rank < best))
+                    best = rank;
+                }
             }
 
         return best;

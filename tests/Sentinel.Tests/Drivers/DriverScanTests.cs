@@ -43,6 +43,13 @@ public sealed class DriverScanTests
     }
 
     [Fact]
+    public void A_package_id_carrying_a_subsystem_still_names_the_device()
+    {
+        var intel = Machine().Entries.Single(entry => entry.Vendor == "Intel");
+        Assert.Equal(CatalogApplicability.Applies, HardwareIdMatch.Assess(intel, [@"PCI\VEN_8086&DEV_15BC&SUBSYS_00008086"], null));
+    }
+
+    [Fact]
     public async Task The_scan_gathers_every_source_and_an_offer_outweighs_an_up_to_date_verdict()
     {
         var sources = new Sources();
