@@ -477,7 +477,7 @@ public sealed class NvidiaDriverSource(
         // "Nov 12, 2025" (sometimes behind a weekday prefix).
         var cleaned = text.Trim();
         var space = cleaned.IndexOf(' ');
-        if (space == 3)
+        if (space == 3 && space + 1 < cleaned.Length && !char.IsDigit(cleaned[space + 1]))
         {
             cleaned = cleaned[(space + 1)..];
         }
