@@ -197,13 +197,31 @@ public sealed class FirstRunRuntimeService : IAsyncDisposable
     }
 
     /// <summary>
-    /// Any exception thrown by the coordinator leaves the state at Running; only a returned result
-    /// moves it to a final state.
+    /// An exception thrown by the coordinator moves the state to Failed, or to Cancelled when
+    /// cancellation was requested; a returned result sets the final state from its status.
     /// </summary>
     private async Task RunWorkflowAsync(CancellationToken cancellationToken)
     {
         var progress = new InlineProgress(UpdateProgress);
-        var result = await _coordinator.RunAsync(progress, cancellationToken).ConfigureAwait(false);
+        FirstRunResult result;
+        try
+        {
+            result = await _coordinator.RunAsync(progress, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            var cancelled = ex is OperationCanceledException
+                && cancellationToken.IsCancellationRequested;
+            lock (_sync)
+            {
+                _error = cancelled ? null : ex.Message;
+                _runtimeState = cancelled
+                    ? FirstRunRuntimeState.Cancelled
+                    : FirstRunRuntimeState.Failed;
+                _updatedAtUtc = GetUtcNow();
+            }
+            return;
+        }
         var summary = Summarize(result);
         lock (_sync)
         {
