@@ -120,7 +120,9 @@ public sealed class PerformanceLabGpuProgressionEngine
 
             var existing = progressionLoad.Progressions.FirstOrDefault(progression =>
                 SameIdentity(progression, baseline.CreatedForHardwareFingerprint, baseline.CreatedForCapabilityFingerprint,
-                    baseline.ProviderName, baseline.Baseline.DeviceId, control));
+                    baseline.ProviderName, baseline.Baseline.DeviceId, control)
+                && progression.Status is PerformanceLabGpuProgressionStatus.Running
+                    or PerformanceLabGpuProgressionStatus.StoppedOnFailure);
             // Only Running and StoppedOnFailure block a new run. StoppedAtBound and Cancelled
             // entries for the same identity allow a new progression.
             if (existing is not null)
@@ -427,7 +429,8 @@ public sealed class PerformanceLabGpuProgressionEngine
                 // step is Failed. A stop caused by RecoveryRequired, a stop at the bound, or an
                 // earlier cancellation is returned unchanged.
                 if (state.Status == PerformanceLabGpuProgressionStatus.StoppedOnFailure
-                    && lastHistory?.Outcome == PerformanceLabGpuProgressionStepOutcome.Failed)
+                    && lastHistory?.Outcome == PerformanceLabGpuProgressionStepOutcome.Failed
+                    && state.Reason?.StartsWith("Annulation volontaire demandee mais restore non confirme", StringComparison.Ordinal) != true)
                 {
                     // A palier that already failed carries no pending restore obligation.
                     // Cancellation of such a terminal StoppedOnFailure only records the operator's intent.

@@ -37,6 +37,22 @@ public sealed class PerformanceLabIpcTests
         Assert.Equal(PerformanceLabGpuProgressionStatus.Cancelled, Status<PerformanceLabGpuProgressionStatus>(cancelled));
         Assert.Equal([105, 100, 110, 100], bench.Gpu.Writes);
 
+        // A new progression may start after the cancelled one; once its palier fails, a third is
+        // refused even though the cancelled entry comes first in the store.
+        var request = new { baselineSessionId = baseline.Id, control = "PowerLimit", minimumObservationSeconds = 10 };
+        preview = Payload(await Send(handler.HandleAsync, "performance-lab.gpu-progression.preview", request));
+        started = Payload(await Send(handler.HandleAsync, "performance-lab.gpu-progression.start", new
+        {
+            challengeId = preview.GetProperty("ChallengeId").GetString(),
+            confirmation = preview.GetProperty("ConfirmationText").GetString()
+        }));
+        Assert.True(started.GetProperty("Success").GetBoolean(), started.GetProperty("Reason").GetString());
+        bench.Events.Events.Add(new(bench.Now.AddSeconds(5), "System", "Display", 4101, "Warning", "Le pilote d'affichage a cesse de repondre."));
+        bench.Now += TimeSpan.FromSeconds(11);
+        polled = Payload(await Send(handler.HandleAsync, "performance-lab.gpu-progression.poll", new { progressionId = started.GetProperty("ProgressionId").GetString() }));
+        Assert.Equal(PerformanceLabGpuProgressionStatus.StoppedOnFailure, Status<PerformanceLabGpuProgressionStatus>(polled));
+        Assert.False(Payload(await Send(handler.HandleAsync, "performance-lab.gpu-progression.preview", request)).GetProperty("Success").GetBoolean());
+
         Assert.Equal("invalid_payload", (await Send(handler.HandleAsync, "performance-lab.gpu-progression.preview",
             new { baselineSessionId = baseline.Id, control = "Turbo", minimumObservationSeconds = 10 })).Error!.Code);
     }
