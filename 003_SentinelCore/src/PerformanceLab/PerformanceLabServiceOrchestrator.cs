@@ -610,7 +610,8 @@ public sealed class PerformanceLabServiceOrchestrator
 
     /// <summary>
     /// Without a live policy, a stored terminal or recovery session reports its own reason. A
-    /// session still in progress reports the fallback reason, with its stored stage.
+    /// session still in Testing is refused with the fallback reason; any other stage reports the
+    /// fallback reason, with its stored stage.
     /// </summary>
     private PerformanceLabOrchestrationResult FromStoredTerminalOrRefused(string sessionId, string fallbackReason)
     {
@@ -619,6 +620,8 @@ public sealed class PerformanceLabServiceOrchestrator
             return Refused(fallbackReason, sessionId: sessionId);
         if (session.IsTerminal || session.RequiresRecovery)
             return FromSession(session, session.Reason);
+        if (session.Stage == PerformanceLabValidationStage.Testing)
+            return Refused(fallbackReason, sessionId: session.Id);
         return FromSession(session, fallbackReason);
     }
 
