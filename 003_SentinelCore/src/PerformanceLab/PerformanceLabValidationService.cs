@@ -863,13 +863,24 @@ public sealed class PerformanceLabValidationService
             }
             // The hardware or profile changed while the candidate was live. The transaction is
             // ended before returning, so changed values never outlive an invalid binding. The
-            // session record itself is left in Testing.
+            // session record then stores the restore outcome.
             if (!TryValidateBoundProfile(session, out var profileReason))
             {
                 var ended = _tuningTransactions.EndSession();
+                var invalidated = session with
+                {
+                    UpdatedAtUtc = _utcNow().ToUniversalTime(),
+                    Stage = ended.Restored ? PerformanceLabValidationStage.Failed : PerformanceLabValidationStage.RecoveryRequired,
+                    RestoreConfirmed = ended.Restored,
+                    Reason = profileReason,
+                    Error = ended.Error
+                };
+                var invalidatedSaved = _store.Save(loaded.Sessions.Select(existing =>
+                        string.Equals(existing.Id, invalidated.Id, StringComparison.OrdinalIgnoreCase) ? invalidated : existing)
+                    .ToArray());
                 return Failure(ended.Restored
                     ? profileReason + " Restore exact confirme."
-                    : profileReason + " Restore non confirme.", ended.Error);
+                    : profileReason + " Restore non confirme.", ended.Error ?? (invalidatedSaved.Success ? null : invalidatedSaved.Error));
             }
 
             // The evidence window starts at AppliedAtUtc, which is the moment of the write, not at
