@@ -132,11 +132,14 @@ public sealed class LogArquivoProvider : ILoggerProvider
         // desligamento limpo (SessionClosed/PowerOff) o processo tem poucos segundos antes de morrer.
         _fila.CompleteAdding();
         // If the join times out, Dispose goes on anyway and lines still queued are lost.
-        _escritor.Join(TimeSpan.FromSeconds(3));
+        bool terminou = _escritor.Join(TimeSpan.FromSeconds(3));
 
-        // Disposing the queue while the writer may still be running after the 3 s timeout can make
-        // that thread throw.
-        _fila.Dispose();
+        // The queue is disposed only once the writer has finished; disposing it while the thread
+        // is still running after the 3 s timeout could make that thread throw.
+        if (terminou)
+        {
+            _fila.Dispose();
+        }
     }
 
     /// <summary>
