@@ -59,7 +59,8 @@ public static class OpenRgbLocator
             {
                 return IPGlobalProperties.GetIPGlobalProperties()
                     .GetActiveTcpListeners()
-                    .Any(endpoint => endpoint.Port == port && IPAddress.IsLoopback(endpoint.Address));
+                    .Any(endpoint => endpoint.Port == port && (IPAddress.IsLoopback(endpoint.Address)
+                        || endpoint.Address.Equals(IPAddress.Any) || endpoint.Address.Equals(IPAddress.IPv6Any)));
             }
 
             using var client = new TcpClient();

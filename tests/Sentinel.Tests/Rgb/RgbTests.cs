@@ -141,6 +141,21 @@ public sealed class RgbTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
+    public void A_server_listening_on_every_interface_is_reachable_on_loopback()
+    {
+        var listener = new TcpListener(IPAddress.Any, 0);
+        listener.Start();
+        try
+        {
+            Assert.True(OpenRgbLocator.IsServerReachable("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    [Fact]
     public void The_controller_drives_an_sdk_server_through_the_client()
     {
         using var server = new SdkServer();
