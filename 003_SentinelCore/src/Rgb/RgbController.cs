@@ -465,7 +465,7 @@ public sealed class RgbController : IDisposable
             {
                 // While disconnected, Tick retries only if a connection is wanted and 5 s have
                 // passed since the last attempt or loss.
-                if (_wantConnected && _utcNow() - _lastReconnectAttemptUtc >= ReconnectInterval) TryConnectLocked();
+                if (_wantConnected && _utcNow() - _lastReconnectAttemptUtc >= ReconnectInterval) { TryConnectLocked(); RaiseChangedLater(); }
                 return _state == RgbConnectionState.Connected ? IdleInterval : ReconnectInterval;
             }
 
