@@ -171,7 +171,7 @@ public sealed class ScheduledCleaningService
             try
             {
                 // A token already cancelled before the task starts also surfaces as Cancelled.
-                result = await Task.Run(() => _clean(categories, TimeSpan.FromDays(settings.MinimumAgeDays), started,
+                result = await Task.Run(() => _clean(categories, TimeSpan.FromDays(Math.Max(1, settings.MinimumAgeDays)), started,
                     cancellationToken), cancellationToken).ConfigureAwait(false);
             }
             catch (OperationCanceledException)

@@ -78,5 +78,11 @@ public sealed class ScheduledCleaningTests : IDisposable
         Assert.Equal(["new.tmp"], Directory.GetFileSystemEntries(user).Select(Path.GetFileName));
         Assert.Empty(Directory.GetFileSystemEntries(cache));
         Assert.Equal(record, service.Get().History.Single());
+
+        // A stored age of 0 days runs with the preview's one-day floor: the new file stays.
+        var store = new ScheduledCleaningStore(Path.Combine(_dir, "schedule.json"));
+        Assert.True(store.Save(store.Load() with { Settings = CleaningScheduleSettings.Default with { MinimumAgeDays = 0 } }, out _));
+        Assert.True((await service.RunAsync(CleaningRunTrigger.Manual)).Started);
+        Assert.True(File.Exists(Path.Combine(user, "new.tmp")));
     }
 }
