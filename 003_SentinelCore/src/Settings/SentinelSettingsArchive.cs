@@ -204,10 +204,12 @@ public static partial class SentinelSettingsArchive
                 return;
             }
 
-            // Keeps the first KeepUpdateBackups paths in descending ordinal order and deletes the
-            // rest. With five or fewer files, nothing is deleted.
+            // Keeps the first KeepUpdateBackups paths in descending order of their UTC stamp (the
+            // last 15 characters of the name) and deletes the rest. With five or fewer files,
+            // nothing is deleted.
             foreach (var path in Directory.GetFiles(layout.BackupsDirectory, "settings-before-update-*.zip")
-                         .OrderByDescending(static path => path, StringComparer.Ordinal)
+                         .OrderByDescending(static path => Path.GetFileNameWithoutExtension(path)[^15..], StringComparer.Ordinal)
+                         .ThenByDescending(static path => path, StringComparer.Ordinal)
                          .Skip(KeepUpdateBackups))
             {
                 File.Delete(path);
