@@ -48,6 +48,10 @@ public sealed class StartupActionService
         if (item.Source == StartupItemSource.ScheduledTask)
             return SetTaskEnabled(item, enabled);
 
+        if (item.Source == StartupItemSource.RegistryRunOnce && !enabled)
+            return new StartupActionResult(StartupActionStatus.Blocked,
+                "Les entrées RunOnce ne peuvent pas être désactivées via StartupApproved.");
+
         // Checked before writing so that no approval value is left behind for an entry that was
         // removed since the list was read.
         if (!SourceStillExists(item))
