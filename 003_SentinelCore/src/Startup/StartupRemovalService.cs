@@ -132,7 +132,7 @@ public sealed class StartupRemovalService
                 return new StartupRemovalResult(item.Name, StartupRemovalStatus.Failed, "échec : " + ex.GetBaseException().Message);
             }
         }
-        catch (UnauthorizedAccessException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
             return new StartupRemovalResult(item.Name, StartupRemovalStatus.RequiresAdministrator, "droits administrateur requis");
         }
@@ -246,7 +246,7 @@ public sealed class StartupRemovalService
                 return new StartupRemovalResult(item.Name, StartupRemovalStatus.Failed, "échec : " + ex.GetBaseException().Message);
             }
         }
-        catch (UnauthorizedAccessException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
             return new StartupRemovalResult(item.Name, StartupRemovalStatus.RequiresAdministrator, "droits administrateur requis");
         }
