@@ -100,7 +100,7 @@ public sealed class StartupRepairService
 
             return new StartupRepairResult(item.Name, StartupRepairStatus.Repaired, $"réparé vers {candidate}", original, repaired);
         }
-        catch (UnauthorizedAccessException)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException)
         {
             // Writing under LocalMachine without elevation lands here and is reported separately
             // from other failures.
@@ -121,8 +121,12 @@ public sealed class StartupRepairService
 
         var candidates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         AddDriveSwapCandidates(candidates, expectedFullPath, expectedFileName);
-        AddAppPathCandidates(candidates, expectedFileName);
-        AddUninstallCandidates(candidates, expectedFileName);
+        // A machine-wide entry only takes locations registered machine-wide.
+        var hives = item.Scope == StartupItemScope.CurrentUser
+            ? new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine }
+            : new[] { RegistryHive.LocalMachine };
+        AddAppPathCandidates(candidates, expectedFileName, hives);
+        AddUninstallCandidates(candidates, expectedFileName, hives);
 
         // All sources must pass the same final rule: the file exists and has the same file name as
         // the missing one.
@@ -156,9 +160,9 @@ public sealed class StartupRepairService
         catch { }
     }
 
-    private static void AddAppPathCandidates(ISet<string> candidates, string expectedFileName)
+    private static void AddAppPathCandidates(ISet<string> candidates, string expectedFileName, RegistryHive[] hives)
     {
-        foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
+        foreach (var hive in hives)
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
             try
@@ -176,9 +180,9 @@ public sealed class StartupRepairService
         }
     }
 
-    private static void AddUninstallCandidates(ISet<string> candidates, string expectedFileName)
+    private static void AddUninstallCandidates(ISet<string> candidates, string expectedFileName, RegistryHive[] hives)
     {
-        foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
+        foreach (var hive in hives)
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
             try
