@@ -238,8 +238,9 @@ public sealed class SentinelUpdateBootstrapperEngine
     /// Resumes an update that the bootstrapper process was interrupted in
     /// (process killed, machine rebooted, ...) from the last persisted
     /// checkpoint. Never re-runs work: a state with usable backups is rolled
-    /// back to the previous version; an interrupted-before-backup state is left
-    /// as-is (nothing to undo) and simply recorded as RolledBack.
+    /// back to the previous version; an interrupted-before-backup state keeps its
+    /// files as-is (nothing to undo), has a stopped service restarted, and is
+    /// recorded as RolledBack.
     /// </summary>
     public async Task<SentinelUpdateBootstrapperResult> RecoverAsync(
         SentinelUpdateCheckpoint checkpoint,
@@ -271,7 +272,10 @@ public sealed class SentinelUpdateBootstrapperEngine
             _log("Aucune sauvegarde exploitable trouvée : aucun fichier n'avait encore été touché — rien à restaurer.");
             // Recorded as RolledBack so the checkpoint turns terminal and later calls return
             // without action.
-            var recorded = Checkpoint(checkpoint, checkpointPath, SentinelUpdateCheckpointStatus.RolledBack, error: "Interrompue avant toute modification de fichiers (aucune sauvegarde) — reprise sûre sans action.");
+            var startError = RestartStoppedService(checkpoint);
+            var recorded = startError is null
+                ? Checkpoint(checkpoint, checkpointPath, SentinelUpdateCheckpointStatus.RolledBack, error: "Interrompue avant toute modification de fichiers (aucune sauvegarde) — reprise sûre sans action.")
+                : Checkpoint(checkpoint, checkpointPath, SentinelUpdateCheckpointStatus.Failed, error: "Redémarrage du service échoué : " + startError);
             Report(progress, SentinelUpdateBootstrapperStage.RolledBack, 100, "Aucune action nécessaire");
             return new SentinelUpdateBootstrapperResult(false, recorded.Status, recorded.Error);
         }
@@ -295,13 +299,16 @@ public sealed class SentinelUpdateBootstrapperEngine
         await Task.Yield();
 
         // Same backup check as RecoverAsync: a failure before BackedUp changed no file, so nothing
-        // is restored or restarted.
+        // is restored; a service stopped by this run is restarted.
         if (!(checkpoint.Status >= SentinelUpdateCheckpointStatus.BackedUp
             && Directory.Exists(checkpoint.BackupAppDir)
             && Directory.Exists(checkpoint.BackupServiceDir)))
         {
             _log("Aucune sauvegarde disponible — aucun fichier n'avait été modifié.");
-            var recorded = Checkpoint(checkpoint, checkpointPath, SentinelUpdateCheckpointStatus.RolledBack, error: reason);
+            var startError = RestartStoppedService(checkpoint);
+            var recorded = startError is null
+                ? Checkpoint(checkpoint, checkpointPath, SentinelUpdateCheckpointStatus.RolledBack, error: reason)
+                : Checkpoint(checkpoint, checkpointPath, SentinelUpdateCheckpointStatus.Failed, error: reason + " | Redémarrage du service échoué : " + startError);
             Report(progress, SentinelUpdateBootstrapperStage.RolledBack, 100, "Aucune action nécessaire");
             return new SentinelUpdateBootstrapperResult(false, recorded.Status, recorded.Error);
         }
@@ -366,6 +373,34 @@ public sealed class SentinelUpdateBootstrapperEngine
     private static void Report(IProgress<SentinelUpdateBootstrapperProgress>? progress, SentinelUpdateBootstrapperStage stage, int percentComplete, string message)
     {
         progress?.Report(new SentinelUpdateBootstrapperProgress(stage, percentComplete, message));
+    }
+
+    /// <summary>
+    /// Restarts the service when the checkpoint shows this run had stopped it.
+    /// Returns the start error message, or null when nothing failed.
+    /// </summary>
+    private string? RestartStoppedService(SentinelUpdateCheckpoint checkpoint)
+    {
+        if (checkpoint.Status < SentinelUpdateCheckpointStatus.ServicesStopped)
+        {
+            return null;
+        }
+
+        try
+        {
+            if (!_serviceController.IsRunning(checkpoint.ServiceName))
+            {
+                _log("Redémarrage du Service Windows arrêté…");
+                _serviceController.Start(checkpoint.ServiceName, TimeSpan.FromSeconds(30));
+            }
+
+            return null;
+        }
+        catch (Exception ex)
+        {
+            _log("Redémarrage du Service échoué : " + ex.Message);
+            return ex.Message;
+        }
     }
 
     /// <summary>

@@ -89,6 +89,19 @@ public sealed class UpdateTransportTests : IDisposable
         Assert.Equal(["stop Sentinel", "start Sentinel"], _host.Calls);
     }
 
+    [Fact]
+    public async Task An_update_interrupted_after_the_service_stop_restarts_the_service()
+    {
+        var (_, path) = Checkpoint(Path.Combine(_dir, "absent.zip"), SentinelUpdateCheckpointStatus.ServicesStopped, "ancienne version");
+        _host.Stop("Sentinel", TimeSpan.Zero);
+        _host.Calls.Clear();
+
+        var result = await Engine().RecoverAsync(Load(path), path);
+
+        Assert.Equal(SentinelUpdateCheckpointStatus.RolledBack, result.FinalStatus);
+        Assert.Equal(["start Sentinel"], _host.Calls);
+    }
+
     private static SentinelUpdateCheckpoint Load(string path) =>
         SentinelUpdateCheckpointStore.TryLoad(path, out var checkpoint) ? checkpoint! : throw new InvalidDataException(path);
 
