@@ -55,6 +55,11 @@ public static class SentinelUpdateDirectoryReplacer
             // identical files alone even if they are locked.
             if (!File.Exists(destination) || !SameContent(file, destination))
             {
+                if (File.Exists(destination))
+                {
+                    File.SetAttributes(destination, FileAttributes.Normal);
+                }
+
                 CopyFile(file, destination, policy);
             }
         }
