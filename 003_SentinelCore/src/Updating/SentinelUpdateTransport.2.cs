@@ -129,7 +129,10 @@ public sealed class SentinelUpdateTransport
         }
 
         Directory.CreateDirectory(stagingDirectory);
-        var safeVersion = manifest.Version;
+        var invalidNameChars = Path.GetInvalidFileNameChars();
+        var safeVersion = new string((manifest.Version ?? string.Empty)
+            .Select(c => invalidNameChars.Contains(c) || c == '/' || c == '\\' ? '_' : c)
+            .ToArray());
         var finalPath = Path.Combine(
             stagingDirectory,
             $"EldeVo-Sentinel-{safeVersion}{extension.ToLowerInvariant()}");
