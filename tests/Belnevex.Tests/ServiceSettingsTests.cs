@@ -52,6 +52,7 @@ namespace Belnevex.Tests
 
             Assert.Same(WebRequest.DefaultWebProxy, Methods.GetCurrentProxy(false, "http://127.0.0.1:3128", true, "proxy-user", password));
             Assert.Same(WebRequest.DefaultWebProxy, Methods.GetCurrentProxy(true, "http://bad url", false, null, password));
+            Assert.Same(WebRequest.DefaultWebProxy, Methods.GetCurrentProxy(true, "proxy.corp", false, null, password));
         }
     }
 }

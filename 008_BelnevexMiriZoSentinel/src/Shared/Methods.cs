@@ -46,7 +46,7 @@ namespace Belnevex.MiriZo.Sentinel.Shared
             var wpr = new WebProxy();
             // Without a flag or with a malformed URL, the system default proxy is returned and the
             // credentials are ignored.
-            if (useWebProxy && Uri.IsWellFormedUriString(proxyUrl, UriKind.RelativeOrAbsolute))
+            if (useWebProxy && Uri.IsWellFormedUriString(proxyUrl, UriKind.Absolute))
             {
                 wpr.Address = new System.Uri(proxyUrl);
                 // The logged-on user's credentials are the default, and they are replaced only
