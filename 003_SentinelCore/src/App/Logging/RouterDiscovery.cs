@@ -174,8 +174,6 @@ namespace App.Logging
                     return false;
                 }
 
-                // countEvent is never created in the code shown, so this stays false unless
-                // something else assigns it, and Start never returns early on its account.
                 return this.countEvent.CurrentCount > 0;
             }
         }
@@ -242,13 +240,13 @@ namespace App.Logging
         /// <param name="retryCount">A retry count of the probe.</param>
         public async void Start(IPAddress address, SnmpCredentials credentials, int jobId, int retryCount)
         {
-            // Depends on countEvent, which this class never sets, so overlapping calls are not
-            // actually rejected by this check.
+            // A call made while a probe is still counting down is ignored.
             if (IsRunning)
             {
                 return;
             }
 
+            this.countEvent = new CountdownEvent(1);
             this.IpAddress = address;
             this.Credentials = credentials;
             // A single router is probed per Start, which makes GetPendingCount compute against a
@@ -282,6 +280,10 @@ namespace App.Logging
             }
             catch (OperationCanceledException)
             {
+            }
+            finally
+            {
+                this.countEvent.Signal();
             }
 
             // Raised after both normal completion and cancellation. Any other exception from
