@@ -1,340 +1,322 @@
-using System.Text.Json;
-
 namespace Sentinel.Core.Startup;
 
-public sealed record StartupOptimizationHistoryEntry(
-    string EntryId,
-    string Name,
-    string Command,
-    string Location,
-    StartupItemSource Source,
-    StartupItemScope Scope,
-    DateTime DisabledAtUtc,
-    DateTime? RestoredAtUtc = null);
+/// <summary>Coût matériel estimé du démarrage, agrégé depuis la télémétrie mesurée.</summary>
+/// <param name="CpuMilliseconds">CPU cumulé et mesuré, en millisecondes.</param>
+/// <param name="DiskBytes">Octets disque lus et écrits cumulés.</param>
+/// <param name="MeasuredCount">Nombre d’éléments portant une mesure exploitable.</param>
+/// <param name="TotalCount">Nombre total d’éléments évalués, mesurés ou non.</param>
+public sealed record StartupCostEstimate(
+    double CpuMilliseconds,
+    long DiskBytes,
+    int MeasuredCount,
+    int TotalCount);
 
-public sealed record StartupOptimizationRestoreCandidate(
-    StartupItem Item,
-    DateTime DisabledAtUtc);
-
-public sealed class StartupOptimizationHistoryService
+public sealed partial class StartupOptimizationService
 {
-    private const int MaximumHistoryEntries = 250;
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    /// <summary>
+    /// Sums only items whose CPU and disk are both present and non-negative (CPU also finite); the
+    /// rest still count in TotalCount. Example: CPU 120 ms/disk 4096 plus CPU 80 ms with no disk
+    /// gives 120 ms, 4096 bytes, 1 measured, 2 total.
+    /// </summary>
+    public static StartupCostEstimate EstimateCost(IEnumerable<StartupItem> items)
     {
-        WriteIndented = true,
-        PropertyNameCaseInsensitive = true
+        ArgumentNullException.ThrowIfNull(items);
+
+        double cpuMilliseconds = 0;
+        long diskBytes = 0;
+        int measuredCount = 0;
+        int totalCount = 0;
+
+        foreach (StartupItem item in items)
+        {
+            totalCount++;
+            double? cpu = item.ImpactCpuMilliseconds;
+            long? disk = item.ImpactDiskBytes;
+            // An item with CPU but no disk value is not counted as measured, so a partial measure
+            // adds to neither sum.
+            if (cpu is { } cpuValue && double.IsFinite(cpuValue) && cpuValue >= 0 && disk is { } diskValue && diskValue >= 0)
+            {
+                measuredCount++;
+                cpuMilliseconds += cpuValue;
+                diskBytes += diskValue;
+            }
+        }
+
+        return new StartupCostEstimate(cpuMilliseconds, diskBytes, measuredCount, totalCount);
+    }
+
+    /// <summary>
+    /// Matched as case-insensitive substrings of name, publisher, path and command, so short
+    /// markers such as "ESET" or "VPN" also match inside longer words.
+    /// </summary>
+    private static readonly string[] ProtectedMarkers =
+    [
+        "EldeVo Sentinel", "SecurityHealth", "Windows Security", "Microsoft Defender",
+        "Windows Defender", "Antimalware", "Malwarebytes", "Bitdefender", "Kaspersky",
+        "ESET", "Avast", "Stream Deck", "iCUE", "Corsair", "Logitech", "Razer", "SteelSeries",
+        "NVIDIA", "Realtek", "Synaptics", "Bluetooth", "MSI Afterburner", "MSIAfterburner", "RivaTuner", "EasyTune", "GIGABYTE",
+        "VPN", "OneDrive", "Dropbox"
+    ];
+
+    /// <summary>
+    /// Markers from MediumOptionalMarkers also appear here, so a Medium item can only reach the
+    /// medium rule once looksOptional is already true.
+    /// </summary>
+    private static readonly string[] OptionalMarkers =
+    [
+        "Discord", "Spotify", "Steam", "Epic", "Battle.net", "Riot", "Ubisoft", "EA app", "Electronic Arts", "Medal",
+        "qBittorrent", "Acrobat", "Adobe", "Launcher", "Updater", "Update", "Assistant", "Helper", "Synchronizer"
+    ];
+
+    private static readonly string[] MediumOptionalMarkers =
+    [
+        "Launcher", "Updater", "Update", "Assistant", "Helper", "Synchronizer", "Acrobat", "Adobe"
+    ];
+
+    /// <summary>
+    /// Only items whose IsEnabled is exactly true are assessed; false and null are dropped. Sorted
+    /// Recommended, then Review, then Protected, with higher impact first and then name ignoring
+    /// case.
+    /// </summary>
+    public IReadOnlyList<StartupOptimizationAssessment> Analyze(IEnumerable<StartupItem> items)
+    {
+        ArgumentNullException.ThrowIfNull(items);
+
+        return items.Where(item => item.IsEnabled == true)
+            .Select(Assess)
+            .OrderBy(assessment => CategorySort(assessment.Category))
+            .ThenByDescending(assessment => assessment.Item.ImpactLevel)
+            .ThenBy(assessment => assessment.Item.Name, StringComparer.OrdinalIgnoreCase)
+            .ToArray();
+    }
+
+    /// <summary>
+    /// Protected items and Windows services are never offered. An item that needs the service is
+    /// offered only when ServiceRefusal returns null.
+    /// </summary>
+    public IReadOnlyList<StartupDisableOption> GetDisableOptions(IEnumerable<StartupItem> items)
+    {
+        ArgumentNullException.ThrowIfNull(items);
+
+        return Analyze(items)
+            .Where(assessment => assessment.Category != StartupOptimizationCategory.Protected)
+            .Where(assessment => assessment.Item.Source != StartupItemSource.Service
+                && (!StartupAdminPolicy.NeedsService(assessment.Item) || StartupAdminPolicy.ServiceRefusal(assessment.Item) is null))
+            .Select(assessment => new StartupDisableOption(assessment, StartupAdminPolicy.NeedsService(assessment.Item)))
+            .ToArray();
+    }
+
+    /// <summary>
+    /// Rule order matters: protection is checked before scope, elevation and impact, so a protected
+    /// all-users entry stays Protected rather than Review.
+    /// </summary>
+    private static StartupOptimizationAssessment Assess(StartupItem item)
+    {
+        // Services never get a Recommended category; they are either Protected or shown for review
+        // only.
+        if (item.Source == StartupItemSource.Service)
+        {
+            (string reason, string key)? serviceRule = GetProtectionReason(item);
+            return serviceRule is { } serviceProtection
+                ? Protected(item, serviceProtection.reason, serviceProtection.key)
+                : Review(item, "Service Windows : affiché pour information, Sentinel n’en modifie aucun.",
+                    StartupOptimizationReasons.Service);
+        }
+
+        (string reason, string key)? protectedByRule = GetProtectionReason(item);
+
+        if (item.ExecutableExists is false)
+        {
+            // A missing executable on a user entry other than a scheduled task becomes Protected
+            // so the entry is repaired, not disabled.
+            if (item.Source != StartupItemSource.ScheduledTask && item.Scope == StartupItemScope.CurrentUser)
+            {
+                return Protected(item, "Chemin exécutable manquant : utilise d’abord RÉPARER.",
+                    StartupOptimizationReasons.MissingPath);
+            }
+
+            if (protectedByRule is { } missingProtection)
+            {
+                return Protected(item, missingProtection.reason, missingProtection.key);
+            }
+
+            return Review(item, "Programme introuvable : l’entrée ne sert plus à rien, tu peux la désactiver.",
+                StartupOptimizationReasons.MissingTaskPath);
+        }
+
+        if (protectedByRule is { } protection)
+        {
+            return Protected(item, protection.reason, protection.key);
+        }
+
+        // All-users entries stop at Review here, before the optional-marker rules, so they are
+        // never pre-selected.
+        if (item.Scope != StartupItemScope.CurrentUser)
+        {
+            return Review(item, "Entrée de tous les utilisateurs : le Service Sentinel peut la désactiver après ta confirmation.",
+                StartupOptimizationReasons.AllUsers);
+        }
+
+        if (item.RequiresAdministrator)
+        {
+            return Review(item, "Tâche exécutée avec les privilèges administrateur : le Service Sentinel peut la désactiver après ta confirmation.",
+                StartupOptimizationReasons.TaskAdministrator);
+        }
+
+        string combined = BuildSearchText(item);
+        bool looksOptional = OptionalMarkers.Any(marker => combined.Contains(marker, StringComparison.OrdinalIgnoreCase));
+        // With the "or" pattern this reads as ImpactLevel being High or Critical, and the && binds
+        // to the whole pattern.
+        if (looksOptional && item.ImpactLevel is StartupImpactLevel.High or StartupImpactLevel.Critical)
+        {
+            return Recommended(item, "Application optionnelle reconnue avec impact " + ImpactLabel(item.ImpactLevel) + ".",
+                StartupOptimizationReasons.OptionalImpact);
+        }
+
+        if (looksOptional && item.ImpactLevel == StartupImpactLevel.Medium
+            && MediumOptionalMarkers.Any(marker => combined.Contains(marker, StringComparison.OrdinalIgnoreCase)))
+        {
+            return Recommended(item, "Composant optionnel de type launcher/updater/helper avec impact MOYEN.",
+                StartupOptimizationReasons.OptionalMedium);
+        }
+
+        // Unknown impact is checked after the optional rules, so an optional item with no measure
+        // falls through to this Review.
+        if (item.ImpactLevel == StartupImpactLevel.Unknown)
+        {
+            return Review(item, "Impact NON MESURÉ : attendre la télémétrie Sentinel ou décider manuellement.",
+                StartupOptimizationReasons.ImpactUnknown);
+        }
+
+        if (item.ImpactLevel is StartupImpactLevel.High or StartupImpactLevel.Critical)
+        {
+            return Review(item, "Impact " + ImpactLabel(item.ImpactLevel) + " mais rôle non reconnu avec assez de certitude.",
+                StartupOptimizationReasons.ImpactUnrecognized);
+        }
+
+        if (item.ImpactLevel == StartupImpactLevel.Medium)
+        {
+            return Review(item, "Impact MOYEN : gain possible, mais rôle insuffisamment connu pour une désactivation automatique.",
+                StartupOptimizationReasons.ImpactMedium);
+        }
+
+        return Review(item, "Impact FAIBLE : le gain attendu est limité, aucune désactivation automatique.",
+            StartupOptimizationReasons.ImpactLow);
+    }
+
+    /// <summary>True when a protection rule (marker or Windows folder) covers the item.</summary>
+    public static bool IsProtected(StartupItem item) => GetProtectionReason(item) is not null;
+
+    private static (string reason, string key)? GetProtectionReason(StartupItem item)
+    {
+        string combined = BuildSearchText(item);
+
+        // FirstOrDefault follows the array order, so when several markers match the first one
+        // listed decides the reason key.
+        if (ProtectedMarkers.FirstOrDefault(protectedMarker => combined.Contains(protectedMarker, StringComparison.OrdinalIgnoreCase)) is { } protectedName)
+        {
+            return protectedName switch
+            {
+                "EldeVo Sentinel" => ("Composant EldeVo Sentinel protégé.", StartupOptimizationReasons.Sentinel),
+                "Windows Security" or "Windows Defender" or "SecurityHealth" or
+                "Microsoft Defender" or "Antimalware" or "Bitdefender" or "Malwarebytes" or
+                "Kaspersky" or "ESET" or "Avast" => ("Composant de sécurité protégé par l’optimiseur.", StartupOptimizationReasons.Security),
+                "MSIAfterburner" or "Stream Deck" or "SteelSeries" or "Synaptics"
+                or "Bluetooth" or "RivaTuner" or "iCUE" or "Razer" or "Corsair" or "Realtek" or "Logitech" or "EasyTune" or "GIGABYTE" or "NVIDIA" or "MSI Afterburner" =>
+                    ("Pilote ou outil matériel protégé par l’optimiseur.", StartupOptimizationReasons.Hardware),
+                "VPN" => ("Composant VPN protégé par l’optimiseur.", StartupOptimizationReasons.Vpn),
+                "Dropbox" or "OneDrive" => ("Synchronisation de fichiers protégée par l’optimiseur.", StartupOptimizationReasons.FileSync),
+                _ => ("Élément protégé par l’optimiseur.", StartupOptimizationReasons.Protected)
+            };
+        }
+
+        // Only reached when no marker matched; paths under the Windows folder are protected
+        // whatever their name.
+        if (!string.IsNullOrWhiteSpace(item.ExecutablePath))
+        {
+            string windowsDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            if (IsPathInside(item.ExecutablePath, windowsDirectory))
+            {
+                return ("Exécutable situé dans Windows : protégé par l’optimiseur.",
+                    StartupOptimizationReasons.InsideWindows);
+            }
+        }
+
+        return null;
+    }
+
+    private static StartupOptimizationAssessment Recommended(StartupItem item, string reason, string? reasonKey = null) =>
+        new(item, StartupOptimizationCategory.Recommended, reason, reasonKey);
+
+    private static StartupOptimizationAssessment Review(StartupItem item, string reason, string? reasonKey = null) =>
+        new(item, StartupOptimizationCategory.Review, reason, reasonKey);
+
+    private static StartupOptimizationAssessment Protected(StartupItem item, string reason, string? reasonKey = null) =>
+        new(item, StartupOptimizationCategory.Protected, reason, reasonKey);
+
+    /// <summary>
+    /// Unknown categories sort after Protected.
+    /// </summary>
+    private static int CategorySort(StartupOptimizationCategory category) => category switch
+    {
+        StartupOptimizationCategory.Recommended => 0,
+        StartupOptimizationCategory.Review => 1,
+        StartupOptimizationCategory.Protected => 2,
+        _ => 3
     };
 
-    private readonly string _historyPath;
-    private readonly object _sync = new();
-
-    public StartupOptimizationHistoryService(string? dataDirectory = null)
+    private static string ImpactLabel(StartupImpactLevel level) => level switch
     {
-        // Without a directory the history lives under the per-user local application data folder.
-        // Tests can pass their own directory.
-        var directory = string.IsNullOrWhiteSpace(dataDirectory)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EldeVo", "Sentinel")
-            : dataDirectory;
+        StartupImpactLevel.Critical => "CRITIQUE",
+        StartupImpactLevel.High => "FORT",
+        StartupImpactLevel.Medium => "MOYEN",
+        StartupImpactLevel.Low => "FAIBLE",
+        _ => "NON MESURÉ"
+    };
 
-        _historyPath = Path.Combine(directory, "startup-optimization-history.json");
-    }
+    /// <summary>
+    /// Null publisher and path become empty strings so Join and Contains never see null.
+    /// </summary>
+    private static string BuildSearchText(StartupItem item) =>
+        string.Join(" ", item.Name, item.Publisher ?? string.Empty, item.ExecutablePath ?? string.Empty, item.Command);
 
-    public string HistoryPath => _historyPath;
-
-    public StartupOptimizationHistoryResult RecordDisabled(StartupItem item)
+    private static bool IsPathInside(string path, string directory)
     {
-        ArgumentNullException.ThrowIfNull(item);
-
-        if (string.IsNullOrWhiteSpace(item.Id))
+        if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(directory))
         {
-            return new StartupOptimizationHistoryResult(false, "Identifiant de démarrage invalide.");
+            return false;
         }
-
-        // All file access is serialized through _sync within this instance. Other instances or
-        // processes using the same path are not covered by this lock.
-        lock (_sync)
-        {
-            try
-            {
-                var store = LoadStoreUnlocked();
-
-                // An item counts as tracked only while it has an unrestored entry. Once restored,
-                // disabling it again adds a fresh entry, so one EntryId can appear several times
-                // across history.
-                var alreadyTracked = store.Entries.Any(entry =>
-                    entry.RestoredAtUtc is null &&
-                    string.Equals(entry.EntryId, item.Id, StringComparison.Ordinal));
-
-                if (!alreadyTracked)
-                {
-                    store.Entries.Add(new StartupOptimizationHistoryEntry(
-                        item.Id,
-                        item.Name,
-                        item.Command,
-                        item.Location,
-                        item.Source,
-                        item.Scope,
-                        DateTime.UtcNow));
-
-                    // Trimming happens only when an entry is added, so the file holds at most 250
-                    // entries after any save from here.
-                    TrimHistory(store);
-                    SaveStoreUnlocked(store);
-                }
-
-                return new StartupOptimizationHistoryResult(
-                    true,
-                    alreadyTracked
-                        ? item.Name + " était déjà suivi par Sentinel."
-                        : item.Name + " ajouté à l’historique Sentinel.");
-            }
-            catch (Exception exception)
-            {
-                return new StartupOptimizationHistoryResult(
-                    false,
-                    "Impossible d’enregistrer l’historique : " + exception.GetBaseException().Message);
-            }
-        }
-    }
-
-    public StartupOptimizationHistoryResult MarkRestored(string entryId)
-    {
-        if (string.IsNullOrWhiteSpace(entryId))
-        {
-            return new StartupOptimizationHistoryResult(false, "Identifiant de démarrage invalide.");
-        }
-
-        lock (_sync)
-        {
-            try
-            {
-                var store = LoadStoreUnlocked();
-
-                // Every open entry for the id is closed, not just the first, in case duplicates
-                // were written. When none are open the call still reports success without writing.
-                var openEntryCount = store.Entries.Count(entry =>
-                    entry.RestoredAtUtc is null &&
-                    string.Equals(entry.EntryId, entryId, StringComparison.Ordinal));
-
-                if (openEntryCount == 0)
-                {
-                    return new StartupOptimizationHistoryResult(true, "Aucune optimisation Sentinel active pour cette entrée.");
-                }
-
-                var restoredAt = DateTime.UtcNow;
-                for (var index = 0; index < store.Entries.Count; index++)
-                {
-                    var entry = store.Entries[index];
-                    if (entry.RestoredAtUtc is null &&
-                        string.Equals(entry.EntryId, entryId, StringComparison.Ordinal))
-                    {
-                        store.Entries[index] = entry with { RestoredAtUtc = restoredAt };
-                    }
-                }
-
-                SaveStoreUnlocked(store);
-                return new StartupOptimizationHistoryResult(true, "Historique Sentinel mis à jour.");
-            }
-            catch (Exception exception)
-            {
-                return new StartupOptimizationHistoryResult(
-                    false,
-                    "Impossible de mettre à jour l’historique : " + exception.GetBaseException().Message);
-            }
-        }
-    }
-
-    public IReadOnlyList<StartupOptimizationRestoreCandidate> GetRestorable(IEnumerable<StartupItem> currentItems)
-    {
-        ArgumentNullException.ThrowIfNull(currentItems);
-
-        lock (_sync)
-        {
-            try
-            {
-                var store = LoadStoreUnlocked();
-                // If several open entries share an id, the latest DisabledAtUtc wins. For example,
-                // entries from 10:00 and 12:00 give a candidate dated 12:00.
-                var pendingById = store.Entries
-                    .Where(entry => entry.RestoredAtUtc is null)
-                    .GroupBy(entry => entry.EntryId, StringComparer.Ordinal)
-                    .ToDictionary(
-                        group => group.Key,
-                        group => group.OrderByDescending(entry => entry.DisabledAtUtc).First(),
-                        StringComparer.Ordinal);
-
-                return currentItems
-                    .Where(item => item.IsEnabled == false && pendingById.ContainsKey(item.Id))
-                    .Select(item => new StartupOptimizationRestoreCandidate(
-                        item,
-                        pendingById[item.Id].DisabledAtUtc))
-                    .OrderByDescending(candidate => candidate.DisabledAtUtc)
-                    .ToArray();
-            }
-            catch
-            {
-                // Any load or parse failure yields an empty list here rather than an exception,
-                // the same as in ReadHistory.
-                return Array.Empty<StartupOptimizationRestoreCandidate>();
-            }
-        }
-    }
-
-    public StartupOptimizationHistoryResult Reconcile(IEnumerable<StartupItem> currentItems)
-    {
-        ArgumentNullException.ThrowIfNull(currentItems);
-
-        lock (_sync)
-        {
-            try
-            {
-                var store = LoadStoreUnlocked();
-                // When the current scan repeats an id, only its first item is consulted.
-                var currentById = currentItems
-                    .GroupBy(item => item.Id, StringComparer.Ordinal)
-                    .ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
-
-                var changed = false;
-                var restoredAt = DateTime.UtcNow;
-
-                for (var index = 0; index < store.Entries.Count; index++)
-                {
-                    var entry = store.Entries[index];
-                    // Entries whose item is missing from the current scan stay open. Only an item
-                    // seen enabled closes its entry, since a null IsEnabled is not equal to true.
-                    if (entry.RestoredAtUtc is not null ||
-                        !currentById.TryGetValue(entry.EntryId, out var item))
-                    {
-                        continue;
-                    }
-
-                    if (item.IsEnabled == true)
-                    {
-                        store.Entries[index] = entry with { RestoredAtUtc = restoredAt };
-                        changed = true;
-                    }
-                }
-
-                // The file is rewritten only when some entry changed.
-                if (changed)
-                {
-                    SaveStoreUnlocked(store);
-                }
-
-                return new StartupOptimizationHistoryResult(
-                    true,
-                    changed
-                        ? "Historique Sentinel réconcilié."
-                        : "Historique Sentinel déjà cohérent.");
-            }
-            catch (Exception exception)
-            {
-                return new StartupOptimizationHistoryResult(
-                    false,
-                    "Réconciliation impossible : " + exception.GetBaseException().Message);
-            }
-        }
-    }
-
-    public IReadOnlyList<StartupOptimizationHistoryEntry> ReadHistory()
-    {
-        lock (_sync)
-        {
-            try
-            {
-                return LoadStoreUnlocked().Entries
-                    .OrderByDescending(entry => entry.DisabledAtUtc)
-                    .ToArray();
-            }
-            catch
-            {
-                return Array.Empty<StartupOptimizationHistoryEntry>();
-            }
-        }
-    }
-
-    private HistoryStore LoadStoreUnlocked()
-    {
-        if (!File.Exists(_historyPath))
-        {
-            return new HistoryStore();
-        }
-
-        var json = File.ReadAllText(_historyPath, System.Text.Encoding.UTF8);
-        // A file holding the JSON literal null deserializes to null. That is treated as corrupt
-        // instead of starting an empty history, so the next save cannot silently wipe it.
-        var store = JsonSerializer.Deserialize<HistoryStore>(json, JsonOptions) ?? throw new InvalidDataException("Le fichier d’historique Sentinel est invalide.");
-        // A file with "Entries": null still loads, with an empty list, so callers can always add
-        // to Entries.
-        store.Entries ??= new List<StartupOptimizationHistoryEntry>();
-        return store;
-    }
-
-    private void SaveStoreUnlocked(HistoryStore store)
-    {
-        var directory = Path.GetDirectoryName(_historyPath);
-        if (string.IsNullOrWhiteSpace(directory))
-        {
-            throw new InvalidOperationException("Dossier d’historique invalide.");
-        }
-
-        Directory.CreateDirectory(directory);
-        // A unique temp name per save lets the write finish completely before the move replaces
-        // the history file, so a failed write leaves the previous file intact.
-        var tempPath = _historyPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        var json = JsonSerializer.Serialize(store, JsonOptions);
 
         try
         {
-            File.WriteAllText(tempPath, json, new System.Text.UTF8Encoding(false));
-            // Move with overwrite swaps the finished temp file into place. If the write or the
-            // move throws, the finally block below removes the leftover temp file and the
-            // exception still propagates to the caller.
-            File.Move(tempPath, _historyPath, overwrite: true);
+            // GetFullPath normalises ".." segments so a path cannot step out of the folder and
+            // still pass the prefix test.
+            string fullPath = Path.GetFullPath(path);
+            // The trailing separator keeps a sibling such as "C:\WindowsApps" from matching
+            // "C:\Windows".
+            string fullDirectory = Path.GetFullPath(directory)
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return fullPath.StartsWith(fullDirectory, StringComparison.OrdinalIgnoreCase);
         }
-        finally
+        catch
         {
-            if (File.Exists(tempPath))
-            {
-                try
-                {
-                    File.Delete(tempPath);
-                }
-                catch
-                {
-                }
-            }
+            return false;
         }
-    }
-
-    private static void TrimHistory(HistoryStore store)
-    {
-        if (store.Entries.Count <= MaximumHistoryEntries)
-        {
-            return;
-        }
-
-        // Open entries (RestoredAtUtc null) sort ahead of restored ones, newest first within each
-        // group, so trimming drops the oldest restored history before any entry still awaiting
-        // restore. Open entries are only dropped once they alone exceed the cap.
-        var retained = store.Entries
-            .OrderByDescending(entry => entry.RestoredAtUtc is null)
-            .ThenByDescending(entry => entry.DisabledAtUtc)
-            .Take(MaximumHistoryEntries)
-            .ToArray();
-
-        store.Entries.Clear();
-        store.Entries.AddRange(retained);
-    }
-
-    private sealed class HistoryStore
-    {
-        public List<StartupOptimizationHistoryEntry> Entries { get; set; } = new();
     }
 }
 
-public sealed record StartupOptimizationAssessment(
-    StartupItem Item,
-    StartupOptimizationCategory Category,
-    string Reason,
-    string? ReasonKey = null);
+/// <summary>
+/// Option de désactivation proposée à l’interface. Porte aussi la source de la
+/// décision : <c>ViaService</c> est vrai lorsqu’Administrateur prend le relais via
+/// le Service Sentinel (élément de tous les utilisateurs, tâches élevées, ou tout
+/// ce que <see cref="StartupAdminPolicy.NeedsService"/> désigne).
+/// </summary>
+public sealed record StartupDisableOption(StartupOptimizationAssessment Assessment, bool ViaService)
+{
+    public StartupItem Item => Assessment.Item;
+
+    /// <summary>
+    /// Only Recommended entries start selected; Review entries must be chosen by hand.
+    /// </summary>
+    public bool PreSelected => Assessment.Category == StartupOptimizationCategory.Recommended;
+}
