@@ -323,10 +323,10 @@ public sealed class NvidiaInstallCoordinator
             // A cancel is written to history only once a restore point was created or skipped,
             // because only then has the system been changed. Cancels during lookup or the
             // restore-point step leave no entry.
-            var resumed = restore.Status is RestorePointStatus.Created or RestorePointStatus.Skipped;
+            var restoreStepPassed = restore.Status is RestorePointStatus.Created or RestorePointStatus.Skipped;
             // The cancel result still carries whatever restore-point outcome was reached, so the
             // caller can report it.
-            return Record(DriverInstallStatus.Cancelled, null, null, record: resumed);
+            return Record(DriverInstallStatus.Cancelled, null, null, record: restoreStepPassed);
         }
         catch (Exception exception)
         {

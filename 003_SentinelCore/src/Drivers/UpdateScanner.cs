@@ -333,9 +333,9 @@ public sealed class UpdateScanner
         // déclarée en échec.
         int failures = 0;
         string? firstError = null;
-        void Failed(Exception exception, int lines)
+        void Failed(Exception exception, int deviceCount)
         {
-            Interlocked.Add(ref failures, lines);
+            Interlocked.Add(ref failures, deviceCount);
             // Only the first failure message is kept for the report; later ones are dropped.
             firstError ??= exception.GetBaseException().Message;
         }

@@ -351,8 +351,8 @@ public sealed class NvidiaDriverSource(
     /// </summary>
     public VendorLookupResult ParseDriverResponse(string json, string productName, string? wantedVersion)
     {
-        using var outcome = JsonDocument.Parse(json);
-        var root = outcome.RootElement;
+        using var document = JsonDocument.Parse(json);
+        var root = document.RootElement;
 
         if (!root.TryGetProperty("IDS", out var entries) || entries.ValueKind != JsonValueKind.Array)
         {

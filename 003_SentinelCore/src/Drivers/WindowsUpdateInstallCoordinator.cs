@@ -118,14 +118,10 @@ public sealed class WindowsUpdateInstallCoordinator
             }
 
             progress?.Report(new DriverInstallProgress(DriverInstallPhase.RestorePoint, 0));
-            RestorePointOutcome guardedRestore;
-            (guardedRestore, var needsDecision) = await RestorePointStep.EnsureAsync(
+            (restore, var needsDecision) = await RestorePointStep.EnsureAsync(
                     _restorePoints, "Sentinel - avant pilote " + Truncate(offer.Title, 120),
                     proceedWithoutRestorePoint, sharedRestorePoint, cancellationToken)
                 .ConfigureAwait(false);
-            // Assigned before the decision check so every later Result, including a refusal,
-            // reports the restore point that was actually reached.
-            restore = guardedRestore;
             if (needsDecision)
             {
                 // The user has to choose; nothing has changed on the machine, so nothing is
@@ -143,8 +139,8 @@ public sealed class WindowsUpdateInstallCoordinator
                 var code = refusal ?? "service-unavailable";
                 // A restore point was made or knowingly skipped, so the attempt is recorded even
                 // though no job started.
-                var uncertainRestore = restore.Status is RestorePointStatus.Created or RestorePointStatus.Skipped;
-                return Result(status, code, null, record: uncertainRestore);
+                var restoreStepPassed = restore.Status is RestorePointStatus.Created or RestorePointStatus.Skipped;
+                return Result(status, code, null, record: restoreStepPassed);
             }
 
             jobId = id;

@@ -64,11 +64,11 @@ public sealed class WingetInstallCoordinator
             // This check comes first, so a running game stops the run before any restore point or
             // package manager call.
             if (_gameRunning())
-                return Fail(DriverInstallStatus.Refused, "game-running");
+                return Finish(DriverInstallStatus.Refused, "game-running");
             /* A vendor outside the allowed prefix is refused before anything is asked of the
                owner. */
             if (candidate.Source != CandidateSource.Winget || !WingetDriverPackages.IsAllowed(candidate.PackageId))
-                return Fail(DriverInstallStatus.Refused, "unsupported");
+                return Finish(DriverInstallStatus.Refused, "unsupported");
 
             progress?.Report(new DriverInstallProgress(DriverInstallPhase.RestorePoint, 0));
             (restore, var stop) = await RestorePointStep
@@ -79,7 +79,7 @@ public sealed class WingetInstallCoordinator
             // When the owner has not decided to go on without a restore point, nothing has been
             // installed yet, so the result is returned without a history entry.
             if (stop)
-                return Fail(DriverInstallStatus.RestorePointNeedsDecision, restore.Reason);
+                return Finish(DriverInstallStatus.RestorePointNeedsDecision, restore.Reason);
 
             // This is the last cancellation check before the install. After it, cancellation can
             // only come from inside UpgradeAsync.
@@ -93,7 +93,7 @@ public sealed class WingetInstallCoordinator
             // A timed-out run is recorded but never read back, so the history holds no installed
             // version for it.
             if (run.TimedOut)
-                return Fail(DriverInstallStatus.InstallFailed, "timed-out", record: true);
+                return Finish(DriverInstallStatus.InstallFailed, "timed-out", record: true);
 
             progress?.Report(new DriverInstallProgress(DriverInstallPhase.CheckingResult, 0));
             // The read-back ignores the caller's token, so the reported outcome reflects what is
@@ -109,9 +109,9 @@ public sealed class WingetInstallCoordinator
                outcome, shown as such, never as a success. */
             if (DottedVersion.IsCurrentPadded(readBack, candidate.AvailableVersion))
             {
-                // Fail also builds successful results. Every branch from here on is recorded in
+                // Finish also builds successful results. Every branch from here on is recorded in
                 // the history.
-                return Fail(
+                return Finish(
                     WingetOutput.MeansRebootRequired(installerExit)
                         ? DriverInstallStatus.SucceededRebootRequired
                         : DriverInstallStatus.Succeeded,
@@ -127,39 +127,39 @@ public sealed class WingetInstallCoordinator
                 /* winget's own 0 with nothing new installed is not success. Fresh "reboot pending"
                    flags are the witness that the update was queued for the next start. */
                 return RebootEvidence.QueuedSince(_rebootProbe, rebootBefore)
-                    ? Fail(DriverInstallStatus.SucceededRebootRequired,
+                    ? Finish(DriverInstallStatus.SucceededRebootRequired,
                         installedVersion: readBack, record: true,
                         historyDetail: "reboot-pending-files; installer-exit: "
                             + (installerExit?.ToString(CultureInfo.InvariantCulture) ?? "?"))
-                    : Fail(DriverInstallStatus.Incomplete, detail: exitCode,
+                    : Finish(DriverInstallStatus.Incomplete, detail: exitCode,
                         installedVersion: readBack, record: true);
             }
             // For this one package manager code, the installer's own exit code is reported
             // separately. Any other nonzero code is reported as eight hex digits of its unsigned
             // value, for example -1 becomes "winget 0xFFFFFFFF".
             return run.ExitCode == unchecked((int)0x8A150006)
-                ? Fail(DriverInstallStatus.InstallFailed, "winget-installer-failed",
+                ? Finish(DriverInstallStatus.InstallFailed, "winget-installer-failed",
                     installerExit?.ToString(CultureInfo.InvariantCulture),
                     readBack, true,
                     "winget-installer-failed: " + (installerExit?.ToString(CultureInfo.InvariantCulture) ?? "?"))
-                : Fail(DriverInstallStatus.InstallFailed,
+                : Finish(DriverInstallStatus.InstallFailed,
                     detail: "winget 0x" + ((uint)run.ExitCode).ToString("X8", CultureInfo.InvariantCulture),
                     installedVersion: readBack, record: true);
         }
         catch (OperationCanceledException)
         {
             /* A cancellation is recorded only once the restore point step has been passed. */
-            return Fail(DriverInstallStatus.Cancelled,
+            return Finish(DriverInstallStatus.Cancelled,
                 record: restore.Status is RestorePointStatus.Created or RestorePointStatus.Skipped);
         }
         catch (Exception exception)
         {
             // The base exception's message is kept because it names the innermost cause rather
             // than a wrapper.
-            return Fail(DriverInstallStatus.InstallFailed, detail: exception.GetBaseException().Message, record: true);
+            return Finish(DriverInstallStatus.InstallFailed, detail: exception.GetBaseException().Message, record: true);
         }
 
-        DriverInstallResult Fail(
+        DriverInstallResult Finish(
             DriverInstallStatus status,
             string? code = null,
             string? detail = null,

@@ -496,7 +496,7 @@ public static class RgbEffects
         var overall = Shape(audio.Level, gain);
         // Linear level with an 8% floor removed and then rescaled to 0..1. It is gentler than
         // Shape, which AudioVu needs for a steady bar.
-        var hiss = Math.Clamp((rawLevel * gain - 0.08) / 0.92, 0, 1);
+        var linearLevel = Math.Clamp((rawLevel * gain - 0.08) / 0.92, 0, 1);
 
         switch (id)
         {
@@ -520,7 +520,7 @@ public static class RgbEffects
             {
                 // Mirrored mode measures fill as a 0..1 fraction of half the strip. Otherwise it
                 // counts LEDs.
-                var filled = hiss * (mirrored ? 1 : count);
+                var filled = linearLevel * (mirrored ? 1 : count);
                 for (var index = 0; index < count; index++)
                 {
                     if (mirrored)
@@ -543,10 +543,10 @@ public static class RgbEffects
             }
             case AudioPulse:
             {
-                var sourceOutput = source is RgbAudioSource.Level or RgbAudioSource.Bass;
+                var addsBeatPunch = source is RgbAudioSource.Level or RgbAudioSource.Bass;
                 // Level and Bass add the beat punch on top of the shaped level. Mid and Treble use
                 // the level alone.
-                var shaped = sourceOutput ? Math.Clamp(audio.Beat * (0.5 + 0.5 * gain) + level * 0.7, 0, 1) : level;
+                var shaped = addsBeatPunch ? Math.Clamp(audio.Beat * (0.5 + 0.5 * gain) + level * 0.7, 0, 1) : level;
                 var chroma = RgbPalette.Sample(colors, Math.Clamp(Shape(audio.Mid, gain) * 1.2, 0, 1), false);
                 // A 3% floor keeps the colour faintly visible during silence.
                 Fill(output, count, chroma.Scale(0.03 + 0.97 * shaped));

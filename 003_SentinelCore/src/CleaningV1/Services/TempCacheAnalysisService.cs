@@ -114,15 +114,15 @@ public sealed class TempCacheAnalysisService : ITempCacheAnalysisService
         // 5. Old downloads — review only.
         if (options.IncludeOldFilesAndFolders && IsUnder(entry.FullPath, _downloadsRoots) && (DateTime.UtcNow - entry.LastWriteTimeUtc) > options.OldDownloadAgeThreshold)
         {
-            int daysOld5 = (int)(DateTime.UtcNow - entry.LastWriteTimeUtc).TotalDays;
-            return Build(entry, ScanCategory.OldDownloadsToReview, $"Dans Téléchargements, non modifié depuis {daysOld5} jours", recoverable: false);
+            int daysOld = (int)(DateTime.UtcNow - entry.LastWriteTimeUtc).TotalDays;
+            return Build(entry, ScanCategory.OldDownloadsToReview, $"Dans Téléchargements, non modifié depuis {daysOld} jours", recoverable: false);
         }
 
         // 6. Old file (outside downloads) — review only.
         if (options.IncludeOldFilesAndFolders && (DateTime.UtcNow - entry.LastWriteTimeUtc) > options.OldFileAgeThreshold)
         {
-            int daysOld6 = (int)(DateTime.UtcNow - entry.LastWriteTimeUtc).TotalDays;
-            return Build(entry, ScanCategory.OldFilesToReview, $"Non modifié depuis {daysOld6} jours", recoverable: false);
+            int daysOld = (int)(DateTime.UtcNow - entry.LastWriteTimeUtc).TotalDays;
+            return Build(entry, ScanCategory.OldFilesToReview, $"Non modifié depuis {daysOld} jours", recoverable: false);
         }
 
         return null;
