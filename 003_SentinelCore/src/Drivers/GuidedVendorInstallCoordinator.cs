@@ -206,9 +206,8 @@ public sealed class GuidedVendorInstallCoordinator
 
             // The folder is named after the source and available version, so reruns of the same
             // candidate reuse the same path, and the finally block removes it.
-            string jobRoot = _downloadDirectory;
             scratch = Path.Combine(
-                jobRoot,
+                _downloadDirectory,
                 $"{candidate.Source.ToString().ToLowerInvariant()}-{candidate.AvailableVersion}");
             // The file name comes from the URL path alone, so query strings and redirects do not
             // change the local name. new Uri throws on a malformed URL, and the general catch

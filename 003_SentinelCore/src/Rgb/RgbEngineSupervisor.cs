@@ -178,8 +178,7 @@ public sealed class RgbEngineSupervisor : IDisposable
         {
             await EnsureDriverAsync(force, cancellationToken).ConfigureAwait(false);
             await SweepConflictsAsync(cancellationToken).ConfigureAwait(false);
-            var engineError = await StartEngineAsync(cancellationToken).ConfigureAwait(false);
-            _lastEngineError = engineError;
+            _lastEngineError = await StartEngineAsync(cancellationToken).ConfigureAwait(false);
             return BuildStatus();
         }
         finally
@@ -222,8 +221,7 @@ public sealed class RgbEngineSupervisor : IDisposable
                         // ignores it and always tries.
                         if (_utcNow() >= _nextAttemptUtc)
                         {
-                            string? engineError = await StartEngineAsync(cancellationToken).ConfigureAwait(false);
-                            _lastEngineError = engineError;
+                            _lastEngineError = await StartEngineAsync(cancellationToken).ConfigureAwait(false);
                         }
                     }
                     finally

@@ -82,8 +82,7 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
         // claimed, not their list position.
         long groupIdSeed = 0;
 
-        string resolvePath = "ResolveAsync:start";
-        DeepCleanDiagnosticLog.Log(resolvePath, $"groups={sizeCandidateGroups.Count} totalFiles={totalFiles} maxWorkers={MaxDegreeOfParallelism}");
+        DeepCleanDiagnosticLog.Log("ResolveAsync:start", $"groups={sizeCandidateGroups.Count} totalFiles={totalFiles} maxWorkers={MaxDegreeOfParallelism}");
 
         // Progress throttle: hashing worker threads call reportProgress for every resolved file
         // and for large-file chunks. The UI only needs a refresh every few hundred milliseconds, so
@@ -160,8 +159,7 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
                     // hashing at BelowNormal.
                     var priorPriority = Thread.CurrentThread.Priority;
                     var workerClock = Stopwatch.StartNew();
-                    string workerStart = "Worker:start";
-                    DeepCleanDiagnosticLog.Log(workerStart, $"worker={workerIndex}");
+                    DeepCleanDiagnosticLog.Log("Worker:start", $"worker={workerIndex}");
                     try
                     {
                         Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;
@@ -182,8 +180,7 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
                             // groups.
                             long hashGroupId = Interlocked.Increment(ref groupIdSeed);
                             var groupClock = Stopwatch.StartNew();
-                            string groupStart = "Group:start";
-                            DeepCleanDiagnosticLog.Log(groupStart, $"worker={workerIndex} groupIndex={idx} groupSize={sameSizeFiles.Count} " +
+                            DeepCleanDiagnosticLog.Log("Group:start", $"worker={workerIndex} groupIndex={idx} groupSize={sameSizeFiles.Count} " +
                                 $"fileSizeBytes={(sameSizeFiles.Count > 0 ? sameSizeFiles[0].SizeBytes : 0)}");
 
                             var hashSubGroups = ResolveSizeGroup(
@@ -207,18 +204,15 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
                             }
 
                             Interlocked.Increment(ref completedGroups);
-                            string groupEnd = "Group:end";
-                            DeepCleanDiagnosticLog.Log(groupEnd, $"worker={workerIndex} groupIndex={idx} elapsedMs={groupClock.Elapsed.TotalMilliseconds:0} " +
+                            DeepCleanDiagnosticLog.Log("Group:end", $"worker={workerIndex} groupIndex={idx} elapsedMs={groupClock.Elapsed.TotalMilliseconds:0} " +
                                 $"duplicateSubGroups={hashSubGroups.Count}");
-                            string groupOp = "Group";
-                            DeepCleanDiagnosticLog.LogSlowOperationIfNeeded(groupOp, groupClock.Elapsed, $"worker={workerIndex} groupIndex={idx} groupSize={sameSizeFiles.Count}");
+                            DeepCleanDiagnosticLog.LogSlowOperationIfNeeded("Group", groupClock.Elapsed, $"worker={workerIndex} groupIndex={idx} groupSize={sameSizeFiles.Count}");
                         }
                     }
                     finally
                     {
                         Thread.CurrentThread.Priority = priorPriority;
-                        string workerEnd = "Worker:end";
-                        DeepCleanDiagnosticLog.Log(workerEnd, $"worker={workerIndex} elapsedMs={workerClock.Elapsed.TotalMilliseconds:0}");
+                        DeepCleanDiagnosticLog.Log("Worker:end", $"worker={workerIndex} elapsedMs={workerClock.Elapsed.TotalMilliseconds:0}");
                     }
                 },
                 cancellationToken,
@@ -226,14 +220,12 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
                 TaskScheduler.Default);
         }
 
-        string whenAllStart = "Task.WhenAll:start";
-        DeepCleanDiagnosticLog.Log(whenAllStart, $"workers={maxWorkers}");
+        DeepCleanDiagnosticLog.Log("Task.WhenAll:start", $"workers={maxWorkers}");
         var whenAllClock = Stopwatch.StartNew();
         // If cancellation or an unexpected exception faults a worker, it propagates here, and the
         // final 100% report and the flush below are skipped.
         await Task.WhenAll(tasks).ConfigureAwait(false);
-        string whenAllEnd = "Task.WhenAll:end";
-        DeepCleanDiagnosticLog.Log(whenAllEnd, $"elapsedMs={whenAllClock.Elapsed.TotalMilliseconds:0}");
+        DeepCleanDiagnosticLog.Log("Task.WhenAll:end", $"elapsedMs={whenAllClock.Elapsed.TotalMilliseconds:0}");
 
         progress?.Report(new DeepScanProgress
         {
@@ -244,8 +236,7 @@ public sealed class DuplicateDetectionService : IDuplicateDetectionService
             FilesToProcess = totalFiles,
         });
 
-        string resolveEnd = "ResolveAsync:end";
-        DeepCleanDiagnosticLog.Log(resolveEnd, $"completedFiles={Interlocked.Read(ref completedFiles)} totalFiles={totalFiles} " +
+        DeepCleanDiagnosticLog.Log("ResolveAsync:end", $"completedFiles={Interlocked.Read(ref completedFiles)} totalFiles={totalFiles} " +
             $"errors={Interlocked.Read(ref hashErrors)} groups={sizeCandidateGroups.Count} " +
             $"duplicateGroupsFound={results.Count}");
         DeepCleanDiagnosticLog.Flush();
