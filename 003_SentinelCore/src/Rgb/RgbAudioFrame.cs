@@ -8,7 +8,7 @@ public sealed class RgbAudioFrame
     /// <summary>
     /// Ten seconds since the last beat keeps beat-driven effects idle during silence.
     /// </summary>
-    public static readonly RgbAudioFrame Silent = new(0, 0, 0, 0, 0, 10, new double[16]);
+    public static readonly RgbAudioFrame Silent = new(0, 0, 0, 0, 0, 10, new double[BandCount]);
     public const int BandCount = 16;
     public const int Bands = BandCount;
 

@@ -538,7 +538,7 @@ public sealed class RgbController : IDisposable
             // The configured rate is clamped to 5..30 fps, and audio raises it to 30. At 20 fps
             // the delay is 1000 / 20 = 50 ms. When nothing is animated or audio-driven, the loop
             // idles at 500 ms.
-            var frameRate = Math.Clamp(_settings.FrameRate, 5, AudioFrameRate);
+            var frameRate = Math.Clamp(_settings.FrameRate, RgbSettings.MinFrameRate, AudioFrameRate);
             if (audio) frameRate = Math.Max(frameRate, AudioFrameRate);
             return animated || audio ? TimeSpan.FromMilliseconds(1000.0 / frameRate) : IdleInterval;
         }
@@ -767,7 +767,7 @@ public sealed class RgbController : IDisposable
                     // First use of a freshly added strip: give it a sensible
                     // run instead of an unlit connector, and remember the
                     // choice so it survives restarts.
-                    wanted = Math.Clamp(60, zone.MinLeds, zone.MaxLeds);
+                    wanted = Math.Clamp(RgbDefaults.DefaultArgbLength, zone.MinLeds, zone.MaxLeds);
                     _settings = _settings.WithZoneSize(device.Key, zone.Index, wanted.Value);
                     recorded = true;
                 }
