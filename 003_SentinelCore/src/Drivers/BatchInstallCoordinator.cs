@@ -22,13 +22,13 @@ public sealed record BatchResult(
 
 /// <summary>
 /// Runs several candidates one after the other — the path behind "Download and install
-/// N available updates" (Specs/10-Drivers.md §7.5, UPSTREAM §17.4 / §17.6.9).
+/// N available updates".
 /// </summary>
 /// <remarks>
 /// Each candidate goes through the same installer as a single one, so its own
 /// prerequisites — processes closed, free space, verdict, baseline — are rechecked at
-/// the moment it is 'its' turn: the scan a selection came from is not trusted
-/// (UPSTREAM §17.6.2). Before the first, <b>one</b> restore point covers the whole
+/// the moment it is 'its' turn: the scan a selection came from is not trusted.
+/// Before the first, <b>one</b> restore point covers the whole
 /// batch, and every candidate runs on 'live' media so nothing re-creates it
 /// (UPSTREAM's <c>-NoRestore</c>). A refusal that is not the game's stops only that
 /// candidate; the game stops the batch.
@@ -75,8 +75,8 @@ public sealed class BatchInstallCoordinator
         CandidateSource.MicrosoftCatalog => 0,
         CandidateSource.WindowsUpdate => 1,
 
-        // Every AMD package is graphics: the Winget graphics chain takes over the screen
-        // (§7.5), and an AMD driver installer — fire-and-forget and not silent — can
+        // Every AMD package is graphics: the Winget graphics chain takes over the screen,
+        // and an AMD driver installer — fire-and-forget and not silent — can
         // leave its own window up where that chain waits for the process to end, which
         // would stall the whole batch on a dialog the user may never see.
         CandidateSource.Winget => WingetDriverPackages.IsInteractive(candidate.PackageId) ? 3 : 2,
@@ -132,7 +132,7 @@ public sealed class BatchInstallCoordinator
             return Finish(BatchStop.GameRunning, "game-running", none, 0);
         }
 
-        // One restore point for the whole batch, before the first package (UPSTREAM §17.6.1).
+        // One restore point for the whole batch, before the first package.
         var first = ordered[0];
         progress?.Report(new BatchProgress(0, ordered.Count, first, new DriverInstallProgress(DriverInstallPhase.RestorePoint, 0)));
 

@@ -9,7 +9,7 @@ namespace Sentinel.Core.Drivers;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>The defect this closes.</b> Two catalogue entries, AMD's chipset-utility bundle
+/// <b>The case this handles.</b> Two catalogue entries, AMD's chipset-utility bundle
 /// (27 Jul 2017) and its GPIO-utility bundle (also 27 Jul 2017), both scan true on the
 /// same Family 19h machine because both compare only by date and version, and Windows
 /// reports the installed sibling as 31.07.2017 with a Basic version. Neither entry names
@@ -37,7 +37,7 @@ namespace Sentinel.Core.Drivers;
 /// the bare <c>VEN_/DEV_</c> id (<c>PCI\VEN_1022&amp;DEV_1600</c>) while the device reports
 /// the same id with a revision suffix, and a handful declare a subsystem the device does
 /// not echo. Either difference would otherwise read as a mismatch and permit an update on
-/// exactly the files this story means to retain. Comparison is case-insensitive.
+/// exactly the files that are meant to stay. Comparison is case-insensitive.
 /// </para>
 /// </remarks>
 public static class HardwareIdMatch

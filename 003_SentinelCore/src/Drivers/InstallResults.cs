@@ -6,13 +6,13 @@ namespace Sentinel.Core.Drivers;
 
 /// <summary>
 /// How one install maps onto the journal, owner by owner — the mapping the card and the
-/// batch summary read (Specs/10-Drivers.md §7.6; Specs/UX.md §13.2).
+/// batch summary read.
 /// </summary>
 internal static class InstallResults
 {
     /// <summary>
     /// What reaches the ledger. The user-facing wording — and the clean-up advice a
-    /// failure can carry — stays the owner's reading (C.1), so a refusal keeps its
+    /// failure can carry — stays the owner's reading, so a refusal keeps its
     /// reason without its remediation.
     /// </summary>
     public static DriverOperationOutcome OutcomeOf(DriverInstallStatus status) => status switch
@@ -29,7 +29,7 @@ internal static class InstallResults
     /// <summary>
     /// The journal kind a candidate's source installs through — the same family its
     /// checker reads, because the history reports 'update' and the checker is what a
-    /// pending update comes from (Specs/UX.md §16.1).
+    /// pending update comes from.
     /// </summary>
     public static DriverOperationKind KindOf(CandidateSource source) => source switch
     {
@@ -43,10 +43,10 @@ internal static class InstallResults
 
 /// <summary>
 /// What the cross-vendor "official sources" install needs from its vendor — the verbs
-/// NVIDIA and AMD do not otherwise share (Specs/UX.md §13.2): how to be sure the page
+/// NVIDIA and AMD do not otherwise share: how to be sure the page
 /// was published by the vendor, whether the address is theirs, and how to read which
 /// version is installed afterwards — read from the install itself, because this tool
-/// installs nothing silently (ARCHITECTURE.md §10).
+/// installs nothing silently.
 /// </summary>
 public sealed record GuidedInstallSpec(
     string RequiredPublisher,

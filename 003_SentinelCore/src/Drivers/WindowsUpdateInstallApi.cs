@@ -6,22 +6,22 @@ using System.Threading;
 namespace Sentinel.Core.Drivers;
 
 /// <summary>
-/// Native Windows Update install path (B-W18). Drives the IUpdateSession API
+/// Native Windows Update install path. Drives the IUpdateSession API
 /// and silent-installs driver updates by their Microsoft Update UpdateID,
 /// answering EULAs without interactive consent. Dispatched over late binding:
 /// Microsoft.Update.Session is a COM coclass with no interop assembly.
 /// </summary>
 public sealed class WindowsUpdateInstallApi : IWindowsUpdateInstallApi
 {
-    // B-W18 — "IsInstalled=0 and Type='Driver' and IsHidden=0" is the
+    // "IsInstalled=0 and Type='Driver' and IsHidden=0" is the
     // documented IUpdateSearcher query; an installed driver drops out of
     // Updates (already current), a declined one is IsHidden=1.
     private const string SearchCriteria = "IsInstalled=0 and Type='Driver' and IsHidden=0";
 
-    // B-W18 — IUpdate.Type is UpdateType (1 Software, 2 Driver).
+    // IUpdate.Type is UpdateType (1 Software, 2 Driver).
     private const int DriverUpdateType = 2;
 
-    // B-W18 — OperationResultCode
+    // OperationResultCode
     // (0 NotStarted, 1 InProgress, 2 Succeeded, 3 SucceededWithErrors,
     //  4 Failed, 5 Aborted). Anything but Succeeded, SucceededWithErrors
     // included, is reported as a failure.
@@ -36,7 +36,7 @@ public sealed class WindowsUpdateInstallApi : IWindowsUpdateInstallApi
         Action<string, int> progress,
         CancellationToken cancellationToken)
     {
-        // B-W18 — resolved by ProgID; when the agent is absent the caller
+        // Resolved by ProgID; when the agent is absent the caller
         // gets "unavailable".
         var sessionType = Type.GetTypeFromProgID("Microsoft.Update.Session");
         var updateCollType = Type.GetTypeFromProgID("Microsoft.Update.UpdateColl");
@@ -54,7 +54,7 @@ public sealed class WindowsUpdateInstallApi : IWindowsUpdateInstallApi
         dynamic searcher = session.CreateUpdateSearcher();
         dynamic search = searcher.Search(SearchCriteria);
 
-        // B-W18 — select from these search results only the requested
+        // Select from these search results only the requested
         // updates that are drivers.
         dynamic toInstall = Activator.CreateInstance(updateCollType)!;
         foreach (dynamic update in search.Updates)
@@ -65,7 +65,7 @@ public sealed class WindowsUpdateInstallApi : IWindowsUpdateInstallApi
             if (updateIds.Contains(identity, StringComparer.OrdinalIgnoreCase)
                 && (int)update.Type == DriverUpdateType)
             {
-                // B-W18 — nobody is there to consent, so a EULA not yet
+                // Nobody is there to consent, so a EULA not yet
                 // accepted is accepted here; an accepted one is left alone.
                 if ((bool)update.EulaAccepted != true)
                 {
@@ -102,7 +102,7 @@ public sealed class WindowsUpdateInstallApi : IWindowsUpdateInstallApi
 
         dynamic installer = session.CreateUpdateInstaller();
         installer.Updates = toInstall;
-        // B-W18 — no source prompts and forced quiet: an interactive prompt
+        // No source prompts and forced quiet: an interactive prompt
         // would have no one to answer it. A pending reboot is reported on
         // the result.
         installer.AllowSourcePrompts = false;

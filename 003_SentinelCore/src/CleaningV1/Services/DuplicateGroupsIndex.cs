@@ -10,7 +10,7 @@ namespace Sentinel.Core.CleaningV1.Services;
 // one row per copy, so the grid scales to very large numbers of groups.
 // Per-copy child rows are loaded lazily on demand via GetGroupCopies.
 //
-// R8.3 user swap: SetKeptPath lets the user change which copy is protected in
+// User swap: SetKeptPath lets the user change which copy is protected in
 // a group (override layer kept/original paths in a dictionary; the underlying
 // DuplicateGroup is immutable). GetKeptPath + per-copy rows reflect the
 // override transparently, and GetGroupSummary's totals are recomputed.
@@ -32,7 +32,7 @@ public sealed class DuplicateGroupsIndex
     private readonly IRiskClassificationService _riskClassificationService;
     private readonly Dictionary<string, string> _keptPathOverrides = new(StringComparer.OrdinalIgnoreCase);
 
-    // R8.3: totals kept in mutable fields instead of LINQ-computed each access —
+    // Totals kept in mutable fields instead of LINQ-computed each access —
     // SetKeptPath must adjust them O(1) per swap (recomputing a sum over 1M
     // groups per swap is O(n)).
     private long _totalPotentialRecoverableBytes;
@@ -149,7 +149,7 @@ public sealed class DuplicateGroupsIndex
     }
 
     /// <summary>
-    /// R8.3: effective kept path — override if the user swapped, else the
+    /// Effective kept path — override if the user swapped, else the
     /// engine's choice.
     /// </summary>
     public string GetKeptPath(string groupId)
@@ -165,7 +165,7 @@ public sealed class DuplicateGroupsIndex
     }
 
     /// <summary>
-    /// R8.3: user swaps which copy is protected in a group. newKeptPath must be
+    /// User swaps which copy is protected in a group. newKeptPath must be
     /// a member of the group. Totals are recomputed.
     /// </summary>
     public bool SetKeptPath(string groupId, string newKeptPath)
@@ -218,7 +218,7 @@ public sealed class DuplicateGroupsIndex
     }
 
     /// <summary>
-    /// R8.3: an override that demotes the original kept path to a removable
+    /// An override that demotes the original kept path to a removable
     /// copy leaves a selection without a CleanupItem for that path — we
     /// synthesize DuplicateFiles items for those paths so the cleanup pipeline
     /// can still act on them.
