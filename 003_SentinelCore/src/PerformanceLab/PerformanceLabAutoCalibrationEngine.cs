@@ -514,7 +514,7 @@ public sealed class PerformanceLabAutoCalibrationEngine
             // otherwise verified. No further control is searched.
             if (progress.CriticalAlertCount > 0)
             {
-                var failed = PersistAndReport(state with
+                return PersistAndReport(state with
                 {
                     UpdatedAtUtc = now,
                     Status = PerformanceLabAutoCalibrationStatus.Failed,
@@ -522,7 +522,6 @@ public sealed class PerformanceLabAutoCalibrationEngine
                     Reason = progress.Reason,
                     Error = progress.Error,
                 }) with { ValidationProgress = progress };
-                return failed;
             }
 
             var candidateVerified = progress.Status == PerformanceLabSustainedValidationStatus.CandidateVerified;

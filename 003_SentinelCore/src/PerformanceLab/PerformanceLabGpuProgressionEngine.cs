@@ -93,13 +93,13 @@ public sealed class PerformanceLabGpuProgressionEngine
                         ?? "Aucun candidat disponible pour ce controle.");
             }
 
-            var store = _lab.Load();
-            if (store.Status != PerformanceLabStoreStatus.Valid)
+            var labLoad = _lab.Load();
+            if (labLoad.Status != PerformanceLabStoreStatus.Valid)
             {
-                return PreviewFailure("Magasin Performance Lab indisponible.", store.Warning);
+                return PreviewFailure("Magasin Performance Lab indisponible.", labLoad.Warning);
             }
 
-            var baseline = store.Sessions.FirstOrDefault(session =>
+            var baseline = labLoad.Sessions.FirstOrDefault(session =>
                 string.Equals(session.Id, baselineSessionId, StringComparison.OrdinalIgnoreCase));
             // The baseline is read again from the lab store because planning alone does not prove
             // that the session is still BaselineVerified.
@@ -313,9 +313,8 @@ public sealed class PerformanceLabGpuProgressionEngine
             _activePolicies.Remove(progressionId);
             var now = _utcNow().ToUniversalTime();
 
-            var historyAppendedValue = attemptedValue;
             var stepRecord = new PerformanceLabGpuProgressionStepRecord(
-                historyAppendedValue,
+                attemptedValue,
                 state.CurrentSessionId!,
                 poll.Status switch
                 {
@@ -666,8 +665,8 @@ public sealed class PerformanceLabGpuProgressionEngine
     {
         // A single control is set at the absolute target value, built from the baseline session.
         // Steps are never stacked on top of the previous candidate.
-        var control = PerformanceLabCandidatePlanner.BuildSingleControlTuning(state.Control, targetValue);
-        var prepared = _lab.PrepareExplicitCandidate(state.BaselineSessionId, control, "performance-lab-gpu-progression-engine");
+        var tuning = PerformanceLabCandidatePlanner.BuildSingleControlTuning(state.Control, targetValue);
+        var prepared = _lab.PrepareExplicitCandidate(state.BaselineSessionId, tuning, "performance-lab-gpu-progression-engine");
         if (!prepared.Success || prepared.Session is null)
         {
             return new PerformanceLabGpuProgressionAttempt(

@@ -2,7 +2,7 @@ using Sentinel.Core.PerformanceLab.LoadGenerator;
 
 namespace Sentinel.Core.PerformanceLab;
 
-/// <summary>Coordonne l'attente V1J sans aucune autre écriture matérielle hors API Apply/Restore.</summary>
+/// <summary>Coordonne l'attente de la validation soutenue sans aucune autre écriture matérielle hors API Apply/Restore.</summary>
 public sealed class PerformanceLabSustainedValidationCoordinator
 {
     private readonly PerformanceLabValidationService _lab;
@@ -80,7 +80,7 @@ public sealed class PerformanceLabSustainedValidationCoordinator
 
         // Grace for the first runtime sample after Apply. It holds only while the floor is not
         // reached and nothing has failed; once the floor passes, NoSamplesYet falls through and is
-        // judged as a first observation.
+        // judged as a reason to restore now.
         if (telemetry.Outcome == PerformanceLabTelemetryOutcome.NoSamplesYet &&
             !minimumObservationReached && telemetry.CriticalAlertCount == 0 &&
             !stability.FailureObserved)
@@ -107,7 +107,7 @@ public sealed class PerformanceLabSustainedValidationCoordinator
 
         // A missing Windows stability proof is tolerated only inside the minimum observation
         // duration, and only while telemetry succeeds with no alert. After that, the missing
-        // evidence counts as a first observation.
+        // evidence counts as a reason to restore now.
         if (!stability.EvidenceAvailable && !stability.FailureObserved &&
             elapsed < _policy.MinimumObservationDuration &&
             telemetry.Success && telemetry.CriticalAlertCount == 0)
@@ -133,9 +133,9 @@ public sealed class PerformanceLabSustainedValidationCoordinator
         }
 
         // Any missing telemetry or stability evidence, a critical alert or an observed failure
-        // makes this a first observation: load is stopped and the service is asked to decide now,
+        // means restoring now: load is stopped and the service is asked to decide now,
         // without waiting for the window or sample floor.
-        var firstObservation = !telemetry.Success ||
+        var mustRestoreNow = !telemetry.Success ||
             !stability.EvidenceAvailable ||
             telemetry.CriticalAlertCount > 0 ||
             stability.FailureObserved;
@@ -150,7 +150,7 @@ public sealed class PerformanceLabSustainedValidationCoordinator
         // Keeps waiting while the run is healthy, the floor is not reached and either the sample
         // readiness or the required GPU load evidence is still short. Once the floor is reached,
         // the service decides even with thin evidence.
-        if (!firstObservation && !minimumObservationReached &&
+        if (!mustRestoreNow && !minimumObservationReached &&
             (!evidenceReady || gpuLoadEvidence?.Passed == false))
         {
             return new PerformanceLabSustainedValidationProgress(
@@ -175,7 +175,7 @@ public sealed class PerformanceLabSustainedValidationCoordinator
         }
 
         // arrêt (échec anticipé) ou pause des stress dynamiques avant le Restore
-        if (firstObservation)
+        if (mustRestoreNow)
             _gpuLoadGenerator?.Stop();
         else
             _gpuLoadGenerator?.Pause();
@@ -188,7 +188,7 @@ public sealed class PerformanceLabSustainedValidationCoordinator
             _stability,
             _policy.Guardrails,
             workloadExecutableName,
-            firstObservation || minimumObservationReached);
+            mustRestoreNow || minimumObservationReached);
         if (decision.Session is null)
             return Refused(session.Id, decision.Reason, decision.Error, started, observed, elapsed, telemetry, stability);
 

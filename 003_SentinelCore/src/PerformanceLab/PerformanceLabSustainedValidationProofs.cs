@@ -1,6 +1,6 @@
 namespace Sentinel.Core.PerformanceLab;
 
-/// <summary>Politique adaptative, durée et garde-fous thermiques minimaux pour V1J.</summary>
+/// <summary>Politique adaptative, durée et garde-fous thermiques minimaux pour la validation soutenue.</summary>
 public sealed record PerformanceLabSustainedValidationPolicyResult(
     bool Success,
     PerformanceLabSustainedValidationPolicy? Policy,

@@ -750,7 +750,7 @@ public sealed class PerformanceLabValidationService
 
     /// <summary>
     /// Applique un candidat explicite via la transaction de tuning journalisee.
-    /// Seules les preuves V1F peuvent aboutir a une promotion separee.
+    /// Seules les preuves de cette validation peuvent aboutir a une promotion separee.
     /// </summary>
     public PerformanceLabOperationResult StartExplicitCandidateValidation(string sessionId)
     {

@@ -22,7 +22,7 @@ public static class FrameSeriesBuilder
         // and the figures cover the same elapsed time.
         List<double> frames = new(frameTimesMs.Count);
         foreach (double frame in frameTimesMs)
-            if (double.IsFinite(frame) && frame is > 0 and <= 2000)
+            if (double.IsFinite(frame) && frame is > 0 and <= FrameStatisticsCalculator.PauseThresholdMs)
                 frames.Add(frame);
         // A run shorter than this has nothing that deserves a chart.
         if (frames.Count < 30)

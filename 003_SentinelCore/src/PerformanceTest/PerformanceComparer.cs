@@ -547,7 +547,7 @@ public static class PerformanceComparer
     /// count or duration check. The floors therefore apply to cleaned data.
     /// </summary>
     private static double[] Clean(IReadOnlyList<double> frameTimesMs) =>
-        frameTimesMs.Where(value => double.IsFinite(value) && value > 0 && value <= 2000).ToArray();
+        frameTimesMs.Where(value => double.IsFinite(value) && value > 0 && value <= FrameStatisticsCalculator.PauseThresholdMs).ToArray();
 
     /// <summary>
     /// Cuts the session into consecutive blocks of the requested length; a too-small tail joins the

@@ -29,8 +29,7 @@ internal static class PerformanceTestEnvironment
                 .ToArray();
             // The slowest module is taken since mixed modules run at the lowest speed; no readable
             // module gives null.
-            int? speed = configuredSpeeds.Length == 0 ? null : configuredSpeeds.Min();
-            return speed;
+            return configuredSpeeds.Length == 0 ? null : configuredSpeeds.Min();
         }
         catch (Exception) { return null; }
     }

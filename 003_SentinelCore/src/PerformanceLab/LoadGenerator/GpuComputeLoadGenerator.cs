@@ -397,7 +397,7 @@ public sealed class GpuComputeLoadGenerator : IGpuLoadGenerator, IDisposable
             using var factory = Vortice.DXGI.DXGI.CreateDXGIFactory1<Vortice.DXGI.IDXGIFactory1>();
             Vortice.DXGI.IDXGIAdapter1? selectedAdapter = null;
             Vortice.DXGI.AdapterDescription1 selectedDescription = default;
-            var hardwareAdapterFound = false;
+            var preferredVendorHeld = false;
             uint adapterIndex = 0;
 
             // Enumeration stops at the first index that fails or yields null. Each adapter seen is
@@ -415,13 +415,13 @@ public sealed class GpuComputeLoadGenerator : IGpuLoadGenerator, IDisposable
                 // Prefer a well-known vendor (NVIDIA/AMD) over an arbitrary
                 // non-software device that may enumerate first.
                 var preferredVendor =
-                    description.VendorId == 0x10DE ||
-                    description.VendorId == 0x1002;
+                    description.VendorId == GpuLoadGeneratorDiagnostics.NvidiaVendorId ||
+                    description.VendorId == GpuLoadGeneratorDiagnostics.AmdVendorId;
 
                 // Replacement happens when nothing is held yet, or when a preferred vendor appears
                 // before one has been latched. Once a preferred adapter is kept, later adapters
                 // are disposed, so the first preferred adapter in enumeration order wins.
-                if (selectedAdapter is null || (preferredVendor && !hardwareAdapterFound))
+                if (selectedAdapter is null || (preferredVendor && !preferredVendorHeld))
                 {
                     selectedAdapter?.Dispose();
                     selectedAdapter = adapter;
@@ -429,7 +429,7 @@ public sealed class GpuComputeLoadGenerator : IGpuLoadGenerator, IDisposable
                     // This flag only records whether the held adapter is from a preferred vendor.
                     // It stops any later preferred adapter from displacing the one already kept.
                     // The value returned to the caller is recomputed from selectedAdapter alone.
-                    hardwareAdapterFound = preferredVendor;
+                    preferredVendorHeld = preferredVendor;
                 }
                 else
                 {
