@@ -92,7 +92,7 @@ namespace Belnevex.Tests
                 var client = new SentinelClient2(keepalive, job, job, job, host, job, new RemoteLogSender(portal.Url, web), new ConsoleLogger("", "", ""), "Service");
                 var events = new List<string>();
                 client.Completed += () => events.Add("connected");
-                client.Stopped += () => events.Add("refused");
+                client.AccessDenied += () => events.Add("refused");
 
                 keepalive.ExecuteAsync();
                 Assert.True(SpinWait.SpinUntil(() => host.Updates.Count > 0, 5000));
@@ -130,7 +130,7 @@ namespace Belnevex.Tests
             var settings = Login(null);
             var keepalive = new SentinelClient("http://127.0.0.1:9/", new WebWrapper(settings, 5000), settings, 50);
             var messages = new List<string>();
-            keepalive.KeepaliveSent += messages.Add;
+            keepalive.CredentialsMissing += messages.Add;
 
             keepalive.ExecuteAsync();
             Assert.True(SpinWait.SpinUntil(() => messages.Count > 0, 5000));

@@ -25,7 +25,7 @@ public sealed partial class SentinelApiClient : ISentinelApiClient
     private readonly SessaoAdmin _sessao;
     private readonly ILogger<SentinelApiClient> _log;
 
-    /// <summary>Política de resiliência do envio: tentativas + disjuntor (etapa 7c.1).</summary>
+    /// <summary>Política de resiliência do envio: tentativas + disjuntor.</summary>
     private readonly Polly.ResiliencePipeline<HttpResponseMessage> _resiliencia;
 
     public SentinelApiClient(

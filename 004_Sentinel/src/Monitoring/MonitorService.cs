@@ -80,12 +80,12 @@ namespace Monitoring
 
             _keepalive = new SentinelClient(PortalConstants.KeepAliveUrl, web, _settings, PortalConstants.KeepAliveIntervalMs);
             _client = new SentinelClient2(_keepalive, idle, idle, idle, routing, universal, messageSender, _log, SentinelType);
-            _client.Cleared += () => _log.Log(PortalConstants.ConnectingMessage, false, true);
+            _client.Connecting += () => _log.Log(PortalConstants.ConnectingMessage, false, true);
             _client.Completed += () => _log.Log(PortalConstants.ConnectedMessage, false, true);
-            _client.Stopped += () => _log.LogError(PortalConstants.AuthenticationFailureMessage, false, true);
+            _client.AccessDenied += () => _log.LogError(PortalConstants.AuthenticationFailureMessage, false, true);
             _client.Failed += message => _log.LogError(PortalConstants.RejectedMessage + " " + message, false, true);
             _client.Warned += message => _log.LogWarning(PortalConstants.WarningPrefix + " " + message, false);
-            _client.Logged += message => _log.LogError(message, false, true);
+            _client.CredentialsMissing += message => _log.LogError(message, false, true);
         }
     }
 }

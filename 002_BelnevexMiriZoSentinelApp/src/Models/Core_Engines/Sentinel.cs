@@ -23,11 +23,11 @@ namespace Belnevex.MiriZo.Sentinel.Core
             : base(keepalive, ping, tcpScan, snmpScan, routing, universal, logSender, logWriter, sentinelType)
         {
             _keepalive = keepalive;
-            Cleared += () => OnIsConnecting?.Invoke();
+            Connecting += () => OnIsConnecting?.Invoke();
             Completed += () => OnSuccessfulLaunch?.Invoke();
-            Stopped += () => OnAuthenticationFailure?.Invoke();
+            AccessDenied += () => OnAuthenticationFailure?.Invoke();
             Failed += message => OnRejected?.Invoke(message);
-            Logged += message => OnMissingCredentials?.Invoke(message);
+            CredentialsMissing += message => OnMissingCredentials?.Invoke(message);
             Warned += message => OnWarning?.Invoke(message);
         }
 

@@ -32,7 +32,7 @@ namespace App.Logging
             this.jobRetriever = jobRetriever;
             this.jobRetriever.Finished += new JobRetriever.JobRetrievedHandler(HandleJobRequest);
             this.jobUpdater = jobUpdater;
-            this.jobUpdater.StatusChanged += new JobUpdater.JobUpdatedHandler(OnDispatchCompleted);
+            this.jobUpdater.StatusChanged += new JobUpdater.JobUpdatedHandler(OnJobUpdated);
             this.resultUploader = resultUploader;
             this.resultUploader.ResultReceived += new RetryUploader.ResultHandler(OnResultWritten);
             this.routerDiscovery = routerDiscovery;
@@ -91,7 +91,7 @@ namespace App.Logging
             CurrentRequest = job;
             if (CurrentRequest.Type == StringTable.GetString(3238))
             {
-                // Stage 1 tells OnDispatchCompleted that this submission marks the job as in
+                // Stage 1 tells OnJobUpdated that this submission marks the job as in
                 // progress, so the scan should start next.
                 processStage = 1;
                 CurrentRequest.Status = StringTable.GetString(163);
@@ -110,7 +110,7 @@ namespace App.Logging
         /// Any failed submission ends the job. In stage 1 a success starts discovery. In stage 2
         /// the final status has been stored, so the handler goes idle and the scanner is reset.
         /// </summary>
-        public void OnDispatchCompleted(bool status, JobRecord jobDetail)
+        public void OnJobUpdated(bool status, JobRecord jobDetail)
         {
             if (!status)
             {
@@ -165,7 +165,7 @@ namespace App.Logging
         {
             if (CurrentRequest.Type == StringTable.GetString(3238))
             {
-                // Stage 2 makes the next OnDispatchCompleted call finish the job instead of
+                // Stage 2 makes the next OnJobUpdated call finish the job instead of
                 // starting another scan.
                 processStage = 2;
                 if (status)

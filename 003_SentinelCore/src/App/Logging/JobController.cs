@@ -18,13 +18,13 @@ namespace App.Logging {
 			this.jobRetriever = retriever;
 			// Handlers are attached once here and never detached, so the collaborators keep this
 			// controller alive for as long as they live.
-			this.jobRetriever.Finished += (new App.Logging.JobRetriever.JobRetrievedHandler(this.OnJobQueued));
+			this.jobRetriever.Finished += (new App.Logging.JobRetriever.JobRetrievedHandler(this.OnJobRetrieved));
 			this.resultSubmitter = submitter;
-			this.resultSubmitter.StatusChanged += (new App.Logging.JobUpdater.JobUpdatedHandler(this.OnDispatchCompleted));
+			this.resultSubmitter.StatusChanged += (new App.Logging.JobUpdater.JobUpdatedHandler(this.OnJobUpdated));
 			this.resultUploader = uploader;
 			this.resultUploader.ResultReceived += (new App.Logging.RetryUploader.ResultHandler(this.OnResultPublished));
 			this.walkScanner = scanner;
-			this.walkScanner.ResultReceived += (new App.Logging.SnmpScanner.CompletedHandler(this.OnDiscoveryCompleted));
+			this.walkScanner.ResultReceived += (new App.Logging.SnmpScanner.CompletedHandler(this.OnWalkCompleted));
 			this.messageSender = sender;
 			this.logWriter = writer;
 			this.CurrentStatus = App.Logging.StringTable.GetString(1);
@@ -72,7 +72,7 @@ namespace App.Logging {
 		/// A null job is reported and the controller returns to idle, so a later Update can start
 		/// again.
 		/// </summary>
-		public void OnJobQueued(bool success, App.Logging.JobRecord job) {
+		public void OnJobRetrieved(bool success, App.Logging.JobRecord job) {
 			if (job == null) {
 				this.messageSender.SendMessageAsync(App.Logging.StringTable.GetString(3502), App.Logging.StringTable.GetString(126), App.Logging.StringTable.GetString(129));
 				this.SetStatus(false, 0);
@@ -82,7 +82,7 @@ namespace App.Logging {
 			if ((this.Request.Type == App.Logging.StringTable.GetString(3253))) {
 				this.Stage = 1;
 				this.Request.Status = App.Logging.StringTable.GetString(163);
-				// Stage 1 tells OnDispatchCompleted that this submit is the start of the job, so
+				// Stage 1 tells OnJobUpdated that this submit is the start of the job, so
 				// its completion begins the walk.
 				System.Threading.Tasks.Task<bool> submitTask = this.resultSubmitter.SubmitAsync(this.Request);
 				return;
@@ -94,7 +94,7 @@ namespace App.Logging {
 		/// Called for both submits: at Stage 1 a success starts the walk, and at any other stage it
 		/// ends the job and resets the scanner.
 		/// </summary>
-		public void OnDispatchCompleted(bool success, App.Logging.JobRecord job) {
+		public void OnJobUpdated(bool success, App.Logging.JobRecord job) {
 			if (!success) {
 				this.messageSender.SendMessageAsync(App.Logging.StringTable.GetString(3822), App.Logging.StringTable.GetString(126), App.Logging.StringTable.GetString(129));
 				this.SetStatus(false, 0);
@@ -103,7 +103,7 @@ namespace App.Logging {
 			if ((this.Stage == 1)) {
 				if ((job.Type == App.Logging.StringTable.GetString(3253))) {
 					// On success the controller stays busy until the walk reports back through
-					// OnDiscoveryCompleted.
+					// OnWalkCompleted.
 					if ((this.StartWalk(job) == false)) {
 						this.messageSender.SendMessageAsync(App.Logging.StringTable.GetString(3945), App.Logging.StringTable.GetString(126), App.Logging.StringTable.GetString(129));
 						this.SetStatus(false, 0);
@@ -121,14 +121,14 @@ namespace App.Logging {
 				this.walkScanner.Reset();
 			}
 		}
-		public void OnDiscoveryCompleted(bool completed) {
+		public void OnWalkCompleted(bool completed) {
 			// The result is serialized twice, so the uploaded payload is a JSON string literal
 			// holding the JSON text, not a JSON object.
 			string payload = Newtonsoft.Json.JsonConvert.SerializeObject(Newtonsoft.Json.JsonConvert.SerializeObject(this.walkScanner.Result));
 			System.Threading.Tasks.Task<bool> uploadTask = this.resultUploader.UploadAsync(payload);
 		}
 		public void OnResultPublished(bool success) {
-			// Assumes Request was set by OnJobQueued; a result arriving before any job would throw
+			// Assumes Request was set by OnJobRetrieved; a result arriving before any job would throw
 			// on the null Request.
 			if ((this.Request.Type == App.Logging.StringTable.GetString(3253))) {
 				// Stage 2 makes the next submit completion finish the job instead of starting

@@ -13,7 +13,7 @@ namespace App.Logging
     {
         #region Fields
 
-        private readonly string _DownloadUrl;
+        private readonly string _logUrl;
         private readonly ITextTransformer _WebRequest;
 
         private const string LOG_SENDER = "   LOG_SENDER ";
@@ -25,9 +25,9 @@ namespace App.Logging
 
         #region Constructors
 
-        public RemoteLogSender(string DownloadUrl, ITextTransformer WebRequest) : base()
+        public RemoteLogSender(string logUrl, ITextTransformer WebRequest) : base()
         {
-            this._DownloadUrl = DownloadUrl;
+            this._logUrl = logUrl;
             this._WebRequest = WebRequest;
         }
 
@@ -67,7 +67,7 @@ namespace App.Logging
                 // yields false.
                 try
                 {
-                    string webResult = _WebRequest.Transform("api/v1/log", _DownloadUrl, serializedItem);
+                    string webResult = _WebRequest.Transform("api/v1/log", _logUrl, serializedItem);
                     if (!string.IsNullOrEmpty(webResult))
                     {
                         retVal = JsonConvert.DeserializeObject<bool>(webResult);

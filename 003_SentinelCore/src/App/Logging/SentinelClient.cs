@@ -23,25 +23,25 @@ namespace App.Logging
         public delegate void FailedHandler(string message);
 
         /// <summary>The portal cannot be reached; the client keeps trying.</summary>
-        public event DisconnectedHandler ScanStarted;
+        public event DisconnectedHandler Disconnected;
 
         /// <summary>The portal accepts the sentinel.</summary>
-        public event ConnectedHandler ScanProgress;
+        public event ConnectedHandler Connected;
 
         /// <summary>The portal rejects the sentinel, with its message.</summary>
-        public event StatusHandler ScanCompleted;
+        public event StatusHandler Rejected;
 
         /// <summary>The job commands of a reply.</summary>
-        public event CommandsReceivedHandler ScanFailed;
+        public event CommandsReceivedHandler CommandsReceived;
 
         /// <summary>The portal refuses the login.</summary>
-        public event AccessDeniedHandler HostFound;
+        public event AccessDeniedHandler AccessDenied;
 
         /// <summary>The message the portal adds to an acceptance.</summary>
-        public event ExpiredHandler PortFound;
+        public event ExpiredHandler MessageReceived;
 
         /// <summary>No login is stored.</summary>
-        public event FailedHandler KeepaliveSent;
+        public event FailedHandler CredentialsMissing;
 
         public Func<SentinelInfo> GetKeepaliveMessage { get; set; }
 
@@ -92,7 +92,7 @@ namespace App.Logging
         {
             if (string.IsNullOrWhiteSpace(_settings.PortalUsername))
             {
-                SetState("credentials", () => KeepaliveSent?.Invoke(PortalConstants.MissingCredentialsMessage));
+                SetState("credentials", () => CredentialsMissing?.Invoke(PortalConstants.MissingCredentialsMessage));
                 return;
             }
 
@@ -104,27 +104,27 @@ namespace App.Logging
             }
             catch (WebException ex) when (IsLoginRefused(ex))
             {
-                SetState("denied", () => HostFound?.Invoke());
+                SetState("denied", () => AccessDenied?.Invoke());
                 return;
             }
             catch (Exception)
             {
-                SetState("disconnected", () => ScanStarted?.Invoke());
+                SetState("disconnected", () => Disconnected?.Invoke());
                 return;
             }
 
             if (response == null || !response.IsSentinelAccepted)
             {
                 string message = response == null ? null : response.Message;
-                SetState("rejected " + message, () => ScanCompleted?.Invoke(message));
+                SetState("rejected " + message, () => Rejected?.Invoke(message));
                 return;
             }
 
-            SetState("connected", () => ScanProgress?.Invoke());
+            SetState("connected", () => Connected?.Invoke());
             if (response.Message != _message)
             {
                 _message = response.Message;
-                if (!string.IsNullOrEmpty(_message)) PortFound?.Invoke(_message);
+                if (!string.IsNullOrEmpty(_message)) MessageReceived?.Invoke(_message);
             }
             if (response.DesiredThreads != null && AdjustThreads != null)
             {
@@ -132,7 +132,7 @@ namespace App.Logging
             }
             if (response.SentinelCommands != null)
             {
-                ScanFailed?.Invoke(response.SentinelCommands);
+                CommandsReceived?.Invoke(response.SentinelCommands);
             }
         }
 

@@ -14,7 +14,7 @@ namespace App.Logging
     public class SentinelClient2 : IScanSession, IDisposable
     {
         #region Events
-        public event ClearedHandler Cleared;
+        public event ClearedHandler Connecting;
         public delegate void ClearedHandler();
 
         public event CompletedHandler Completed;
@@ -23,13 +23,13 @@ namespace App.Logging
         public event FailedHandler Failed;
         public delegate void FailedHandler(string message);
 
-        public event StoppedHandler Stopped;
+        public event StoppedHandler AccessDenied;
         public delegate void StoppedHandler();
 
         public event WarnedHandler Warned;
         public delegate void WarnedHandler(string message);
 
-        public event LoggedHandler Logged;
+        public event LoggedHandler CredentialsMissing;
         public delegate void LoggedHandler(string message);
         #endregion
 
@@ -98,13 +98,13 @@ namespace App.Logging
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             mCore = core;
-            mCore.ScanStarted += MCore_OnScanStarted;
-            mCore.ScanProgress += MCore_OnScanProgress;
-            mCore.HostFound += MCore_OnHostFound;
-            mCore.PortFound += MCore_OnPortFound;
-            mCore.KeepaliveSent += MCore_OnKeepaliveSent;
-            mCore.ScanCompleted += MCore_OnScanCompleted;
-            mCore.ScanFailed += DispatchMessages;
+            mCore.Disconnected += MCore_OnDisconnected;
+            mCore.Connected += MCore_OnConnected;
+            mCore.AccessDenied += MCore_OnAccessDenied;
+            mCore.MessageReceived += MCore_OnMessageReceived;
+            mCore.CredentialsMissing += MCore_OnCredentialsMissing;
+            mCore.Rejected += MCore_OnRejected;
+            mCore.CommandsReceived += DispatchMessages;
             // The coordinator pulls keepalive data and thread adjustment through these delegates,
             // so they must be set before it asks for them.
             mCore.GetKeepaliveMessage = GetKeepaliveMessage;
@@ -170,12 +170,12 @@ namespace App.Logging
 
         #region Private functions
         /// <summary>
-        /// Send <see cref="Cleared"/> event.
+        /// Send <see cref="Connecting"/> event.
         /// </summary>
-        private void OnCleared()
+        private void OnConnecting()
         {
             // No subscribers is allowed; the null-conditional call then does nothing.
-            Cleared?.Invoke();
+            Connecting?.Invoke();
         }
 
         /// <summary>
@@ -196,11 +196,11 @@ namespace App.Logging
         }
 
         /// <summary>
-        /// Send <see cref="Stopped"/> event.
+        /// Send <see cref="AccessDenied"/> event.
         /// </summary>
-        private void OnStopped()
+        private void OnAccessDenied()
         {
-            Stopped?.Invoke();
+            AccessDenied?.Invoke();
         }
 
         /// <summary>
@@ -213,44 +213,44 @@ namespace App.Logging
         }
 
         /// <summary>
-        /// Send <see cref="Logged"/> event.
+        /// Send <see cref="CredentialsMissing"/> event.
         /// </summary>
         /// <param name="message">Status message.</param>
-        private void OnLogged(string message)
+        private void OnCredentialsMissing(string message)
         {
-            Logged?.Invoke(message);
+            CredentialsMissing?.Invoke(message);
         }
         #endregion
 
         #region Handle coordinator events
-        private void MCore_OnScanStarted()
+        private void MCore_OnDisconnected()
         {
-            OnCleared();
+            OnConnecting();
         }
 
-        private void MCore_OnScanProgress()
+        private void MCore_OnConnected()
         {
             OnCompleted();
         }
 
-        private void MCore_OnScanCompleted(string message)
+        private void MCore_OnRejected(string message)
         {
             OnFailed(message);
         }
 
-        private void MCore_OnHostFound()
+        private void MCore_OnAccessDenied()
         {
-            OnStopped();
+            OnAccessDenied();
         }
 
-        private void MCore_OnPortFound(string message)
+        private void MCore_OnMessageReceived(string message)
         {
             OnWarned(message);
         }
 
-        private void MCore_OnKeepaliveSent(string message)
+        private void MCore_OnCredentialsMissing(string message)
         {
-            OnLogged(message);
+            OnCredentialsMissing(message);
         }
         #endregion
 
@@ -388,7 +388,7 @@ namespace App.Logging
             _taskState.JobId = 0;
             _taskState.Status = nameof(Status.Idle);
             // Subscribers are cleared before the coordinator is paused.
-            OnCleared();
+            OnConnecting();
             mCore.Pause();
         }
 

@@ -223,13 +223,13 @@ namespace App.Logging
     /// </summary>
     public interface IScanCoordinator
     {
-        event SentinelClient.DisconnectedHandler ScanStarted;
-        event SentinelClient.ConnectedHandler ScanProgress;
-        event SentinelClient.StatusHandler ScanCompleted;
-        event SentinelClient.CommandsReceivedHandler ScanFailed;
-        event SentinelClient.AccessDeniedHandler HostFound;
-        event SentinelClient.ExpiredHandler PortFound;
-        event SentinelClient.FailedHandler KeepaliveSent;
+        event SentinelClient.DisconnectedHandler Disconnected;
+        event SentinelClient.ConnectedHandler Connected;
+        event SentinelClient.StatusHandler Rejected;
+        event SentinelClient.CommandsReceivedHandler CommandsReceived;
+        event SentinelClient.AccessDeniedHandler AccessDenied;
+        event SentinelClient.ExpiredHandler MessageReceived;
+        event SentinelClient.FailedHandler CredentialsMissing;
         /// <summary>
         /// Each Func property is null until set, so callers must assign it before ExecuteAsync can
         /// use it.

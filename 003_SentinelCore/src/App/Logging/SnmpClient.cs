@@ -37,10 +37,10 @@ namespace App.Logging
             // through to v3.
             switch (credentials.Version)
             {
-                case 1:
+                case SnmpVersions.Version1:
                     version = VersionCode.V1;
                     break;
-                case 2:
+                case SnmpVersions.Version2:
                     version = VersionCode.V2;
                     break;
                 default:
@@ -134,41 +134,41 @@ namespace App.Logging
 
                         // If two destinations share an index suffix, every match receives the same
                         // values.
-                        var buk = interfaces.Where(cc => cc.Id == oid);
+                        var matchingRoutes = interfaces.Where(cc => cc.Id == oid);
 
                         var prefixLength = new PrefixLength(Data);
 
-                        foreach (var ba in buk)
+                        foreach (var route in matchingRoutes)
                         {
-                            ba.PrefixLength = prefixLength.MaskLength;
-                            var d = new CidrNetwork(ba.Description, ba.PrefixLength);
+                            route.PrefixLength = prefixLength.MaskLength;
+                            var network = new CidrNetwork(route.Description, route.PrefixLength);
 
-                            ba.IsIPv4 = d.AddressLength == 4;
-                            ba.IsEnabled = d.IsNetworkAddress;
+                            route.IsIPv4 = network.AddressLength == 4;
+                            route.IsEnabled = network.IsNetworkAddress;
                         }
                     }
                     else if (oid.StartsWith(oidSet.PrefixNextHop))
                     {
                         oid = oid.Remove(0, oidSet.PrefixNextHop.Length);
 
-                        var buk = interfaces.Where(cc => cc.Id == oid);
+                        var matchingRoutes = interfaces.Where(cc => cc.Id == oid);
 
-                        foreach (var ba in buk)
+                        foreach (var route in matchingRoutes)
                         {
-                            ba.HardwareAddress = Data;
+                            route.HardwareAddress = Data;
                         }
                     }
                     else if (oid.StartsWith(oidSet.PrefixInterfaceIndex))
                     {
                         oid = oid.Remove(0, oidSet.PrefixInterfaceIndex.Length);
 
-                        var buk = interfaces.Where(cc => cc.Id == oid);
+                        var matchingRoutes = interfaces.Where(cc => cc.Id == oid);
 
-                        foreach (var ba in buk)
+                        foreach (var route in matchingRoutes)
                         {
                             // int.Parse throws on a non-numeric value, which sends the whole read
                             // to the catch.
-                            ba.InterfaceIndex = int.Parse(Data);
+                            route.InterfaceIndex = int.Parse(Data);
                         }
                     }
 
@@ -180,27 +180,27 @@ namespace App.Logging
 
                 var interfaceIndexes = interfaces.Select(ca => ca.InterfaceIndex).Distinct().ToList();
 
-                foreach (var b in interfaceIndexes)
+                foreach (var interfaceIndex in interfaceIndexes)
                 {
                     // Index 0 is skipped, which covers routes whose interface-index column was
                     // never seen and kept the default.
-                    if (b == 0)
+                    if (interfaceIndex == 0)
                     {
                         continue;
                     }
 
                     // One get per distinct interface index reads its ifDescr entry.
-                    variables[0] = new Variable(new ObjectIdentifier(".1.3.6.1.2.1.2.2.1.2." + b));
+                    variables[0] = new Variable(new ObjectIdentifier(IfDescrOidPrefix + interfaceIndex));
 
                     var request = new GetRequestMessage(numberGenerator.NextId, version, new OctetString(credentials.Community), variables);
                     var resp = request.GetResponse(Timeout, endpoint);
 
-                    var f = resp.Scope.Pdu.Variables[0];
+                    var descriptionVariable = resp.Scope.Pdu.Variables[0];
 
                     interfaceDescriptions.Add(new NetworkInterface2
                     {
-                        IfI = b,
-                        D = f.Data.ToString().Trim('\0')
+                        IfI = interfaceIndex,
+                        D = descriptionVariable.Data.ToString().Trim('\0')
                     });
                 };
 
@@ -222,10 +222,10 @@ namespace App.Logging
             // returned.
             if (interfaces.Any())
             {
-                foreach (var c1 in interfaces)
+                foreach (var route in interfaces)
                 {
                     //Setting Id to null not in use
-                    c1.Id = null;
+                    route.Id = null;
                 }
 
                 return true;
@@ -292,9 +292,7 @@ namespace App.Logging
                 return null;
             }
 
-            var json = JsonConvert.SerializeObject(values);
-
-            return json;
+            return JsonConvert.SerializeObject(values);
         }
     }
 }

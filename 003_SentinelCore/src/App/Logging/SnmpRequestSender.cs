@@ -32,8 +32,7 @@ namespace App.Logging
             // A fresh generator per call, so request ids do not follow on from earlier calls.
             var generator = new NumberGenerator(Int32.MinValue, Int32.MaxValue);
 
-            var response = new GetRequestMessage(generator.NextId, version, new OctetString(community), variables).GetResponse(timeout, receiver);
-            return response;
+            return new GetRequestMessage(generator.NextId, version, new OctetString(community), variables).GetResponse(timeout, receiver);
         }
 
         public ISnmpMessage SetVariables(VersionCode version, IPAddress endpoint, String community, List<Variable> variables)
@@ -44,8 +43,7 @@ namespace App.Logging
 
             // This sends a set, so it writes the given values to the given
             // OIDs.
-            var response = new SetRequestMessage(generator.NextId, version, new OctetString(community), variables).GetResponse(timeout, receiver);
-            return response;
+            return new SetRequestMessage(generator.NextId, version, new OctetString(community), variables).GetResponse(timeout, receiver);
         }
 
         /// <summary>
@@ -71,8 +69,7 @@ namespace App.Logging
 
             // The v3 message is built only from the privacy provider, which already carries
             // authentication, and from the discovery report.
-            var response = new GetRequestMessage(VersionCode.V3, messenger.NextMessageId, messenger.NextRequestId, new OctetString(user), variables, privacy, Messenger.MaxMessageSize, report).GetResponse(timeout, receiver);
-            return response;
+            return new GetRequestMessage(VersionCode.V3, messenger.NextMessageId, messenger.NextRequestId, new OctetString(user), variables, privacy, Messenger.MaxMessageSize, report).GetResponse(timeout, receiver);
         }
 
         private IAuthenticationProvider GetAuthenticationProvider(Levels level, String name, String passphrase)

@@ -48,9 +48,7 @@ namespace App.Logging
         {
             get
             {
-                SnmpJobResult2 result = 
-this.result;
-                return result;
+                return this.result;
             }
             private set
             {
