@@ -7,7 +7,7 @@ using Sentinel.Core.PerformanceLab;
 namespace Sentinel.Core.GameMode
 {
     /// <summary>
-    /// Bounded V1H test service: exact confirmation,
+    /// Bounded test service: exact confirmation,
     /// changed-value validation plus exact Restore.
     /// </summary>
     public sealed class ControlledGameBoostWriteTestService

@@ -34,9 +34,9 @@ public static class FanCurveRegulator
 
         // Reliability always outranks body noise: once any telemetry crosses the final ramp, force maximum for
         // every channel.
-        if (hottest is { } value && value >= 85.0)
+        if (hottest is { } value && value >= FanCustomCurve.EmergencyTemperatureC)
         {
-            return 100.0;
+            return FanCustomCurve.MaxPercent;
         }
 
         // Per-role channels read their own sensor and fall back to both readings when it gives

@@ -159,7 +159,7 @@ public sealed class FanCustomCurve
         // lower.
         if (temperature >= EmergencyTemperatureC)
         {
-            return 100d;
+            return MaxPercent;
         }
 
         var first = Points[0];

@@ -437,7 +437,7 @@ public sealed class GameBoostTuningSessionEngine
         // exact entry reached disk.
         var now = DateTime.UtcNow;
         var entry = new GameBoostTuningRecoveryJournalEntry(
-            1,
+            GameBoostTuningRecoveryJournal.CurrentSchemaVersion,
             Guid.NewGuid().ToString("N"),
             now,
             profile.Id,

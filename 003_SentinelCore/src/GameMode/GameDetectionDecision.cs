@@ -53,7 +53,7 @@ public sealed class GameDetectionCandidateTracker
 
             // La première observation identifie le candidat. La seconde peut provenir
             // d'une situation déjà installée; seule la troisième prouve la transition.
-            return _observations < 3
+            return _observations < GameDetectionPolicy.RequiredStableObservations
                 ? GameDetectionCandidateState.Observing
                 : GameDetectionCandidateState.Stabilized;
         }
@@ -79,7 +79,7 @@ public sealed class GameDetectionCandidateTracker
         _misses++;
         // The third consecutive miss drops the candidate; two misses still leave it in place, and
         // the next match resumes its observation count.
-        if (_misses > 2) Reset();
+        if (_misses > GameDetectionPolicy.AllowedTransientMisses) Reset();
     }
 
     /// <summary>

@@ -468,15 +468,15 @@ internal static extern int nvmlDeviceGetCount_v2(out uint count);
         // again before returning.
         instance.EnsureInitialized();
         Check(Native.nvmlDeviceGetCount_v2(out var count));
-        var clippedDevices = new List<NvidiaNvmlDeviceIdentity>();
+        var devices = new List<NvidiaNvmlDeviceIdentity>();
         for (uint index = 0; index < count; index++)
         {
             Check(Native.nvmlDeviceGetHandleByIndex_v2(index, out var device));
-            clippedDevices.Add(new NvidiaNvmlDeviceIdentity(
+            devices.Add(new NvidiaNvmlDeviceIdentity(
                 ReadString(device, Native.nvmlDeviceGetUUID),
                 ReadString(device, Native.nvmlDeviceGetName)));
         }
-        return clippedDevices;
+        return devices;
     }
 
     public IReadOnlyList<NvidiaNvmlDeviceIdentity> DiscoverDevices() => Discover();

@@ -11,7 +11,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
     /// <summary>
     /// P-state index 0 is the only state these entry points target.
     /// </summary>
-    private const int GraphicsP0 = 0;
+    private const int P0 = 0;
     private readonly INvidiaNvmlClockOffsetWriteApi _api;
 
     internal NvidiaNvmlClockOffsetWriteProbe(INvidiaNvmlClockOffsetWriteApi api)
@@ -32,11 +32,11 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             return Unavailable(
                 "Aucun GPU NVIDIA NVML n'a ete decouvert.",
                 NvidiaNvmlClockOffsetDomain.Graphics,
-                GraphicsP0);
+                P0);
         }
 
         return new NvidiaNvmlClockOffsetWriteProbe(api)
-            .Probe(device.Uuid, NvidiaNvmlClockOffsetDomain.Graphics, GraphicsP0);
+            .Probe(device.Uuid, NvidiaNvmlClockOffsetDomain.Graphics, P0);
     }
 
     public static NvidiaNvmlClockOffsetWritePreflight ProbeFirstDeviceMemoryP0()
@@ -48,11 +48,11 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             return Unavailable(
                 "Aucun GPU NVIDIA NVML n'a ete decouvert.",
                 NvidiaNvmlClockOffsetDomain.Memory,
-                GraphicsP0);
+                P0);
         }
 
         return new NvidiaNvmlClockOffsetWriteProbe(api)
-            .Probe(device.Uuid, NvidiaNvmlClockOffsetDomain.Memory, GraphicsP0);
+            .Probe(device.Uuid, NvidiaNvmlClockOffsetDomain.Memory, P0);
     }
 
     public static NvidiaNvmlClockOffsetWriteTestResult ExecuteFirstDeviceGraphicsP0SameValueTest()
@@ -68,7 +68,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
         var preflight = probe.Probe(
             device.Uuid,
             NvidiaNvmlClockOffsetDomain.Graphics,
-            GraphicsP0);
+            P0);
 
         // The test writes only the value just read as current, so the apply step is meant to
         // change nothing. The pattern match also guarantees a non-null offset.
@@ -83,7 +83,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
         return probe.ExecuteControlledWrite(
             device.Uuid,
             NvidiaNvmlClockOffsetDomain.Graphics,
-            GraphicsP0,
+            P0,
             currentOffset);
     }
 
@@ -102,7 +102,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
         }
 
         var probe = new NvidiaNvmlClockOffsetWriteProbe(api);
-        var preflight = probe.Probe(device.Uuid, NvidiaNvmlClockOffsetDomain.Memory, GraphicsP0);
+        var preflight = probe.Probe(device.Uuid, NvidiaNvmlClockOffsetDomain.Memory, P0);
         // The same rule applies as in the Graphics test: the target is the current Memory offset
         // read during preflight.
         if (!(preflight.ReadyForControlledWrite && preflight.CurrentOffsetMhz is { } currentOffset))
@@ -115,7 +115,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
         return probe.ExecuteControlledWrite(
             device.Uuid,
             NvidiaNvmlClockOffsetDomain.Memory,
-            GraphicsP0,
+            P0,
             currentOffset);
     }
 
@@ -157,7 +157,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
                     null,
                     null,
                     null,
-                    3,
+                    NvidiaNvmlClockOffsetProbe.NvmlNotSupported,
                     "Getter nvmlDeviceGetClockOffsets indisponible.");
             }
 
@@ -275,7 +275,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
                 pState,
                 targetOffsetMhz,
                 NvidiaNvmlClockOffsetProbe.StructureVersion);
-            if (applyReturnCode != 0)
+            if (applyReturnCode != NvidiaNvmlClockOffsetProbe.NvmlSuccess)
             {
                 // A non-zero setter code does not prove the offset was left unchanged. The
                 // captured value is written back anyway, and the restore outcome is reported with
@@ -300,7 +300,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             // A write counts as confirmed only when NVML returns 0 and the read-back value equals
             // the target to the exact MHz. With a same-value target, a hardware rounding would
             // show up here as a failure.
-            var applyConfirmed = readback.ReturnCode == 0
+            var applyConfirmed = readback.ReturnCode == NvidiaNvmlClockOffsetProbe.NvmlSuccess
                 && readback.ClockOffsetMhz == targetOffsetMhz;
             if (!applyConfirmed)
             {
@@ -369,7 +369,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
                 NvidiaNvmlClockOffsetProbe.StructureVersion);
             // When the restore setter fails, no read-back is made, and the non-zero code is
             // reported as the restore code.
-            if (restoreCode != 0)
+            if (restoreCode != NvidiaNvmlClockOffsetProbe.NvmlSuccess)
             {
                 return new RestoreOutcome(
                     Attempted: true,
@@ -384,7 +384,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
                 NvidiaNvmlClockOffsetProbe.StructureVersion);
             // Restore is confirmed only by a successful read-back equal to the captured value. A
             // zero setter code alone leaves Confirmed false.
-            var confirmed = readback.ReturnCode == 0
+            var confirmed = readback.ReturnCode == NvidiaNvmlClockOffsetProbe.NvmlSuccess
                 && readback.ClockOffsetMhz == capturedOffsetMhz;
             return new RestoreOutcome(
                 Attempted: true,
@@ -410,11 +410,11 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
     /// Unknown. Only code 3 maps to Unsupported.
     /// </summary>
     private static NvidiaNvmlClockOffsetStatus StatusOf(NvidiaNvmlClockOffsetRawResult result)
-        => result.ReturnCode == 0
+        => result.ReturnCode == NvidiaNvmlClockOffsetProbe.NvmlSuccess
             && result.MinimumOffsetMhz <= result.ClockOffsetMhz
             && result.ClockOffsetMhz <= result.MaximumOffsetMhz
                 ? NvidiaNvmlClockOffsetStatus.Supported
-                : result.ReturnCode == 3
+                : result.ReturnCode == NvidiaNvmlClockOffsetProbe.NvmlNotSupported
                     ? NvidiaNvmlClockOffsetStatus.Unsupported
                     : NvidiaNvmlClockOffsetStatus.Unknown;
 
@@ -440,7 +440,7 @@ public sealed class NvidiaNvmlClockOffsetWriteProbe
             CurrentOffsetMhz: null,
             MinimumOffsetMhz: null,
             MaximumOffsetMhz: null,
-            NvmlReturnCode: 3,
+            NvmlReturnCode: NvidiaNvmlClockOffsetProbe.NvmlNotSupported,
             reason,
             error);
 

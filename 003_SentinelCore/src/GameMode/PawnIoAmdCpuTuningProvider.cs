@@ -366,7 +366,7 @@ public sealed class PawnIoAmdCpuTuningProvider : IGameBoostTuningProvider, IGame
             return false;
         }
 
-        if (!_smu.TryReadPmTable(5, out var table, out var readError))
+        if (!_smu.TryReadPmTable(Zen2PmTableMatisse.RequiredQuadWords, out var table, out var readError))
         {
             reason = $"Lecture de la PM table impossible : {readError}";
             return false;
@@ -396,10 +396,10 @@ public sealed class PawnIoAmdCpuTuningProvider : IGameBoostTuningProvider, IGame
 
     private static GameBoostTuningProviderDescriptor BuildDescriptor(AmdSmuCpuIdentity identity, CurrentLimits? verifiedLimits)
     {
-        var deviceId = "AMD";
-        var name = "AMD-SMU-" + identity.CodeNameText;
+        var vendor = "AMD";
+        var deviceId = "AMD-SMU-" + identity.CodeNameText;
         // SmuVersion is shown in hexadecimal, e.g. 0x2E3E00 prints as "SMU v2E3E00".
-        var display = $"AMD CPU ({identity.CodeNameText}, SMU v{identity.SmuVersion:X})";
+        var deviceName = $"AMD CPU ({identity.CodeNameText}, SMU v{identity.SmuVersion:X})";
         var reads = new GameBoostTuningReadCapabilities(
             GameBoostReadCapability.Unknown("MHz"),
             GameBoostReadCapability.Unknown("MHz"),
@@ -418,7 +418,7 @@ public sealed class PawnIoAmdCpuTuningProvider : IGameBoostTuningProvider, IGame
                 : GameBoostReadCapability.Unknown("A")
         };
 
-        return new GameBoostTuningProviderDescriptor(deviceId, name, display, true, reads);
+        return new GameBoostTuningProviderDescriptor(vendor, deviceId, deviceName, true, reads);
     }
 
     public void Dispose()

@@ -38,7 +38,7 @@ internal sealed class MotherboardSensorInventoryReader : IDisposable
 
         var nodes = new List<DiscoveredHardwareNode>();
         var fanChannels = new List<DiscoveredFanChannel>();
-        int validTemperatureCount = 0;
+        int rawFanSensorCount = 0;
 
         foreach (var hardware in Flatten(_computer.Hardware))
         {
@@ -51,7 +51,7 @@ internal sealed class MotherboardSensorInventoryReader : IDisposable
                 SensorValueValidator.IsValidTemperature(sensor.Value));
 
             nodes.Add(new DiscoveredHardwareNode(hardware.HardwareType, hasValidTemperature));
-            validTemperatureCount += hardware.Sensors.Count(sensor =>
+            rawFanSensorCount += hardware.Sensors.Count(sensor =>
                 sensor.SensorType == SensorType.Fan);
 
             // Tachometer and control sensors are paired by Index. If two sensors share an index,
@@ -88,7 +88,7 @@ internal sealed class MotherboardSensorInventoryReader : IDisposable
         return MotherboardSensorAggregator.Aggregate(
             nodes,
             fanChannels,
-            validTemperatureCount);
+            rawFanSensorCount);
     }
 
     /// <summary>
