@@ -144,7 +144,7 @@ namespace Belnevex.Tests
             // The jobs read their texts from the hidden string table, which the source does not ship.
             var monitor = new MonitorService { GetLogger = (name, shortName) => new EventLogger("MonitoringTests", name, shortName) };
             var stops = 0;
-            monitor.Changed += () => stops++;
+            monitor.StopRequested += () => stops++;
             monitor.Initialize();
 
             monitor.ReloadConfiguration();

@@ -57,7 +57,7 @@ public partial class PaginaFila : System.Windows.Controls.UserControl, IPaginaAt
         // Only "Pendente" and "Erro" count as outstanding. Items with 5 or more attempts are
         // reported as needing manual correction.
         var pendentes = itens.Count(i => i.Status is "Pendente" or "Erro");
-        var travados = itens.Count(i => i.Tentativas >= 5);
+        var travados = itens.Count(i => i.Tentativas >= FilaOffline.TentativasMaximas);
 
         TxtContagem.Text = pendentes == 0
             ? "Tudo sincronizado."

@@ -17,7 +17,7 @@ public sealed class ItemFilaView
     /// Offering removal only after five attempts stops an item that is still being retried from
     /// being discarded too early.
     /// </summary>
-    public Visibility PodeRemover => Tentativas >= 5 ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility PodeRemover => Tentativas >= FilaOffline.TentativasMaximas ? Visibility.Visible : Visibility.Collapsed;
 
     /// <summary>
     /// Any status other than "Enviado" or "Erro", pending included, shows amber; the resource keys

@@ -128,14 +128,14 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
 
             var settingsProvider = new AppSettingsProvider();
 
-            const string log4NetPaddingCORE = "         COMMUNICATOR ";
+            const string communicatorLogPrefix = "         COMMUNICATOR ";
 
             // Configure Keepalive engine.
-            var keepaliveAuthenticationLogger = new CustomLog4NetLogger(log4NetPaddingCORE);
+            var communicatorLogger = new CustomLog4NetLogger(communicatorLogPrefix);
 
             var keepaliveDataContainer = new KeepaliveDataContainer(
                 "https://portal.monitoring.example/api/sentinel/keepalive",
-                new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                 new DataForSendingConstructedSuccessively(5000),
                 new CustomLog4NetLogger("   KEEPALIVE ", "   ...KEEPALIVE "));
 
@@ -143,20 +143,20 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
             var pingManagerDataContainer = new PingManagerDataContainer(
                 new HttpGetReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpGetCancellationReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpSenderPings("https://portal.monitoring.example/api/sentinel/ping", 
-                    new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger), 
+                    new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger), 
                     3, 
                     22000),
                 new ICMPPing(),
-                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger)), 
+                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger)), 
                 new CustomLog4NetLogger("   PING_MANAGER "));
 
 
@@ -164,20 +164,20 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
             var tcpipScanManagerDataContainer = new TcpipScanManagerDataContainer(
                 new HttpGetReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpGetCancellationReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpSenderPings("https://portal.monitoring.example/api/sentinel/tcpport",
-                    new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger), 
+                    new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger), 
                     3, 
                     22000),
                 new TCPIPPortScan(),
-                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger)),
+                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger)),
                 new CustomLog4NetLogger("   TCPSCAN_MANAGER "));
 
 
@@ -186,20 +186,20 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
             var snmpManagerDataContainer = new SnmpScanManagerDataContainer(
                 new HttpGetReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpGetCancellationReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpSenderPings("https://portal.monitoring.example/api/sentinel/snmp",
-                    new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger),
                     3,
                     22000),
                 new SNMPScan(),
-                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger)),
+                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger)),
                 new CustomLog4NetLogger("   SNMP_SCAN_MANAGER "));
 
 
@@ -207,20 +207,20 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
             var snmpRoutingDataContainer = new SnmpRoutingManagerDataContainer(
                 new HttpGetReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpGetCancellationReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpSenderPings("https://portal.monitoring.example/api/sentinel/routing",
-                    new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger),
                     3,
                     22000),
                 new SNMPPollingRouting(),
-                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger)),
+                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger)),
                 new CustomLog4NetLogger("   SNMP_ROUTING_MANAGER "));
 
 
@@ -228,20 +228,20 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
             var snmpUniversalDataContainer = new SnmpUniversalManagerDataContainer(
                 new HttpGetReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpGetCancellationReceiverScan(
                     "https://portal.monitoring.example/api/sentinel/jobs",
-                    new HttpSenderConfiguration(settingsProvider, 3000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 3000, communicatorLogger),
                     3,
                     5000),
                 new HttpSenderPings("https://portal.monitoring.example/api/sentinel/snmpuniversal",
-                    new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger),
+                    new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger),
                     3,
                     22000),
                 new SNMPUniversal(),
-                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger)),
+                new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger)),
                 new CustomLog4NetLogger("   SNMP_UNIVERSAL_MANAGER "));
 
 
@@ -253,7 +253,7 @@ namespace Belnevex.MiriZo.Sentinel.App.ViewModels
                 snmpRoutingDataContainer, 
                 snmpUniversalDataContainer,
                 new HttpLogSender("https://portal.monitoring.example/api/sentinel/log", 
-                    new HttpSenderConfiguration(settingsProvider, 20000, keepaliveAuthenticationLogger)), 
+                    new HttpSenderConfiguration(settingsProvider, 20000, communicatorLogger)), 
                 new CustomLog4NetLogger("CORE "), "App");
 
 

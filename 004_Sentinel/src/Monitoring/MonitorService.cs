@@ -9,7 +9,7 @@ namespace Monitoring
     /// The service side of the engine. On start it reads the settings, builds the keepalive client,
     /// the job dispatcher and its jobs once, and sends keepalives; on stop it pauses them. Each
     /// change of the portal connection goes to the event log, where the configurator reads it. If
-    /// the engine cannot be built, Changed asks the service to stop.
+    /// the engine cannot be built, StopRequested asks the service to stop.
     /// </summary>
     public class MonitorService
     {
@@ -17,7 +17,7 @@ namespace Monitoring
 
         public Func<string, string, ILogger> GetLogger { get; set; }
 
-        public event Action Changed;
+        public event Action StopRequested;
 
         private ILogger _log;
         private AppSettingsProvider _settings;
@@ -47,7 +47,7 @@ namespace Monitoring
             catch (Exception ex)
             {
                 _log.Fatal("The engine cannot start: " + ex.Message, false, true);
-                Changed?.Invoke();
+                StopRequested?.Invoke();
             }
         }
 

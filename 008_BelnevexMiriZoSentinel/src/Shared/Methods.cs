@@ -21,8 +21,8 @@ namespace Belnevex.MiriZo.Sentinel.Shared
             // Name resolution failure gives null, so callers must handle a null host name.
             try
             {
-                var dnsServer = Dns.GetHostEntry(Dns.GetHostName());
-                return dnsServer.HostName;
+                var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+                return hostEntry.HostName;
             }
             catch
             {

@@ -19,7 +19,7 @@ namespace Belnevex.MiriZo.Sentinel.ServiceSettings
       {
          // The base directory normally ends with a path separator. SettingsMaster appends its
          // subfolder name directly to this string.
-         var homeDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName.ToString().Trim();
+         var homeDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName.Trim();
          _settingsMaster = new SettingsMaster(homeDir);
          // Loads the settings before any property can be read, so _settings is never null after
          // construction.

@@ -48,9 +48,9 @@ namespace Monitoring
             {
                 GetLogger = CreateLogger
             };
-            // Subscribed before Initialize so a Changed raised during initialisation still reaches
+            // Subscribed before Initialize so a StopRequested raised during initialisation still reaches
             // ServiceHelperStopping.
-            this._serviceHelper.Changed += ServiceHelperStopping;
+            this._serviceHelper.StopRequested += ServiceHelperStopping;
             this._serviceHelper.Initialize();
 
             _log.Info("RepoAnalysis Service constructed", false, false);
@@ -105,7 +105,7 @@ namespace Monitoring
         #region Event Handlers
 
         /// <summary>
-        /// Runs whenever MonitorService raises Changed and asks the service controller to stop,
+        /// Runs whenever MonitorService raises StopRequested and asks the service controller to stop,
         /// which in turn calls OnStop.
         /// </summary>
         private void ServiceHelperStopping()
