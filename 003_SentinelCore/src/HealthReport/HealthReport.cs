@@ -166,7 +166,7 @@ public static class HealthReportBuilder
             }
         }
 
-        var possible = days * TrendMinimumHours;
+        var possible = days * 24.0;
         // Coverage is low when no samples exist, or when monitored hours fall below 10% of the
         // period's possible hours (days × 24), capped at 24 hours. For 7 days the limit is 16.8 h;
         // from 10 days on it stays at 24 h.
