@@ -1,6 +1,6 @@
 // Example of the Core library's IPC calls: sends one request to the Service pipe and prints the answer.
 // dotnet run examples/SentinelIpcRequest.cs -- <command> [JSON payload]
-#:project ../003_SentinelCore/SentinelCore.csproj
+#:project ../SentinelCore/SentinelCore.csproj
 #:property TargetFramework=net10.0-windows10.0.19041.0
 #:property EnableWindowsTargeting=true
 #:property PublishAot=false
