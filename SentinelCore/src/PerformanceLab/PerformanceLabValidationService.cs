@@ -817,9 +817,7 @@ public sealed class PerformanceLabValidationService
             // Testing is persisted only after the hardware write succeeded. If that save fails,
             // the transaction is ended at once, so applied values are never left live without a
             // Testing record that points at them.
-            var saved = _store.Save(loaded.Sessions.Select(existing =>
-                    string.Equals(existing.Id, testing.Id, StringComparison.OrdinalIgnoreCase) ? testing : existing)
-                .ToArray());
+            var saved = SaveReplacing(loaded.Sessions, testing);
             if (saved.Success)
             {
                 return new PerformanceLabOperationResult(true, testing, "Candidat applique ; Testing transactionnel demarre.");
@@ -875,9 +873,7 @@ public sealed class PerformanceLabValidationService
                     Reason = profileReason,
                     Error = ended.Error
                 };
-                var invalidatedSaved = _store.Save(loaded.Sessions.Select(existing =>
-                        string.Equals(existing.Id, invalidated.Id, StringComparison.OrdinalIgnoreCase) ? invalidated : existing)
-                    .ToArray());
+                var invalidatedSaved = SaveReplacing(loaded.Sessions, invalidated);
                 return Failure(ended.Restored
                     ? profileReason + " Restore exact confirme."
                     : profileReason + " Restore non confirme.", ended.Error ?? (invalidatedSaved.Success ? null : invalidatedSaved.Error));
@@ -1195,13 +1191,20 @@ public sealed class PerformanceLabValidationService
         PerformanceLabValidationSession replacement,
         string successReason)
     {
-        var updated = existing.Select(session =>
-            string.Equals(session.Id, replacement.Id, StringComparison.OrdinalIgnoreCase) ? replacement : session).ToArray();
-        var saved = _store.Save(updated);
+        var saved = SaveReplacing(existing, replacement);
         return saved.Success
             ? new PerformanceLabOperationResult(true, replacement, successReason)
             : Failure("Persistance Performance Lab impossible.", saved.Error);
     }
+
+    /// <summary>
+    /// Saves the list with the session of the same id, ignoring case, replaced.
+    /// </summary>
+    private PerformanceLabSaveResult SaveReplacing(
+        IReadOnlyList<PerformanceLabValidationSession> existing,
+        PerformanceLabValidationSession replacement) =>
+        _store.Save(existing.Select(session =>
+            string.Equals(session.Id, replacement.Id, StringComparison.OrdinalIgnoreCase) ? replacement : session).ToArray());
 
     private bool TryValidateBoundProfile(PerformanceLabValidationSession session, out string reason)
     {
