@@ -116,12 +116,12 @@ public sealed partial class PerformanceTestService : IDisposable
 
     /// <summary>
     /// A stop is bounded by StopTimeout. A still-running finalize keeps going in the background,
-    /// and the returned status reflects whatever state exists after the wait.
+    /// and the returned status reflects whatever state and code exist after the wait.
     /// </summary>
     public async Task<PerformanceTestStatus> StopAsync()
     {
         Task wait;
-        string code = "finished";
+        string? code = null;
         lock (_sync)
         {
             // BeginFinalizeLocked switches the state to Processing and sets _finalizing, so the

@@ -80,6 +80,12 @@ public sealed class FrameCaptureTests
             Assert.True(launcher.Ended);
             Assert.Empty(Directory.GetFiles(Path.Combine(directory, "Capture")));
 
+            // A run that captured no frame of the game saves nothing and says so.
+            launcher.NoFrames = true;
+            service.Start("Essai 2");
+            for (var wait = 0; wait < 100 && service.GetStatus().State != PerformanceTestState.Recording; wait++) await Task.Delay(20);
+            Assert.Equal(("no_frames", session.Id), ((await service.StopAsync()).Code, service.GetStatus().LastSessionId));
+
             using var untrusted = new PerformanceTestService(capture, directory, launcher, () => new(false, false, null), () => "game.exe", isTrusted: _ => false);
             Assert.Equal((PerformanceTestState.Unavailable, "capture_unavailable"), (untrusted.Start(null).State, untrusted.GetStatus().Code));
         }
@@ -92,12 +98,13 @@ public sealed class FrameCaptureTests
     /// <summary>Writes the game's frames to the CSV named in the arguments and stays alive until ended.</summary>
     private sealed class CsvLauncher : IFrameCaptureLauncher, IFrameCaptureProcess
     {
-        public bool Ended;
+        public bool Ended, NoFrames;
 
         public IFrameCaptureProcess Start(string executablePath, IReadOnlyList<string> arguments)
         {
             Assert.Equal("game.exe", arguments[1]);
-            File.WriteAllLines(arguments[3], [Header, .. GameFrames()]);
+            Ended = false;
+            File.WriteAllLines(arguments[3], NoFrames ? [Header] : [Header, .. GameFrames()]);
             return this;
         }
 
