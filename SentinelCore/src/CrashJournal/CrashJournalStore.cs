@@ -45,7 +45,8 @@ public sealed class CrashJournalStore
 
     /// <summary>
     /// Loads the document. If a file exists but it is invalid, it is preserved instead of being
-    /// overwritten and an empty document is returned.
+    /// overwritten and an empty document is returned. A file that cannot be read now (held or being
+    /// replaced by another process) is left in place and the I/O or access error reaches the caller.
     /// </summary>
     public CrashJournalFile Load()
     {
@@ -79,7 +80,7 @@ public sealed class CrashJournalStore
                         .ToArray(),
                 };
             }
-            catch (Exception exception) when (exception is JsonException or IOException or UnauthorizedAccessException or NotSupportedException)
+            catch (Exception exception) when (exception is JsonException or NotSupportedException)
             {
                 SetAsideCorruptFile();
                 return Empty();

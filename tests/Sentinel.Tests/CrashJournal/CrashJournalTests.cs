@@ -26,12 +26,13 @@ public sealed class CrashJournalTests : IDisposable
             [new(freeze.AddSeconds(20), freeze.AddMinutes(-5))],
             [new(bugCheck.AddMinutes(-5), CrashSignalKind.Whea, "WHEA 18"), new(bugCheck.AddMinutes(-5), CrashSignalKind.Whea, "WHEA 18")]);
         var failing = false;
+        var journal = Path.Combine(_dir, "journal.json");
         var database = Samples.Database(_dir, Enumerable.Range(5, 16).Select(minute => Samples.At(freeze.AddMinutes(-minute), 70 + minute)));
         var service = new CrashJournalService(
             new Events(() => failing ? throw new UnauthorizedAccessException("refusé") : evidence),
             CrashJournalService.HistorySamples(database),
             CrashJournalService.PerformanceLabActivity(new PerformanceLabStore(Path.Combine(_dir, "lab.json"))),
-            new CrashJournalStore(Path.Combine(_dir, "journal.json")),
+            new CrashJournalStore(journal),
             () => Now);
 
         var scan = service.Scan();
@@ -45,6 +46,10 @@ public sealed class CrashJournalTests : IDisposable
         Assert.Equal((300.0, 11, 75.0, 85.0), (frozen.SilenceSeconds, frozen.Telemetry.SampleCount, frozen.Telemetry.CpuTemperatureC, frozen.Telemetry.MaxCpuTemperatureC));
 
         Assert.Equal((0, 3), (service.Scan().NewRecords, service.Get().Records.Count));
+        // A journal another process holds is not taken for a corrupt one and set aside.
+        using (File.Open(journal, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => service.Get());
+        Assert.Equal(3, service.Get().Records.Count);
         Assert.Equal(2, service.Delete(frozen.Id).Records.Count);
         Assert.Equal(2, service.Scan().Records.Count);
         Assert.Empty(service.Clear().Records);
