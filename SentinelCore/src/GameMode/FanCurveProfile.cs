@@ -64,8 +64,8 @@ public sealed class FanCurveProfile
     public bool PerRole => Cpu is not null && Gpu is not null && Case is not null;
 
     /// <summary>The curve that drives a given fan channel under this profile: the channel's own role curve when
-    /// per-role, otherwise the single <see cref="Common"/> curve.</summary>
+    /// per-role, otherwise (and for pumps and unknown channels) the single <see cref="Common"/> curve.</summary>
     public FanCustomCurve CurveFor(FanChannelKind kind) => PerRole
-        ? kind switch { FanChannelKind.Cpu => Cpu!, FanChannelKind.Gpu => Gpu!, _ => Case! }
+        ? kind switch { FanChannelKind.Cpu => Cpu!, FanChannelKind.Gpu => Gpu!, FanChannelKind.Case => Case!, _ => Common }
         : Common;
 }

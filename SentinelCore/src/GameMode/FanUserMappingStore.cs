@@ -18,7 +18,8 @@ namespace Sentinel.Core.GameMode;
 /// </para>
 /// <para>
 /// The store keeps its reads and writes internally synchronized, and reads back from
-/// disk every time. A missing or corrupt file reads as "no corrections".
+/// disk every time. A missing or corrupt file reads as "no corrections"; Save and Reset throw
+/// instead of writing over a file they could not read.
 /// </para>
 /// </remarks>
 public sealed class FanUserMappingStore : IFanUserMappingStore
@@ -62,7 +63,7 @@ public sealed class FanUserMappingStore : IFanUserMappingStore
         {
             // Read-modify-write runs under one lock so concurrent saves in this process do not
             // drop each other's entries.
-            var all = LoadAllUnlocked();
+            var all = LoadAllUnlocked(forWrite: true);
             all[entry.ChannelId] = entry;
             WriteUnlocked(all);
         }
@@ -74,7 +75,7 @@ public sealed class FanUserMappingStore : IFanUserMappingStore
 
         lock (_sync)
         {
-            var all = LoadAllUnlocked();
+            var all = LoadAllUnlocked(forWrite: true);
             // Unknown ids leave the file untouched.
             if (all.Remove(channelId))
             {
@@ -83,7 +84,7 @@ public sealed class FanUserMappingStore : IFanUserMappingStore
         }
     }
 
-    private Dictionary<string, FanUserMappingEntry> LoadAllUnlocked()
+    private Dictionary<string, FanUserMappingEntry> LoadAllUnlocked(bool forWrite = false)
     {
         // Ordinal keys; entries with duplicate ids in the file resolve to the last one read.
         var result = new Dictionary<string, FanUserMappingEntry>(StringComparer.Ordinal);
@@ -109,7 +110,7 @@ public sealed class FanUserMappingStore : IFanUserMappingStore
                 }
             }
         }
-        catch
+        catch when (!forWrite)
         {
             // Best-effort: an unreadable file degrades to "no corrections".
         }

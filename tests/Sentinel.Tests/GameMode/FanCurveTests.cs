@@ -13,7 +13,7 @@ public sealed class FanCurveTests
         var set = new FanCurveProfileSet(day,
         [
             new FanCurveProfileData(day, "Jour", false, FanCustomCurve.Default.Points),
-            new FanCurveProfileData(night, " Nuit ", true, Quiet, Quiet, [new(30, 30), new(70, 90)], Quiet, FanSmoothing.Slow)
+            new FanCurveProfileData(night, " Nuit ", true, FanCustomCurve.Default.Points, Quiet, [new(30, 30), new(70, 90)], Quiet, FanSmoothing.Slow)
         ], new FanNightSchedule(true, 23 * 60, 7 * 60, night));
         Assert.True(FanCurveProfiles.TryCreate(set, out FanCurveProfiles? profiles, out _));
 
@@ -25,10 +25,32 @@ public sealed class FanCurveTests
         Assert.Equal(30, FanCurveRegulator.TargetFor(asleep, FanChannelKind.Case, (45, 50)));
         Assert.Equal(100, FanCurveRegulator.TargetFor(asleep, FanChannelKind.Cpu, (90, null)));
         Assert.Equal(50, asleep.CurveFor(FanChannelKind.Cpu).PercentFor(null));
+        Assert.Same(asleep.Common, asleep.CurveFor(FanChannelKind.Pump));
 
         Assert.Equal(59, FanCurveRegulator.NextPercent(60, 25, asleep.Smoothing));
         Assert.Equal(80, FanCurveRegulator.NextPercent(60, 80, asleep.Smoothing));
         Assert.Equal(25, FanCurveRegulator.NextPercent(60, 25, FanSmoothing.Off));
+    }
+
+    [Fact]
+    public void A_correction_is_not_saved_over_a_mapping_file_that_could_not_be_read()
+    {
+        var root = Directory.CreateTempSubdirectory("sentinel-fans").FullName;
+        try
+        {
+            var path = Path.Combine(root, "fan-mappings.json");
+            const string stored = """{"SchemaVersion":1,"Entries":[{"ChannelId":"fan1","CustomName":"Avant","RoleOverride":"Radiator"}]}""";
+            File.WriteAllText(path, stored);
+            var store = new FanUserMappingStore(root);
+
+            Assert.Empty(store.LoadAll());
+            Assert.Throws<System.Text.Json.JsonException>(() => store.Save(new("fan2", "Arrière", FanChannelKind.Case, "NCT6798D", DateTime.UtcNow)));
+            Assert.Equal(stored, File.ReadAllText(path));
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
     }
 
     [Theory]
