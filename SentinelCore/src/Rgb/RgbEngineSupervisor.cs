@@ -129,11 +129,12 @@ public sealed class RgbEngineSupervisor : IDisposable
     /// <summary>
     /// Marks the engine desired and (re)starts it from a background thread.
     /// </summary>
-    /// <param name="exclusive">Optionally set the conflict-seizure preference in the same call.</param>
+    /// <param name="exclusive">Optionally set the conflict-seizure preference in the same call; turning it off
+    /// releases the paused apps at once, turning it on leaves the sweep to the ensure pass.</param>
     public RgbEngineStatus BeginEnsure(bool force = false, bool? exclusive = null)
     {
         if (exclusive is not null)
-            SetExclusive(exclusive.Value, applyNow: false);
+            SetExclusive(exclusive.Value, applyNow: !exclusive.Value);
         MarkDesired();
 
         // Only one background ensure runs at a time; a second call while one is in flight just

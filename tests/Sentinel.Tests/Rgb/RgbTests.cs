@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using OpenRGB.NET;
+using Sentinel.Core.GameMode.PawnIo;
 using Sentinel.Core.Rgb;
 
 namespace Sentinel.Tests.Rgb;
@@ -152,6 +153,50 @@ public sealed class RgbTests : IDisposable
         finally
         {
             listener.Stop();
+        }
+    }
+
+    [Fact]
+    public void Turning_exclusive_control_off_through_an_ensure_restarts_the_services_the_sweep_stopped()
+    {
+        using var server = new SdkServer();
+        var host = new ConflictHost();
+        var guard = new RgbConflictGuard(host, [new("acme", "ACME Light", [], ["AcmeLightService"])], _dir);
+        using var supervisor = new RgbEngineSupervisor(new OpenRgbEngine(), new DriverPresent(),
+            _ => Task.FromResult(new PawnIoInstallResult(true, null)), _dir, port: server.Port, conflicts: guard);
+        supervisor.SetExclusive(true, applyNow: false);
+        Assert.Equal(["ACME Light"], guard.Sweep().PausedApps);
+
+        supervisor.BeginEnsure(exclusive: false);
+
+        Assert.True(SpinWait.SpinUntil(() => host.State == RgbServiceState.Running, TimeSpan.FromSeconds(5)));
+    }
+
+    private sealed class DriverPresent : IPawnIoAvailabilitySource
+    {
+        public PawnIoAvailabilityInfo CheckAvailability() => new(PawnIoAvailabilityStatus.Available);
+    }
+
+    /// <summary>One running service of a competing app, and no processes.</summary>
+    private sealed class ConflictHost : IRgbConflictHost
+    {
+        public volatile RgbServiceState State = RgbServiceState.Running;
+
+        public IReadOnlyList<RgbProcessInfo> ListProcesses() => [];
+        public bool KillProcess(int processId) => false;
+        public RgbServiceState GetServiceState(string serviceName) => State;
+        public bool IsServiceDisabled(string serviceName) => false;
+
+        public bool StopService(string serviceName)
+        {
+            State = RgbServiceState.Stopped;
+            return true;
+        }
+
+        public bool StartService(string serviceName, bool waitUntilRunning = true)
+        {
+            State = RgbServiceState.Running;
+            return true;
         }
     }
 
