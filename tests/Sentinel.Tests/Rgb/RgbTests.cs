@@ -162,7 +162,7 @@ public sealed class RgbTests : IDisposable
         using var server = new SdkServer();
         var host = new ConflictHost();
         var guard = new RgbConflictGuard(host, [new("acme", "ACME Light", [], ["AcmeLightService"])], _dir);
-        using var supervisor = new RgbEngineSupervisor(new OpenRgbEngine(), new DriverPresent(),
+        using var supervisor = new RgbEngineSupervisor(new OpenRgbEngine(), new PawnIoAvailabilitySource(),
             _ => Task.FromResult(new PawnIoInstallResult(true, null)), _dir, port: server.Port, conflicts: guard);
         supervisor.SetExclusive(true, applyNow: false);
         Assert.Equal(["ACME Light"], guard.Sweep().PausedApps);
@@ -170,11 +170,6 @@ public sealed class RgbTests : IDisposable
         supervisor.BeginEnsure(exclusive: false);
 
         Assert.True(SpinWait.SpinUntil(() => host.State == RgbServiceState.Running, TimeSpan.FromSeconds(5)));
-    }
-
-    private sealed class DriverPresent : IPawnIoAvailabilitySource
-    {
-        public PawnIoAvailabilityInfo CheckAvailability() => new(PawnIoAvailabilityStatus.Available);
     }
 
     /// <summary>One running service of a competing app, and no processes.</summary>
